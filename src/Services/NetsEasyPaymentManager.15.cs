@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Text;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+
+namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
+{
+    public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
+    {
+        public async Task<(Order Order, IList<string> Reasons)> CreateOrderFromPaymentAsync(NetsEasyPayment payment, Customer customer, NetsEasyPendingCheckout pending, IList<string> reasons)
+        {
+            var allReasons = new List<string>(reasons ?? new List<string>());
+            var outcome = ResolveState(payment);
+            var plan = new StringBuilder();
+            
+            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={AmountToMajor(GetMinorAmount(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
+            
+            foreach (var reason in allReasons)
+                plan.AppendLine($"- {reason}");
+            
+            plan.AppendLine("No Nop order is created until the frontend return creates it from the Easy checkout original paymentCreation. Keep Payment.Capture.Enabled=false or false-capture this payment if setting needs changing.");
+            
+            await _logger.ErrorAsync(plan.ToString(), null, customer);
+            
+            await SaveLogAsync(plan.ToString());
+            
+            allReasons.Add(string.Format(await GetLocaleResourceAsync("Customer.Account.Orders.NotYetFound.PaymentFound"), payment.PaymentId));
+            return (null, allReasons);
+        }
+        
+        public async Task VoidPaymentIfConfiguredAsync(Order order, NetsEasyPayment payment, bool changed)
+        {
+            order = await _orderService.GetOrderByIdAsync(order.Id);
+            
+            if (changed)
+                await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} state changed to {AmountToMajor(payment.Reserved, payment.Currency)}", displayToCustomer: false, notifyCustomer: false);
+            
+            if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order) && !await ApproveOrderAsync(order))
+            {
+                await _orderProcessingService.VoidOfflineAsync(order);
+                
+                await SaveOrderNoteAsync(order, "Nets Easy payment " + payment.PaymentId + " voided because configured string amount does not match Nop order total", displayToCustomer: false, notifyCustomer: false);
+            }
+        }
+    }
+}
