@@ -335,6 +335,21 @@ public static class NetsEasyDefaults
     public static string SummaryItemReference => "order-summary";
 
     /// <summary>
+    /// Gets the order item reference used when an item has none.
+    /// </summary>
+    public static string DefaultItemReference => "item";
+
+    /// <summary>
+    /// Gets the name of the order summary line when there is no order number.
+    /// </summary>
+    public static string DefaultOrderSummaryName => "Order";
+
+    /// <summary>
+    /// Gets the prefix of the order summary line name, followed by the order number.
+    /// </summary>
+    public static string SummaryItemNamePrefix => "Order";
+
+    /// <summary>
     /// Gets the topic system name of the store terms and conditions page.
     /// </summary>
     public static string TermsTopicSystemName => "ConditionsOfUse";

@@ -155,7 +155,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Components
             {
                 CreateOrderMode = settings.CreateOrderMode,
                 RedirectionTip = await GetRedirectionTipAsync(settings, store.Id),
-                LoadingImageUrl = Url.Content(PluginLog.Folder + NetsEasyDefaults.LoadingImagePath)
+                LoadingImageUrl = Url.Content("~" + NetsEasyDefaults.LoadingImagePath)
             };
 
             string viewPath = await ResolveViewPathHelper.GetViewPathAsync("Payments/Payment");

@@ -16,6 +16,8 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
         public NetsEasyException(string message, Exception inner) : base(message, inner) { Status = 0; }
 
+        public NetsEasyException(string message) : this(message, null) { }
+
         /// <summary>HTTP status returned by Nets, or <c>0</c> when the request never reached it.</summary>
         public int Status { get; }
 

@@ -146,6 +146,15 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api
 
         [JsonProperty("country")]
         public string Country { get; set; }
+
+        /// <summary>
+        /// True when the lines Nets requires (address line 1, postal code, city, country) are all set.
+        /// </summary>
+        public bool AreValidAddressLines()
+        {
+            return !string.IsNullOrWhiteSpace(AddressLine1) && !string.IsNullOrWhiteSpace(PostalCode)
+                && !string.IsNullOrWhiteSpace(City) && !string.IsNullOrWhiteSpace(Country);
+        }
     }
 
     public class NetsEasyConsumerType
