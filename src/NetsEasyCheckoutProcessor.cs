@@ -2,7 +2,6 @@ using MelveVo.Plugin.Payments.NetsEasyCheckout.Components;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Services.HostedPaymentPage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
@@ -407,7 +406,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout
     /// <returns>A task that represents the asynchronous operation</returns>
     public override async Task UninstallAsync()
     {
-        await InstallLocaleResources.UnInstallAsync(NetsEasyDefaults.SystemName);
+        await InstallLocaleResources.UnInstallAsync(PluginLog.SystemName);
         await _settingService.DeleteSettingAsync<NetsEasyCheckoutSettings>();
 
         var settings = EngineContext.Current.Resolve<PaymentSettings>();

@@ -87,6 +87,16 @@ public static class NetsEasyDefaults
     /// </summary>
     public static string HostedPageLanguageParameter => "language";
 
+    /// <summary>
+    /// Gets the resource key of the test API mode text.
+    /// </summary>
+    public static string TestMode => "NetsEasyCheckout.ApiMode.Test";
+
+    /// <summary>
+    /// Gets the resource key of the live API mode text.
+    /// </summary>
+    public static string LiveMode => "NetsEasyCheckout.ApiMode.Live";
+
     #endregion
 
     #region Webhook events
@@ -165,7 +175,7 @@ public static class NetsEasyDefaults
     /// <summary>
     /// Gets the embedded checkout page URL.
     /// </summary>
-    public static string EmbeddedPageUrl => "IPayment/" + EmbeddedPageRoute;
+    public static string EmbeddedPageUrl => "IPayment/" + EmbeddedPageRoute + "/{orderId}";
 
     /// <summary>
     /// Gets the return handler route the customer is redirected back to after the Nets checkout.
@@ -206,6 +216,31 @@ public static class NetsEasyDefaults
     /// Gets the start payment URL.
     /// </summary>
     public static string StartPaymentUrl => "IPayment/" + StartPaymentRoute;
+
+    /// <summary>
+    /// Gets the admin configuration page URL, relative to the store location.
+    /// </summary>
+    public static string ConfigurationRoute => "Admin/NetsEasyCheckoutSettings/Configure";
+
+    /// <summary>
+    /// Gets the route value key of the area.
+    /// </summary>
+    public static string AreaRouteKey => "area";
+
+    /// <summary>
+    /// Gets the route value key of the controller.
+    /// </summary>
+    public static string ControllerRouteKey => "controller";
+
+    /// <summary>
+    /// Gets the name of the controller that handles the customer's return from Nets.
+    /// </summary>
+    public static string ReturnControllerName => "NetsEasyCheckout";
+
+    /// <summary>
+    /// Gets the log prefix of the embedded return filter.
+    /// </summary>
+    public static string EmbeddedReturnFilterLogPrefix => "Nets Easy Checkout embedded return";
 
     #endregion
 
@@ -274,12 +309,22 @@ public static class NetsEasyDefaults
     /// <summary>
     /// Gets the cache key marking a refund in progress.
     /// </summary>
-    public static string RefundInProgressCacheKey => "NetsEasy.Refund.InProgress";
+    public static string RefundInProgressCacheKey => "NetsEasy.Refund.InProgress.{0}";
 
     /// <summary>
     /// Gets the cache key marking a capture in progress.
     /// </summary>
-    public static string CaptureInProgressCacheKey => "NetsEasy.Capture.InProgress";
+    public static string CaptureInProgressCacheKey => "NetsEasy.Capture.InProgress.{0}";
+
+    /// <summary>
+    /// Gets the cache key marking a void in progress.
+    /// </summary>
+    public static string VoidInProgressCacheKey => "NetsEasy.Void.InProgress.{0}";
+
+    /// <summary>
+    /// Gets the key group of the customer attributes (the pending checkout).
+    /// </summary>
+    public static string CustomerAttributesKeyGroup => "Customer";
 
     #endregion
 
@@ -363,6 +408,49 @@ public static class NetsEasyDefaults
     /// Gets the "Pay by" prefix.
     /// </summary>
     public static string PayByPrefix => "Pay by ";
+
+    #endregion
+
+    #region Resources
+
+    /// <summary>
+    /// Gets the prefix of the plugin resource names.
+    /// </summary>
+    public static string ResourcePrefix => "Plugins.Payments.NetsEasyCheckout.";
+
+    /// <summary>
+    /// Full resource keys read directly.
+    /// </summary>
+    public static class LocaleKeys
+    {
+        public static string CartTotalNotCalculatedMessage => "Plugins.ZENDATRA.NetsEasy.PaymentUnableCalculateTotal";
+    }
+
+    /// <summary>
+    /// Resource names below <see cref="ResourcePrefix"/>.
+    /// </summary>
+    public static class Localization
+    {
+        public static string OrderPlaceErrorMessage => "Order.PlaceError";
+
+        /// <summary>
+        /// Format: {0} is the error message.
+        /// </summary>
+        public static string OrderPlaceErrorMessageStop => "Order.PlaceErrorStop";
+    }
+
+    /// <summary>
+    /// Refund error messages.
+    /// </summary>
+    public static class RefundErrors
+    {
+        public static string MissingPaymentId => "The order has no Nets Easy payment id.";
+        public static string RefundInProgress => "A refund of this order is already in progress.";
+        public static string PaymentNotFound => "Nets Easy payment {0} was not found.";
+        public static string NoCapturedAmount => "Nets Easy payment {0} has no captured amount to refund.";
+        public static string RefundAmountMustBePositive => "The refund amount must be greater than zero.";
+        public static string ExceedsRefundable => "The refund amount {0} exceeds the refundable amount.";
+    }
 
     #endregion
 }

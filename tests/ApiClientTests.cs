@@ -24,16 +24,6 @@ public class ApiClientTests
         MyReference = Guid.NewGuid().ToString("D")
     };
 
-    /// <summary>Pays on the hosted page the way a customer's browser does; returns where the customer is sent.</summary>
-    private static async Task<string> PayAsync(string hostedUrl, string action = "pay")
-    {
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        Assert.Contains("Pay", await browser.GetStringAsync(hostedUrl));
-        var response = await browser.PostAsync(hostedUrl + "/" + action, null);
-        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        return response.Headers.Location!.ToString();
-    }
-
     [Fact]
     public async Task HostedPayment_IsCreatedReadPaidChargedRefundedAndReferenced()
     {
@@ -49,7 +39,7 @@ public class ApiClientTests
         Assert.Equal("https://shop.test/return", payment.Checkout.Url);
         Assert.True(payment.ExpiresAt > DateTime.UtcNow);
 
-        Assert.Equal("https://shop.test/return?paymentId=" + created.PaymentId, await PayAsync(created.HostedPaymentPageUrl));
+        Assert.Equal("https://shop.test/return?paymentId=" + created.PaymentId, await PluginHost.PayAsync(created.HostedPaymentPageUrl));
         Assert.Equal(20000L, (await client.GetPaymentAsync(created.PaymentId, _settings)).Reserved);
 
         var first = await client.ChargeAsync(created.PaymentId, new NetsEasyChargeRequest { Amount = 5000 }, _settings, "charge-1");
@@ -75,14 +65,14 @@ public class ApiClientTests
         var created = await client.CreatePaymentAsync(Request(10000, null, "https://shop.test/checkout"), _settings);
         Assert.Null(created.HostedPaymentPageUrl);
 
-        Assert.Equal("https://shop.test/checkout?paymentId=" + created.PaymentId, await PayAsync(_host.HostedPageBase + created.PaymentId));
+        Assert.Equal("https://shop.test/checkout?paymentId=" + created.PaymentId, await PluginHost.PayAsync(_host.HostedPageBase + created.PaymentId));
 
         await client.ChargeAsync(created.PaymentId, new NetsEasyChargeRequest { Amount = 4000 }, _settings, null);
         var ex = await Assert.ThrowsAsync<NetsEasyException>(() => client.CancelAsync(created.PaymentId, new NetsEasyCancelRequest { Amount = 6000 }, _settings));
         Assert.True(ex.IsBadRequest);
 
         var reserved = await client.CreatePaymentAsync(Request(3000, "https://shop.test/r", null), _settings);
-        await PayAsync(reserved.HostedPaymentPageUrl);
+        await PluginHost.PayAsync(reserved.HostedPaymentPageUrl);
         await client.CancelAsync(reserved.PaymentId, new NetsEasyCancelRequest { Amount = 3000 }, _settings);
         Assert.Equal(3000L, (await client.GetPaymentAsync(reserved.PaymentId, _settings)).Cancelled);
     }
@@ -93,7 +83,7 @@ public class ApiClientTests
         using var scope = await _host.ScopeAsync(_settings);
         var client = Client(scope);
         var created = await client.CreatePaymentAsync(Request(2500, "https://shop.test/return", null, charge: true), _settings);
-        await PayAsync(created.HostedPaymentPageUrl);
+        await PluginHost.PayAsync(created.HostedPaymentPageUrl);
         Assert.Equal(2500L, (await client.GetPaymentAsync(created.PaymentId, _settings)).Charged);
     }
 
@@ -103,7 +93,7 @@ public class ApiClientTests
         using var scope = await _host.ScopeAsync(_settings);
         var client = Client(scope);
         var created = await client.CreatePaymentAsync(Request(2500, "https://shop.test/return", null), _settings);
-        Assert.Equal("https://shop.test/cancel", await PayAsync(created.HostedPaymentPageUrl, "cancel"));
+        Assert.Equal("https://shop.test/cancel", await PluginHost.PayAsync(created.HostedPaymentPageUrl, "cancel"));
         Assert.NotNull((await client.GetPaymentAsync(created.PaymentId, _settings)).Terminated);
     }
 
@@ -125,7 +115,7 @@ public class ApiClientTests
 
         var live = new NetsEasyCheckoutSettings { SecretKey = PluginHost.LiveSecretKey };
         var created = await client.CreatePaymentAsync(Request(1000, "https://shop.test/return", null), live);
-        await PayAsync(created.HostedPaymentPageUrl);
+        await PluginHost.PayAsync(created.HostedPaymentPageUrl);
         var tooMuch = await Assert.ThrowsAsync<NetsEasyException>(() => client.ChargeAsync(created.PaymentId, new NetsEasyChargeRequest { Amount = 1001 }, live, "k"));
         Assert.True(tooMuch.IsBadRequest);
         Assert.Contains("amount", tooMuch.Message);

@@ -258,8 +258,8 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Components
                 if (model.TermsOfServiceRequired = _orderSettings.TermsOfServiceOnOrderConfirmPage)
                 {
                     model.TermsOfServicePopup = _commonSettings.PopupForTermsOfServiceLinks;
-                    model.TermsOfServiceUrl = await _nopUrlHelper.RouteTopicUrlAsync(NetsEasyDefaults.TermsOfServiceTopicName);
-                    model.TermsOfServicePopupUrl = Url.RouteUrl("TopicPopup", new { SystemName = NetsEasyDefaults.TermsOfServiceTopicName });
+                    model.TermsOfServiceUrl = await _nopUrlHelper.RouteTopicUrlAsync(NetsEasyDefaults.TermsTopicSystemName);
+                    model.TermsOfServicePopupUrl = Url.RouteUrl("TopicPopup", new { SystemName = NetsEasyDefaults.TermsTopicSystemName });
                 }
 
                 try

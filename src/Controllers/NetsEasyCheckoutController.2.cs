@@ -93,7 +93,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
 
         model.Warnings.Add(warning);
 
-        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("Views/EmbeddedCheckout/ShowWarning.cshtml");
+        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("EmbeddedCheckout/ShowWarning.cshtml");
 
         return View(viewPath, model);
     }
@@ -112,7 +112,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
         foreach (var warning in warnings)
             model.Warnings.Add(warning);
 
-        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("Views/EmbeddedCheckout/ShowWarning.cshtml");
+        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("EmbeddedCheckout/ShowWarning.cshtml");
 
         return View(viewPath, model);
     }
@@ -561,9 +561,90 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             OrderDetailsUrl = GetOrderDetailsUrl(order.Id)
         };
 
-        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("Views/EmbeddedCheckout/Index.cshtml");
+        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("EmbeddedCheckout/Index.cshtml");
 
         return View(viewPath, model);
+    }
+
+    /// <summary>
+    /// Query the payment the customer returns with, again while the gateway has not recorded it yet
+    /// </summary>
+    private async Task<NetsEasyPayment> GetReturnedPaymentAsync(string paymentId, int storeId)
+    {
+        NetsEasyPayment payment = null;
+        for (var attempt = 0; attempt < NetsEasyDefaults.ReturnStatusRetries; attempt++)
+        {
+            if (attempt > 0)
+                await Task.Delay(NetsEasyDefaults.ReturnStatusDelayMs);
+
+            payment = await _netsEasyPaymentManager.GetPaymentAsync(paymentId, storeId);
+            if (payment is null || _netsEasyPaymentManager.ResolveState(payment) != NetsEasyPaymentState.NotStarted)
+                break;
+        }
+
+        return payment;
+    }
+
+    /// <summary>
+    /// Return handler: the customer comes back from the Nets payment window
+    /// </summary>
+    public async Task<IActionResult> ReturnHandler(Guid customerGuid, Guid orderGuid)
+    {
+        if (!await EnsurePluginActiveAsync())
+            throw new NopException("Nets Easy Checkout payment module cannot be loaded");
+
+        var (customer, differentCustomer) = await FindCustomerByGuidAsync(customerGuid);
+        if (customer is null)
+            return RedirectToRoute("Homepage");
+
+        var store = await _storeContext.GetCurrentStoreAsync();
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
+        if (order is null)
+        {
+            //order after payment: the order is created from the pending checkout once its payment is completed
+            var pending = await _netsEasyPaymentManager.GetPendingCheckoutAsync(customer, store.Id);
+            var attempt = pending?.OrderGuid == orderGuid ? pending.FindAttempt(Request.Query[NetsEasyDefaults.PaymentIdQueryParameter]) ?? pending.Current : null;
+            var pendingPayment = attempt is null ? null : await GetReturnedPaymentAsync(attempt.PaymentId, pending.StoreId);
+            if (!_netsEasyPaymentManager.IsCompletedForOrder(pendingPayment))
+            {
+                var state = _netsEasyPaymentManager.ResolveState(pendingPayment);
+                return await ConfigureWarningViewAsync(new List<string> { await GetPaymentStateWarningAsync(state) }, GetHomepageUrl(), await GetRetryTextAsync());
+            }
+
+            var (createdOrder, warnings) = await CreatePendingCheckoutOrderAsync(customer, differentCustomer, store, pending, pendingPayment);
+            if (createdOrder is null)
+                return await ConfigureWarningViewAsync(warnings, GetHomepageUrl(), await GetReturnTextAsync());
+
+            await ProcessOrderCreatedAsync(pendingPayment, createdOrder);
+
+            return RedirectToRoute("CheckoutCompleted", new { orderId = createdOrder.Id });
+        }
+
+        if (order.Deleted)
+            return await ConfigureWarningView(string.Format(await GetLocaleStringAsync("Checkout.Warning.OrderIsDeleted"), orderGuid), GetHomepageUrl(), await GetReturnTextAsync());
+
+        if (order.CustomerId != customer.Id)
+            return Challenge();
+
+        if (!string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
+            return RedirectToRoute("OrderDetails", new { orderId = order.Id });
+
+        //order before payment: apply the payment's state to the order
+        var payment = IsValidPaymentId(order.AuthorizationTransactionId)
+            ? await GetReturnedPaymentAsync(order.AuthorizationTransactionId, order.StoreId)
+            : null;
+        if (payment is not null)
+            await ProcessOrderCreatedAsync(payment, order);
+
+        var paymentState = _netsEasyPaymentManager.ResolveState(payment);
+        if (IsChargedOrReserved(paymentState))
+            return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
+
+        if (_showDebugInfo)
+            await LogAsync($"ReturnHandler: order {order.Id}, payment {payment?.PaymentId}, state '{paymentState}'");
+
+        return await ConfigureWarningViewAsync(new List<string> { await GetPaymentStateWarningAsync(paymentState) },
+            differentCustomer ? null : GetOrderDetailsUrl(order.Id), await GetReturnTextAsync());
     }
 
     /// <summary>
@@ -714,12 +795,12 @@ public partial class NetsEasyCheckoutController : BasePaymentController
         //check payment method
         var settings = await _netsEasyPaymentManager.LoadSettingsAsync(store.Id);
         if (settings.CreateOrderMode != CreateOrderMode.AfterPayment)
-            return JsonRedirect(Url.RouteUrl("OrderDetails"));
+            return JsonRedirect(GetHomepageUrl());
 
         //get current customer's cart
         var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
-            return JsonRedirect(Url.RouteUrl("OrderDetails"));
+            return JsonRedirect(GetHomepageUrl());
 
         //embedded integration: the payment window is loaded on this site
         var embedded = settings.IntegrationType == NetsEasyIntegrationType.EmbeddedCheckout;

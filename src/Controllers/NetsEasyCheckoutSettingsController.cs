@@ -235,7 +235,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Controllers
             }
             else
             {
-                DisplaySuccess("NetsEasyCheckout.ExtensionMessage");
+                DisplaySuccess(await GetResourceAsync("NetsEasyCheckout.ExtensionMessage"));
             }
 
             return RedirectToConfigure();
@@ -449,7 +449,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Controllers
                 model.TermsUrlWarning = string.Format(titleWarning, await _netsEasyPaymentManager.GetTermsUrlAsync());
                 DisplayWarning(model.TermsUrlWarning);
             }
-            return View(GetLogName("Configure"), model);
+            return View(await ResolveViewPathHelper.GetViewPathAsync("Configure"), model);
         }
 
         /// <summary>

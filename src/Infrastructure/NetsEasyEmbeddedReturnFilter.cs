@@ -111,8 +111,8 @@ public class NetsEasyEmbeddedReturnFilter : IAsyncActionFilter
                 && string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
             {
                 return new RedirectToRouteResult(
-                    NetsEasyDefaults.ReturnAction,
-                    new { orderId = order.Id });
+                    NetsEasyDefaults.ReturnHandlerRoute,
+                    new { customerGuid = customer.CustomerGuid, orderGuid = order.OrderGuid });
             }
 
             return null;

@@ -1,8 +1,12 @@
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Nop.Core.Infrastructure;
+using Nop.Services.Events;
+using Nop.Web.Areas.Admin.Models.Common;
 
 namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Infrastructure;
 
@@ -18,6 +22,11 @@ public class PluginNopStartup : INopStartup
     {
         services.AddScoped<ZENDATRALogger>();
         services.AddScoped<INetsEasyApiClient, NetsEasyApiClient>();
+        services.TryAddSingleton(TimeProvider.System);
+        services.AddScoped<TestDataPlugin>();
+        services.AddScoped<IConsumer<SystemWarningCreatedEvent>, SystemWarningCreatedEventConsumer>();
+        services.AddScoped<INetsEasyPaymentManager, NetsEasyPaymentManager>();
+        services.Configure<MvcOptions>(options => options.Filters.Add<NetsEasyEmbeddedReturnFilter>());
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             return result;
         }
 
-        var cacheKey = new CacheKey(string.Format(NetsEasyDefaults.CaptureInProgressCacheKey, order.Id))
+        var cacheKey = new CacheKey(string.Format(NetsEasyDefaults.VoidInProgressCacheKey, order.Id))
         {
             CacheTime = 1
         };
@@ -48,7 +48,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             }
 
             var state = ResolveState(payment);
-            if (_debugLogging)
+            if (_debug)
                 await DebugAsync($"VoidAsync - before void: orderId={order.Id}, paymentId={paymentId}, state={state}, reserved={payment.Reserved}, charged={payment.Charged}, cancelled={payment.Cancelled}");
             if (state == NetsEasyPaymentState.Charged)
             {
@@ -63,9 +63,9 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                 var open = payment.Reserved - payment.Cancelled;
                 try
                 {
-                    await _netsEasyApiClient.CancelAsync(paymentId, new NetsEasyCancelRequest { Amount = NetsEasyAmount.ToInt32(open) }, settings);
+                    await _apiClient.CancelAsync(paymentId, new NetsEasyCancelRequest { Amount = NetsEasyAmount.ToInt32(open) }, settings);
                     cancelled += open;
-                    await SaveOrderNoteAsync(order, $"ADMIN - Nets Easy payment {paymentId} reservation for the open ({FormatAmount(open, payment.Currency)}) has been void", false);
+                    await SaveOrderNoteAsync(order, $"ADMIN - Nets Easy payment {paymentId} reservation for the open ({FormatGaAmount(open, payment.Currency)}) has been void", false);
                 }
                 catch (NetsEasyException exc) when (exc.IsBadRequest || exc.IsConflict)
                 {
@@ -100,7 +100,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             using (await NetsEasyOrderLock.LockAsync(order.OrderGuid, 30000))
             {
                 var storedOrder = await _orderService.GetOrderByIdAsync(order.Id);
-                storedOrder.AuthorizationTransactionResult = OrderResultString(state, payment.Reserved, payment.Charged,
+                storedOrder.AuthorizationTransactionResult = FormatPaymentAmounts(state, payment.Reserved, payment.Charged,
                     payment.Refunded, cancelled);
                 await _orderService.UpdateOrderAsync(storedOrder);
 
@@ -112,13 +112,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         }
         catch (NetsEasyException exc)
         {
-            if (_debugLogging)
+            if (_debug)
                 await DebugAsync($"VoidAsync  {order.Id} : {exc.Message}");
             result.AddError(exc.Message);
         }
         catch (Exception exc)
         {
-            if (_debugLogging)
+            if (_debug)
                 await DebugAsync($"VoidAsync  {order.Id} : {exc.Message}");
             result.AddError(exc.InnerException == null ? exc.Message : exc.InnerException.Message);
         }

@@ -25,39 +25,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 /// <summary>
 /// Represents the Nets Easy checkout manager
 /// </summary>
-/// <remarks>
-/// Initializes a new instance of the <see cref="NetsEasyPaymentManager"/> class
-/// </remarks>
-/// <param name="currencySettings">Currency settings</param>
-/// <param name="addressService">Address service</param>
-/// <param name="affiliateService">Affiliate service</param>
-/// <param name="currencyService">Currency service</param>
-/// <param name="customerService">Customer service</param>
-/// <param name="encryptionService">Encryption service</param>
-/// <param name="genericAttributeService">Generic attribute service</param>
-/// <param name="httpClientFactory">HTTP client factory</param>
-/// <param name="localizationService">Localization service</param>
-/// <param name="logger">Logger</param>
-/// <param name="orderService">Order service</param>
-/// <param name="settingService">Setting service</param>
-/// <param name="stateProvinceService">State province service</param>
-/// <param name="storeContext">Store context</param>
-/// <param name="storeService">Store service</param>
-public partial class NetsEasyPaymentManager(CurrencySettings currencySettings,
-    IAddressService addressService,
-    IAffiliateService affiliateService,
-    ICurrencyService currencyService,
-    ICustomerService customerService,
-    IEncryptionService encryptionService,
-    IGenericAttributeService genericAttributeService,
-    IHttpClientFactory httpClientFactory,
-    ILocalizationService localizationService,
-    ILogger logger,
-    IOrderService orderService,
-    ISettingService settingService,
-    IStateProvinceService stateProvinceService,
-    IStoreContext storeContext,
-    IStoreService storeService) : INetsEasyPaymentManager
+public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
     #region Methods
 
@@ -100,9 +68,9 @@ public partial class NetsEasyPaymentManager(CurrencySettings currencySettings,
             consumer.PrivatePerson = person;
 
         //addresses
-        consumer.BillingAddress = await CreateAddressAsync(billing);
+        consumer.BillingAddress = await ToNetsAddressAsync(billing);
         if (shipping != null)
-            consumer.ShippingAddress = await CreateAddressAsync(shipping);
+            consumer.ShippingAddress = await ToNetsAddressAsync(shipping);
 
         return consumer;
     }
@@ -182,7 +150,7 @@ public partial class NetsEasyPaymentManager(CurrencySettings currencySettings,
         }
         else
         {
-            await logger.WarningAsync($"{(global::c.a("", 59773))}{webhookUrl}{(global::c.a("", 58865))}{orderReference}{(global::c.a("", 62995))}");
+            await _logger.WarningAsync($"{(global::c.a("", 59773))}{webhookUrl}{(global::c.a("", 58865))}{orderReference}{(global::c.a("", 62995))}");
         }
 
         return createPaymentRequest;
@@ -204,9 +172,9 @@ public partial class NetsEasyPaymentManager(CurrencySettings currencySettings,
         //otherwise, generate a new one
         webhookSecret = NetsEasyTextHelper.GenerateSecret(NetsEasyDefaults.WebhookSecretLength);
         settings.WebhookSecret = webhookSecret;
-        int secretStoreId = storeId > 0 && await settingService.SettingExistsAsync(settings, x => x.WebhookSecret, storeId) ? storeId : 0;
-        await settingService.SaveSettingAsync(settings, x => x.WebhookSecret, secretStoreId, true);
-        await logger.WarningAsync($"{(global::c.a("", 60237))}{secretStoreId}{(global::c.a("", 60538))}");
+        int secretStoreId = storeId > 0 && await _settingService.SettingExistsAsync(settings, x => x.WebhookSecret, storeId) ? storeId : 0;
+        await _settingService.SaveSettingAsync(settings, x => x.WebhookSecret, secretStoreId, true);
+        await _logger.WarningAsync($"{(global::c.a("", 60237))}{secretStoreId}{(global::c.a("", 60538))}");
 
         return webhookSecret;
     }

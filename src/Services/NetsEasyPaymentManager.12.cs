@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 /// </summary>
 public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
-    public async Task<(Customer customer, NetsEasyPendingCheckout pendingCheckout)> FindPendingCheckoutByOrderGuidAsync(Guid orderGuid)
+    public async Task<(Customer customer, NetsEasyPendingCheckout pending)> FindPendingCheckoutByOrderGuidAsync(Guid orderGuid)
     {
         if (orderGuid == Guid.Empty)
             return (null, null);
@@ -31,7 +31,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var prefix = orderGuid.ToString();
 
         var attributes = await _genericAttributeRepository.Table
-            .Where(x => x.KeyGroup == nameof(NetsEasyPendingCheckout) &&
+            .Where(x => x.KeyGroup == NetsEasyDefaults.CustomerAttributesKeyGroup &&
                         x.Key == NetsEasyDefaults.PendingCheckoutAttribute &&
                         x.Value.StartsWith(prefix))
             .OrderByDescending(x => x.CreatedOrUpdatedDateUTC)
@@ -82,8 +82,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         var settings = await LoadSettingsAsync(order.StoreId);
         var orderTotal = order.OrderTotal;
-        var expectedOrderTotal = await GetExpectedOrderTotalWithoutCreditAsync(order);
-        var (calculatedMinorAmount, _, _) = await GetMinorAmountFromOrderAsync(orderTotal, order, settings, expectedOrderTotal, await GetCurrencyCodeAsync(order));
+        var knownRate = await GetOrderRateAsync(order);
+        var (calculatedMinorAmount, _, _) = await GetMinorAmountFromOrderAsync(orderTotal, order, settings, knownRate, await GetCurrencyCodeAsync(order));
 
         return calculatedMinorAmount;
     }

@@ -18,10 +18,10 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 
 public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
-    private async Task<(long Amount, Currency Currency, decimal Rate)> GetPaymentAmountAsync(decimal amountInPrimaryCurrency, Order order,
+    public virtual async Task<(long minor, Currency paymentCurrency, decimal convertedAmount)> GetMinorAmountFromOrderAsync(decimal amountInPrimaryCurrency, Order order,
         NetsEasyCheckoutSettings settings = null, decimal? knownRate = null, string knownCurrency = null)
     {
-        settings ??= _settings;
+        settings ??= _fallbackSettings;
 
         var log = new StringBuilder();
         log.AppendLine($"Payment amount calculation. Amount in primary currency: {amountInPrimaryCurrency}, order currency: {order?.CustomerCurrencyCode}, order rate: {order?.CurrencyRate}, multi-currency: {settings.SupportMultiCurrency}, known rate: {knownRate}, known currency: {knownCurrency}");
@@ -59,16 +59,16 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var amountInMinorUnits = NetsEasyAmount.ToMinorUnits(amount);
         log.AppendLine($"Amount in minor units: {amountInMinorUnits}");
 
-        if (_isDebugMode)
-            await LogDebugAsync(log.ToString());
+        if (_debug)
+            await DebugAsync(log.ToString());
 
         return (amountInMinorUnits, currency, rate);
     }
 
     private async Task<IList<GenericAttribute>> GetPendingCheckoutAttributesAsync(int customerId, int storeId)
     {
-        const string key = NetsEasyDefaults.PendingCheckoutAttribute;
-        const string keyGroup = "Customer";
+        var key = NetsEasyDefaults.PendingCheckoutAttribute;
+        var keyGroup = NetsEasyDefaults.CustomerAttributesKeyGroup;
 
         return await _genericAttributeRepository.Table
             .Where(attribute => attribute.EntityId == customerId && attribute.KeyGroup == keyGroup && attribute.Key == key && attribute.StoreId == storeId)
@@ -87,14 +87,14 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         {
             var parts = item.Split('|');
             var paymentId = parts[0].Trim();
-            if (!IsPaymentId(paymentId))
+            if (!IsValidGuid(paymentId))
                 continue;
 
             var amount = parts.Length > 1 && long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedAmount)
                 ? parsedAmount
                 : 0;
             var currency = parts.Length > 2 && NetsEasyAmount.IsSupportedCurrency(parts[2]) ? parts[2].Trim().ToUpperInvariant() : null;
-            var rate = parts.Length > 3 && TryParseRate(parts[3]).HasValue ? parts[3].Trim() : null;
+            var rate = parts.Length > 3 && ParseDecimalAmount(parts[3]).HasValue ? parts[3].Trim() : null;
             previousPayments.Add((paymentId, amount, currency, rate));
         }
 
@@ -102,7 +102,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     }
 
     private async Task<decimal?> GetOrderRateAsync(Order order)
-        => TryParseRate(await _genericAttributeService.GetAttributeAsync<string>(order, NetsEasyDefaults.RateAttribute));
+        => ParseDecimalAmount(await _genericAttributeService.GetAttributeAsync<string>(order, NetsEasyDefaults.RateAttribute));
 
     private async Task<string> GetResourceAsync(string name)
         => await _localizationService.GetResourceAsync(NetsEasyDefaults.ResourcePrefix + name);

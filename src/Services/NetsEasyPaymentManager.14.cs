@@ -2,7 +2,6 @@ using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Common;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Entities;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Logging;
@@ -20,7 +19,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     {
         var key = new CacheKey(string.Format(NetsEasyDefaults.CaptureInProgressCacheKey, order.Id));
 
-        return await _cacheManager.GetAsync<bool>(key, () => false);
+        return await _staticCacheManager.GetAsync<bool>(key, () => false);
     }
     
     public async Task<bool> IsCreatedAfterPaymentAsync(Order order)
@@ -32,8 +31,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             return true;
 
         var key = NetsEasyDefaults.PendingCheckoutAttribute;
-        var keyGroup = "";
-        var prefix = order.OrderGuid.ToString("N");
+        var keyGroup = NetsEasyDefaults.CustomerAttributesKeyGroup;
+        var prefix = order.OrderGuid.ToString("D");
 
         return await _genericAttributeRepository.Table.AnyAsync(attr =>
             attr.EntityId == order.CustomerId &&
@@ -82,7 +81,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     
     private async Task LogAsync(string message)
     {
-        if (_logToNopLog && _netsEasyLogger is not null)
-            await _netsEasyLogger.LogMessageAsync(message);
+        if (_debug && _zendatraLogger is not null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 }

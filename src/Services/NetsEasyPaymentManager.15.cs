@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             var outcome = ResolveState(payment);
             var plan = new StringBuilder();
             
-            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={AmountToMajor(GetMinorAmount(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
+            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={FormatGaAmount(GetChargeableQuantity(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
             
             foreach (var reason in allReasons)
                 plan.AppendLine($"- {reason}");
@@ -26,9 +26,9 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             
             await _logger.ErrorAsync(plan.ToString(), null, customer);
             
-            await SaveLogAsync(plan.ToString());
+            await _zendatraLogger.LogMessageAsync(plan.ToString());
             
-            allReasons.Add(string.Format(await GetLocaleResourceAsync("Customer.Account.Orders.NotYetFound.PaymentFound"), payment.PaymentId));
+            allReasons.Add(string.Format(await _localizationService.GetResourceAsync("Customer.Account.Orders.NotYetFound.PaymentFound"), payment.PaymentId));
             return (null, allReasons);
         }
         
@@ -37,13 +37,13 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             order = await _orderService.GetOrderByIdAsync(order.Id);
             
             if (changed)
-                await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} state changed to {AmountToMajor(payment.Reserved, payment.Currency)}", displayToCustomer: false, notifyCustomer: false);
+                await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} state changed to {FormatGaAmount(payment.Reserved, payment.Currency)}", displayToCustomer: false);
             
             if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order) && !await ApproveOrderAsync(order))
             {
                 await _orderProcessingService.VoidOfflineAsync(order);
                 
-                await SaveOrderNoteAsync(order, "Nets Easy payment " + payment.PaymentId + " voided because configured string amount does not match Nop order total", displayToCustomer: false, notifyCustomer: false);
+                await SaveOrderNoteAsync(order, "Nets Easy payment " + payment.PaymentId + " voided because configured string amount does not match Nop order total", displayToCustomer: false);
             }
         }
     }

@@ -1,8 +1,5 @@
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Configuration;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Request;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Response;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Extensions;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -22,36 +19,36 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         order = await _orderService.GetOrderByIdAsync(order.Id);
         if (await IsOrderProcessingBlockedAsync(order))
         {
-            if (_debugLogging)
-                await LogDebugAsync($"Order was not updated. Order with ID {order.Id} is not eligible for further payment processing.");
+            if (_debug)
+                await DebugAsync($"Order was not updated. Order with ID {order.Id} is not eligible for further payment processing.");
             return;
         }
         else if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized)
         {
-            long num = await GetLastKnownPaymentAmountAsync(order);
+            long num = await GetMinorAmountFromOrderAsync(order);
             long num2 = payment.Reserved - payment.Cancelled - payment.Charged;
             if (payment.Charged + payment.Cancelled < num && num2 > 0)
             {
                 if (changed)
                     await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been updated to {
-                        FormatPrice(payment.Charged, payment.Currency)} charged of {
-                        FormatPrice(num, payment.Currency)} total and {
-                        FormatPrice(num2, payment.Currency)} remaining balance to be captured", false, false);
+                        FormatGaAmount(payment.Charged, payment.Currency)} charged of {
+                        FormatGaAmount(num, payment.Currency)} total and {
+                        FormatGaAmount(num2, payment.Currency)} remaining balance to be captured", false, false);
                 if (_orderProcessingService.CanMarkOrderAsAuthorized(order))
                 {
-                    await AppendSpecialFieldAsync(payment, order, payment.Reserved);
+                    await VerifyPaymentAsync(order, payment.Reserved, payment);
                     await _orderProcessingService.MarkAsAuthorizedAsync(order);
                 }
                 return;
             }
             else if (_orderProcessingService.CanMarkOrderAsPaid(order))
             {
-                await AppendSpecialFieldAsync(payment, order, payment.Charged + payment.Cancelled);
+                await VerifyPaymentAsync(order, payment.Charged + payment.Cancelled, payment);
                 if (payment.Charged < num)
                     await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been updated to {
-                        FormatPrice(payment.Charged, payment.Currency)} charged of {
-                        FormatPrice(num, payment.Currency)} total ({
-                        FormatPrice(payment.Cancelled, payment.Currency)} cancelled)", false, false);
+                        FormatGaAmount(payment.Charged, payment.Currency)} charged of {
+                        FormatGaAmount(num, payment.Currency)} total ({
+                        FormatGaAmount(payment.Cancelled, payment.Currency)} cancelled)", false, false);
                 if (!payment.HasCharge(order.CaptureTransactionId))
                 {
                     order.CaptureTransactionId = payment.FirstChargeId;
@@ -63,7 +60,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             else
                 return;
         }
-        await AppendPartialPaymentInfoAsync(payment, order);
+        await SynchronizeOfflineRefundsAsync(payment, order);
     }
 
     private async Task AuthorizeOrderPaymentAsync(Order order, NetsEasyPayment payment)
@@ -71,15 +68,15 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         order = await _orderService.GetOrderByIdAsync(order.Id);
         if (!_orderProcessingService.CanMarkOrderAsAuthorized(order))
             return;
-        await AppendSpecialFieldAsync(payment, order, payment.Reserved);
+        await VerifyPaymentAsync(order, payment.Reserved, payment);
         await _orderProcessingService.MarkAsAuthorizedAsync(order);
         switch ((await LoadSettingsAsync(order.StoreId)).TransactMode)
         {
             case TransactMode.Authorize:
-            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been reserved: {FormatPrice(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
+            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been reserved: {FormatGaAmount(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
             break;
             default:
-            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been authorized: {FormatPrice(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
+            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been authorized: {FormatGaAmount(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
             break;
         }
     }

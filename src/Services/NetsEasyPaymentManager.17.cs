@@ -17,10 +17,10 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     {
         var currentId = order.AuthorizationTransactionId;
 
-        if (!IsValidPaymentId(currentId))
+        if (!IsValidGuid(currentId))
             return;
 
-        var attempts = await GetAttemptsAsync(order);
+        var attempts = await GetPreviousPaymentsAsync(order);
         var received = attempts
             .Where(a => !string.Equals(a.Item1, currentId, StringComparison.Ordinal))
             .ToList();
@@ -73,11 +73,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         IEnumerable<(string paymentId, long amountMinor, string currency, string paidRateText)> attempts)
     {
         await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.PreviousPaymentsAttribute,
-            string.Join(",", attempts
-                .Where(a => IsValidPaymentId(a.Item1))
+            string.Join(";", attempts
+                .Where(a => IsValidGuid(a.Item1))
                 .Take(NetsEasyDefaults.PreviousPaymentsMax)
                 .Select(a => a.Item2 > 0
-                    ? $"{a.Item1}:{a.Item2.ToString(CultureInfo.InvariantCulture)}:{a.Item3}:{a.Item4}"
+                    ? $"{a.Item1}|{a.Item2.ToString(CultureInfo.InvariantCulture)}|{a.Item3}|{a.Item4}"
                     : a.Item1)));
     }
 
@@ -87,10 +87,10 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         var currentId = order.AuthorizationTransactionId;
 
-        if (IsSamePaymentId(currentId, paymentId))
+        if (AreMatchingGuids(currentId, paymentId))
             return true;
 
-        var attempts = await GetAttemptsAsync(order);
+        var attempts = await GetPreviousPaymentsAsync(order);
 
         var attempt = attempts.FirstOrDefault(a => string.Equals(a.Item1, paymentId, StringComparison.Ordinal));
 
@@ -99,7 +99,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         var attemptsToKeep = attempts.Where(a => !string.Equals(a.Item1, paymentId, StringComparison.Ordinal)).ToList();
 
-        if (IsValidPaymentId(currentId))
+        if (IsValidGuid(currentId))
             attemptsToKeep.Insert(0, await GetCurrentAttemptAsync(order));
 
         await EnsureReceivedAttemptAsync(order, attemptsToKeep);
@@ -115,7 +115,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         if (!string.IsNullOrWhiteSpace(attempt.Item3))
             await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.CurrencyAttribute, attempt.Item3);
 
-        var paidRate = ParseExchangeRate(attempt.Item4);
+        var paidRate = ParseDecimalAmount(attempt.Item4);
 
         if (paidRate != null)
             await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.RateAttribute,

@@ -18,7 +18,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var refundInProgressKey = new CacheKey(
             string.Format(NetsEasyDefaults.RefundInProgressCacheKey, order.Id));
 
-        bool refundInProgress = await _localStaticCacheManager.GetAsync(
+        bool refundInProgress = await _staticCacheManager.GetAsync(
             refundInProgressKey,
             () => false);
 
@@ -27,17 +27,17 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         order = await _orderService.GetOrderByIdAsync(order.Id);
 
-        if (!IsRefundableOrderStatus(order.PaymentStatus))
+        if (!IsChargedPaymentStatus(order.PaymentStatus))
             return;
 
-        long processedRefundedMinor = await GetOrderMinorAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute);
+        long processedRefundedMinor = await GetMinorAmountAsync(order, NetsEasyDefaults.RefundedMinorAttribute);
 
         if (totalRefundedMinor <= processedRefundedMinor)
             return;
 
-        await SetOrderMinorAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, totalRefundedMinor);
+        await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, totalRefundedMinor);
 
-        decimal? rate = await GetOrderCurrencyRateAsync(order);
+        decimal? rate = await GetOrderRateAsync(order);
 
         decimal rateToPrimary = rate.GetValueOrDefault(1M);
 
@@ -55,7 +55,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             (payment.Charged > 0 && totalRefundedMinor >= payment.Charged) ||
             Math.Abs(order.OrderTotal - totalRefundedPrimaryAbsolute) < 0.01M;
 
-        string refundDescription = GetMinorAmountDescription(totalRefundedMinor, payment.Currency);
+        string refundDescription = FormatGaAmount(totalRefundedMinor, payment.Currency);
 
         if (fullyRefunded && _orderProcessingService.CanRefundOffline(order))
         {

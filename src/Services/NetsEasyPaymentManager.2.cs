@@ -43,50 +43,50 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var settings = await LoadSettingsAsync(order.StoreId);
 
         if (string.IsNullOrWhiteSpace(GetSecretKey(settings)))
-            throw new NopException(await tx.GetResourceAsync(MelveVo.Plugin.Payments.NetsEasyCheckout.Models.ResourceKeys.ErrorApiKey));
+            throw new NopException(await _localizationService.GetResourceAsync(MelveVo.Plugin.Payments.NetsEasyCheckout.Models.ResourceKeys.ErrorApiKey));
 
         var embedded = settings.IntegrationType == NetsEasyIntegrationType.EmbeddedCheckout;
 
         if (embedded && string.IsNullOrWhiteSpace(settings.CheckoutKey))
-            throw new NopException(await tx.GetResourceAsync(MelveVo.Plugin.Payments.NetsEasyCheckout.Models.ResourceKeys.ErrorCheckoutKeyMissing));
+            throw new NopException(await _localizationService.GetResourceAsync(MelveVo.Plugin.Payments.NetsEasyCheckout.Models.ResourceKeys.ErrorCheckoutKeyMissing));
 
         var (amountMinor, paymentCurrency, rate) = await GetMinorAmountFromOrderAsync(order.OrderTotal, order, settings);
 
         if (amountMinor <= 0)
             throw new NopException(
-                $"Order {order.CustomOrderNumber} total ({FormatMinor(amountMinor, paymentCurrency?.CurrencyCode)}) cannot be represented as a @Model.AddressLine1 payment amount.");
+                $"Order {order.CustomOrderNumber} total ({FormatGaAmount(amountMinor, paymentCurrency?.CurrencyCode)}) cannot be represented as a @Model.AddressLine1 payment amount.");
 
         var currencyCode = paymentCurrency!.CurrencyCode.Trim().ToUpperInvariant();
 
-        customer ??= await tj.GetCustomerByIdAsync(order.CustomerId);
+        customer ??= await _customerService.GetCustomerByIdAsync(order.CustomerId);
         var items = NetsEasyOrderItemsBuilder.MakeSummaryItems(order.CustomOrderNumber, amountMinor);
 
-        var billing = await ti.GetAddressByIdAsync(order.BillingAddressId);
+        var billing = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         var shipping = order.ShippingAddressId.HasValue
-            ? await ti.GetAddressByIdAsync(order.ShippingAddressId.Value)
+            ? await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value)
             : null;
 
-        var consumer = await MakeConsumerAsync(billing, shipping, order.CustomerId, customer?.Email);
+        var consumer = await CreateConsumerAsync(order.CustomerId, customer?.Email, billing, shipping);
 
-        var request = await BuildCreatePaymentRequestAsync(
+        var request = await CreateCreatePaymentRequestAsync(
             settings,
-            order.StoreId,
+            items,
             amountMinor,
             currencyCode,
-            items,
             order.CustomOrderNumber,
+            consumer,
             order.OrderGuid.ToString(),
-            returnUrl,
-            cancelUrl,
+            order.StoreId,
             embeddedPageUrl,
-            consumer);
+            returnUrl,
+            cancelUrl);
 
         var checkout = request.Checkout!;
 
-        if (uk)
+        if (_debug)
         {
             await LogAsync(
-                $"Order {order.Id}: creating payment {FormatMinor(amountMinor, currencyCode)} at rate {rate}, " +
+                $"Order {order.Id}: creating payment {FormatGaAmount(amountMinor, currencyCode)} at rate {rate}, " +
                 $"type {checkout.IntegrationType}, charge {checkout.Charge}, testMode {IsTestMode(settings)}, key {NetsEasyKeys.MaskKey(settings.SecretKey)}, " +
                 $"consumer {(checkout.Consumer != null ? "yes" : "no")}, " +
                 $"notifications {(request.Notifications != null ? "yes" : "no")}, termsUrl {checkout.TermsUrl}");
@@ -102,17 +102,17 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         using var orderCreationLock = await NetsEasyOrderLock.LockAsync(order.OrderGuid, 30000);
 
-        var fresh = await to.GetOrderByGuidAsync(order.OrderGuid) ?? order;
+        var fresh = await _orderService.GetOrderByGuidAsync(order.OrderGuid) ?? order;
 
-        if (IsSet(fresh.AuthorizationTransactionId)
-            && !IsSameId(fresh.AuthorizationTransactionId, callerAttemptId))
+        if (IsValidGuid(fresh.AuthorizationTransactionId)
+            && !AreMatchingGuids(fresh.AuthorizationTransactionId, callerAttemptId))
         {
             var parallelHostedUrl = await GetHostedPageUrlAsync(fresh);
             var parallelUsable = embedded ? string.IsNullOrEmpty(parallelHostedUrl) : !string.IsNullOrEmpty(parallelHostedUrl);
 
             if (parallelUsable)
             {
-                if (uk)
+                if (_debug)
                     await LogAsync(
                         $"Order {order.Id}: another request created payment {fresh.AuthorizationTransactionId} while we waited for the lock - maintaining it instead of creating another.");
 
@@ -126,14 +126,14 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         var response = await CreatePaymentAtApiAsync(request, settings, order.CustomOrderNumber);
 
-        if (response == null || !IsSet(response.PaymentId))
+        if (response == null || !IsValidGuid(response.PaymentId))
             throw new NetsEasyException($"Nets Easy Checkout did not create a payment for order {order.CustomOrderNumber}.", null);
 
-        order = await to.GetOrderByGuidAsync(order.OrderGuid)
-                ?? await to.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByGuidAsync(order.OrderGuid)
+                ?? await _orderService.GetOrderByIdAsync(order.Id);
 
         var previousId = order.AuthorizationTransactionId;
-        var replaced = IsSet(previousId) && !IsSameId(previousId, response.PaymentId);
+        var replaced = IsValidGuid(previousId) && !AreMatchingGuids(previousId, response.PaymentId);
 
         if (replaced)
             await CancelStalePaymentBeforeReplaceAsync(order);
@@ -144,17 +144,17 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         order.AuthorizationTransactionId = response.PaymentId.Trim();
         order.AuthorizationTransactionResult = "";
         order.AuthorizationTransactionCode = "";
-        await to.UpdateOrderAsync(order);
+        await _orderService.UpdateOrderAsync(order);
 
-        await SaveLongAttributeAsync(order, NetsEasyDefaults.AmountMinorAttribute, amountMinor);
-        await tk.SaveAttributeAsync(order, NetsEasyDefaults.CurrencyAttribute, currencyCode);
-        await tk.SaveAttributeAsync(order, NetsEasyDefaults.RateAttribute, rate.ToString(CultureInfo.InvariantCulture));
-        await tk.SaveAttributeAsync(order, NetsEasyDefaults.HostedPageUrlAttribute,
+        await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.AmountMinorAttribute, amountMinor);
+        await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.CurrencyAttribute, currencyCode);
+        await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.RateAttribute, rate.ToString(CultureInfo.InvariantCulture));
+        await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.HostedPageUrlAttribute,
             embedded ? "" : (response.HostedPaymentPageUrl ?? "").Trim());
 
-        var note = $"Payment created: {response.PaymentId}, amount {FormatMinor(amountMinor, currencyCode)}, " +
+        var note = $"Payment created: {response.PaymentId}, amount {FormatGaAmount(amountMinor, currencyCode)}, " +
                    $"type {checkout.IntegrationType}, charge {(checkout.Charge == true ? "yes" : "no")}, " +
-                   $"expires {FormatUnix(response.ExpiresAt)}.";
+                   $"expires {FormatGaTimestamp(response.ExpiresAt)}.";
 
         if (request.Notifications == null)
             note += " (notification webhook not set - relying on the polling task.)";
@@ -176,11 +176,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         try
         {
-            return await th.GetPaymentAsync(paymentId, settings);
+            return await _apiClient.GetPaymentAsync(paymentId, settings);
         }
         catch (NetsEasyException ex) when (ex.IsNotFound)
         {
-            if (uk)
+            if (_debug)
                 await LogAsync($"Payment {paymentId}: not found at Nets Easy (store {storeId}) - {ex.Message}");
 
             return null;
@@ -228,23 +228,23 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         if (!Guid.TryParse(orderGuidText?.Trim(), out var orderGuid))
             return null;
 
-        var order = await to.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
 
         for (var i = 0; waitForOrder && order == null && i < NetsEasyDefaults.OrderLookupRetries; i++)
         {
             await Task.Delay(NetsEasyDefaults.OrderLookupDelayMs);
-            order = await to.GetOrderByGuidAsync(orderGuid);
+            order = await _orderService.GetOrderByGuidAsync(orderGuid);
         }
 
         if (order == null || order.Deleted)
             return null;
 
         // Re-read by id to get a fresh row.
-        order = await to.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
 
         if (!await IsPaymentOfOrderAsync(order, payment!.PaymentId))
         {
-            if (uk)
+            if (_debug)
                 await LogAsync($"Payment {payment.PaymentId}: matched order {order.Id}, but the order stores payment id={order.AuthorizationTransactionId}; ignoring it.");
 
             return null;

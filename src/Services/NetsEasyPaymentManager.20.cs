@@ -36,18 +36,18 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
         /// A task that represents the asynchronous operation
         /// The task result contains warnings
         /// </returns>
-        public async Task<IList<string>> GetPaymentMethodAvailabilityWarningsAsync(IList<ShoppingCartItem> cart, Customer customer, Store store)
+        public async Task<IList<string>> ValidateCartForCheckoutAsync(Customer customer, Store store, IList<ShoppingCartItem> cart)
         {
             var warnings = new List<string>();
 
             if (cart == null || !cart.Any())
             {
-                warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.Cart.Empty"));
+                warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.Cart.Empty"));
                 return warnings;
             }
 
             if (await _customerService.IsGuestAsync(customer, true) && !_orderSettings.AnonymousCheckoutAllowed)
-                warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.AnonymousNotAllowed"));
+                warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.AnonymousNotAllowed"));
 
             var checkoutAttributesXml = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
             warnings.AddRange(await _shoppingCartService.GetShoppingCartWarningsAsync(cart, checkoutAttributesXml, true));
@@ -87,22 +87,22 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             }
 
             if (await _shoppingCartService.ShoppingCartIsRecurringAsync(cart))
-                warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartRecurring"));
+                warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartRecurring"));
 
             var billingAddress = customer.BillingAddressId.HasValue
                 ? await _customerService.GetCustomerBillingAddressAsync(customer)
                 : null;
             if (billingAddress is null)
-                warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.BillingAddress"));
+                warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.BillingAddress"));
             else
             {
                 if (!CommonHelper.IsValidEmail(billingAddress.Email))
-                    warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.EmailValidaton"));
+                    warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.EmailValidaton"));
 
                 var billingCountry = await _countryService.GetCountryByAddressAsync(billingAddress);
                 if (billingCountry != null && !billingCountry.AllowsBilling)
                     warnings.Add(string.Format(
-                        await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.CountryNotAllowedForBilling"),
+                        await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.CountryNotAllowedForBilling"),
                             await _localizationService.GetLocalizedAsync(billingCountry, x => x.Name)));
             }
 
@@ -116,16 +116,16 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                         ? await _customerService.GetCustomerShippingAddressAsync(customer)
                         : null;
                     if (shippingAddress is null)
-                        warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShippingAddress"));
+                        warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShippingAddress"));
                     else
                     {
                         if (!CommonHelper.IsValidEmail(shippingAddress.Email))
-                            warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.EmailValidaton"));
+                            warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.EmailValidaton"));
 
                         var shippingCountry = await _countryService.GetCountryByAddressAsync(shippingAddress);
                         if (shippingCountry != null && !shippingCountry.AllowsShipping)
                             warnings.Add(string.Format(
-                                await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.CountryNotAllowedForShipping"),
+                                await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.CountryNotAllowedForShipping"),
                                     await _localizationService.GetLocalizedAsync(shippingCountry, x => x.Name)));
                     }
                 }
@@ -133,12 +133,12 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
             var (shippingTotalFirst, shippingTotalSecond, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
             if (!shippingTotalFirst.HasValue || !shippingTotalSecond.HasValue)
-                warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartPriceRange"));
+                warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartPriceRange"));
 
             var orderTotalResult =
                 await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
             if (!orderTotalResult.shoppingCartTotal.HasValue)
-                warnings.Add(await GetLocalizedResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartPriceRange"));
+                warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartPriceRange"));
 
             try
             {

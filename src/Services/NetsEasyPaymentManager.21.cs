@@ -17,11 +17,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
   /// <returns>Task</returns>
   /// <exception cref="NopException"></exception>
   public virtual async Task VerifyPaymentAsync(Order order, long observedMinor, NetsEasyPayment payment) {
-    var convertedOrderMinor = await ConvertToMinorAsync(order);
-    var orderCurrency = await GetOrderCurrencyCodeAsync(order);
+    var convertedOrderMinor = await GetMinorAmountFromOrderAsync(order);
+    var orderCurrency = await GetCurrencyCodeAsync(order);
 
-    if (_debugMode) {
-      await WriteDebugLogAsync($"Verifying Nets payment for order {order.Id}: order total {order.OrderTotal} ({FormatMinorAmount(convertedOrderMinor, orderCurrency)}), Nets amount {FormatMinorAmount(observedMinor, payment.Currency)}. Payment: {payment}");
+    if (_debug) {
+      await DebugAsync($"Verifying Nets payment for order {order.Id}: order total {order.OrderTotal} ({FormatGaAmount(convertedOrderMinor, orderCurrency)}), Nets amount {FormatGaAmount(observedMinor, payment.Currency)}. Payment: {payment}");
     }
 
     if (!string.IsNullOrWhiteSpace(orderCurrency) && !string.IsNullOrWhiteSpace(payment.Currency) &&
@@ -36,11 +36,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
     }
 
     if (observedMinor > convertedOrderMinor) {
-      await SaveOrderNoteAsync(order, $"Nets payment {payment.PaymentId} paid {FormatMinorAmount(observedMinor, payment.Currency)}, more than the expected {FormatMinorAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)}.", false, false);
+      await SaveOrderNoteAsync(order, $"Nets payment {payment.PaymentId} paid {FormatGaAmount(observedMinor, payment.Currency)}, more than the expected {FormatGaAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)}.", false, false);
       return;
     }
 
-    var mismatchMessage = $"Nets payment {payment.PaymentId} paid {FormatMinorAmount(observedMinor, payment.Currency)}, less than the expected {FormatMinorAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)} (order total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}), order {order.Id}.";
+    var mismatchMessage = $"Nets payment {payment.PaymentId} paid {FormatGaAmount(observedMinor, payment.Currency)}, less than the expected {FormatGaAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)} (order total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}), order {order.Id}.";
     await SaveOrderNoteAsync(order, mismatchMessage, true, false);
     throw new NopException(mismatchMessage);
   }

@@ -1,11 +1,6 @@
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Api;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Cache;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Orders;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Factories;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Models.Api;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -30,7 +25,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
         /// <param name="order"><see cref="Order"/>. Can be <see langword="null"/>.</param>
         public virtual async Task CheckPaymentAsync(NetsEasyPayment payment, Order order)
         {
-            if (payment == null || order == null || !HasValue(payment.PaymentId))
+            if (payment == null || order == null || !IsValidGuid(payment.PaymentId))
             {
                 return;
             }
@@ -38,7 +33,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             using (await NetsEasyOrderLock.LockAsync(order.OrderGuid, 30000))
             {
                 // Re-read inside the lock.
-                order = await to.GetOrderByIdAsync(order.Id);
+                order = await _orderService.GetOrderByIdAsync(order.Id);
                 if (order == null || order.Deleted || !string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
@@ -47,14 +42,14 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 NetsEasyPaymentState state = ResolveState(payment);
 
                 // Claim check. If not assigned to our order return.
-                if (!AreEqual(order.AuthorizationTransactionId, payment.PaymentId))
+                if (!AreMatchingGuids(order.AuthorizationTransactionId, payment.PaymentId))
                 {
                     // Unassociated order. No point of checking further if not claimed.
-                    if (!(await LoadAttemptsAsync(order)).Any(a => AreEqual(a.PaymentId, payment.PaymentId)))
+                    if (!(await GetPreviousPaymentsAsync(order)).Any(a => AreMatchingGuids(a.PaymentId, payment.PaymentId)))
                     {
-                        if (uk)
+                        if (_debug)
                         {
-                            await VerboseLogAsync($"PaymentManager: not ours: PID={payment.PaymentId}, order {order.Id}.");
+                            await DebugAsync($"PaymentManager: not ours: PID={payment.PaymentId}, order {order.Id}.");
                         }
                         return; // Not ours.
                     }
@@ -62,9 +57,9 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     // Do not do anything if the payment is not known or not paid.
                     if (state != NetsEasyPaymentState.Charged && state != NetsEasyPaymentState.Reserved)
                     {
-                        if (uk)
+                        if (_debug)
                         {
-                            await VerboseLogAsync($"PaymentManager: early unknown: PID={payment.PaymentId}, order {order.Id}, state={state}, storedAuth={order.AuthorizationTransactionId}.");
+                            await DebugAsync($"PaymentManager: early unknown: PID={payment.PaymentId}, order {order.Id}, state={state}, storedAuth={order.AuthorizationTransactionId}.");
                         }
                         return;
                     }
@@ -73,8 +68,8 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     {
                         long amount = state == NetsEasyPaymentState.Charged ? payment.Charged : payment.Reserved - payment.Cancelled;
 
-                        string warning = $"Unclaimed payment PID={payment.PaymentId}, state={state}, amount {FormatMajor(amount, payment.Currency)}.";
-                        if (!(await to.GetOrderNotesByOrderIdAsync(order.Id)).Any(n => (n.Note ?? "").StartsWith(warning, StringComparison.Ordinal)))
+                        string warning = $"Unclaimed payment PID={payment.PaymentId}, state={state}, amount {FormatGaAmount(amount, payment.Currency)}.";
+                        if (!(await _orderService.GetOrderNotesByOrderIdAsync(order.Id)).Any(n => (n.Note ?? "").StartsWith(warning, StringComparison.Ordinal)))
                         {
                             await SaveOrderNoteAsync(order,
                                 $"{warning} The order payment status is {order.PaymentStatus} and the order is bound to transaction id {order.AuthorizationTransactionId}. The payment was not applied to the order, check it manually.",
@@ -84,21 +79,21 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     }
 
                     // Pending order: attach the payment id stored in the attempt record.
-                    await StorePaymentIdAsync(order, payment.PaymentId);
+                    await UpdateOrderWithPaymentIdIfPossibleAsync(order, payment.PaymentId);
 
                     // Requery the order to get updated values.
-                    order = await to.GetOrderByIdAsync(order.Id);
+                    order = await _orderService.GetOrderByIdAsync(order.Id);
                 }
 
-                string statusText = BuildPaymentStatusText(state, payment);
+                string statusText = SummarizeGaAmounts(state, payment);
 
                 // Is anything new?
-                bool changed = !AreEqual(order.AuthorizationTransactionId, payment.PaymentId) || !string.Equals(order.AuthorizationTransactionResult ?? "", statusText, StringComparison.Ordinal);
-                bool doublePayment = state == NetsEasyPaymentState.Charged && IsCaptured(order.PaymentStatus) && HasValue(order.CaptureTransactionId) && !payment.HasCharge(order.CaptureTransactionId);
+                bool changed = !AreMatchingGuids(order.AuthorizationTransactionId, payment.PaymentId) || !string.Equals(order.AuthorizationTransactionResult ?? "", statusText, StringComparison.Ordinal);
+                bool doublePayment = state == NetsEasyPaymentState.Charged && IsChargedPaymentStatus(order.PaymentStatus) && IsValidGuid(order.CaptureTransactionId) && !payment.HasCharge(order.CaptureTransactionId);
 
-                if (uk)
+                if (_debug)
                 {
-                    await VerboseLogAsync($"PaymentManager: order {order.Id} status {order.PaymentStatus}, PID={payment.PaymentId}, state={statusText}, current result={order.AuthorizationTransactionResult}, changed={state} changed={changed}, doublePayment={doublePayment}");
+                    await DebugAsync($"PaymentManager: order {order.Id} status {order.PaymentStatus}, PID={payment.PaymentId}, state={statusText}, current result={order.AuthorizationTransactionResult}, changed={state} changed={changed}, doublePayment={doublePayment}");
                 }
 
                 if (changed)
@@ -112,7 +107,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     // Do not hijack a full payment done with another method.
                     if (state == NetsEasyPaymentState.Charged && !doublePayment)
                     {
-                        if (!HasValue(order.CaptureTransactionId) || !payment.HasCharge(order.CaptureTransactionId))
+                        if (!IsValidGuid(order.CaptureTransactionId) || !payment.HasCharge(order.CaptureTransactionId))
                         {
                             order.CaptureTransactionId = payment.FirstChargeId;
                             order.CaptureTransactionResult = state.ToString();
@@ -121,13 +116,13 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
                     // Persist first, then write notes. The note exists only after this write has
                     // succeeded, so if nothing is changed the notes will not be duplicated.
-                    await to.UpdateOrderAsync(order);
+                    await _orderService.UpdateOrderAsync(order);
                     await SaveOrderNoteAsync(order,
                         $"PID={payment.PaymentId}, state={state}"
-                        + $" → reserved {FormatMajor(payment.Reserved, null)}"
-                        + $" charged {FormatMajor(payment.Charged, null)}"
-                        + $" refunded {FormatMajor(payment.Refunded, null)}"
-                        + $" cancelled {FormatMajor(payment.Cancelled, null)}"
+                        + $" → reserved {FormatGaAmount(payment.Reserved, null)}"
+                        + $" charged {FormatGaAmount(payment.Charged, null)}"
+                        + $" refunded {FormatGaAmount(payment.Refunded, null)}"
+                        + $" cancelled {FormatGaAmount(payment.Cancelled, null)}"
                         + $" {payment.Currency}"
                         + $", payment {payment.PaymentDetails?.PaymentType ?? "n/a"}/{payment.PaymentDetails?.PaymentMethod ?? "n/a"}",
                         false, false);
@@ -136,13 +131,13 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
                     if (state == NetsEasyPaymentState.Charged || state == NetsEasyPaymentState.Reserved)
                     {
-                        await SetWalletTypeAsync(payment, order);
+                        await CaptureSettlementDetailsAsync(order, payment);
                     }
 
                     if (doublePayment)
                     {
                         await SaveOrderNoteAsync(order,
-                            $"PID={payment.PaymentId}: possible double payment, charged {FormatMajor(payment.Charged, payment.Currency)}"
+                            $"PID={payment.PaymentId}: possible double payment, charged {FormatGaAmount(payment.Charged, payment.Currency)}"
                             + $" while the order is already {order.PaymentStatus}"
                             + $" with capture transaction id {order.CaptureTransactionId}. Check the payment and refund it manually if needed.",
                             true, false);
@@ -158,18 +153,18 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 switch (state)
                 {
                     case NetsEasyPaymentState.Charged:
-                        await CheckChargedAsync(payment, order, changed);
+                        await SyncOrderWithPaymentAsync(order, payment, changed);
                         break;
                     case NetsEasyPaymentState.Reserved:
-                        await CheckReservedAsync(payment, order);
+                        await AuthorizeOrderPaymentAsync(order, payment);
                         break;
                     case NetsEasyPaymentState.Cancelled:
-                        await CheckCancelledAsync(payment, order, changed);
+                        await VoidPaymentIfConfiguredAsync(order, payment, changed);
                         break;
                     case NetsEasyPaymentState.Expired:
                         if (changed)
                         {
-                            await SaveOrderNoteAsync(order, $"PID={payment.PaymentId}, state=Expired. Expires {FormatDate(payment.ExpiresAt)}, terminated {FormatDate(payment.Terminated)}.", false, false);
+                            await SaveOrderNoteAsync(order, $"PID={payment.PaymentId}, state=Expired. Expires {FormatGaTimestamp(payment.ExpiresAt)}, terminated {FormatGaTimestamp(payment.Terminated)}.", false, false);
                         }
                         break;
                 }

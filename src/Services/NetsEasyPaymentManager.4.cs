@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Configuration;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
@@ -18,16 +17,16 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
     {
         public virtual async Task<bool> IsPaymentOfOrderAsync(Order order, string paymentId)
         {
-            if (order == null || !UsablePaymentId(paymentId))
+            if (order == null || !IsValidGuid(paymentId))
                 return false;
 
             // Parent's current pointer - cheap, no network.
-            if (ConstantTimeCompare(order.AuthorizationTransactionId, paymentId))
+            if (AreMatchingGuids(order.AuthorizationTransactionId, paymentId))
                 return true;
 
-            var attempts = await GetPaymentAttemptsAsync(order);
+            var attempts = await GetPreviousPaymentsAsync(order);
 
-            return attempts.Any(a => ConstantTimeCompare(a.Item1, paymentId));
+            return attempts.Any(a => AreMatchingGuids(a.Item1, paymentId));
         }
 
         public virtual async Task<string> GetHostedPageUrlAsync(Order order)
@@ -35,7 +34,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             if (order == null)
                 return "";
 
-            return (await tk.GetAttributeAsync<string>(
+            return (await _genericAttributeService.GetAttributeAsync<string>(
                 order, NetsEasyDefaults.HostedPageUrlAttribute))?.Trim() ?? "";
         }
 
@@ -45,12 +44,12 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
         /// </summary>
         public virtual async Task<bool> RestorePaymentAttemptAsync(Order order, string paymentId)
         {
-            if (order == null || !UsablePaymentId(paymentId))
+            if (order == null || !IsValidGuid(paymentId))
                 return false;
 
             using (await NetsEasyOrderLock.LockAsync(order.OrderGuid, 30000))
             {
-                return await RestorePaymentAttemptLockedAsync(order, paymentId.Trim());
+                return await UpdateOrderWithPaymentIdIfPossibleAsync(order, paymentId.Trim());
             }
         }
 
@@ -64,11 +63,11 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             if (order == null)
                 return null;
 
-            order = await to.GetOrderByIdAsync(order.Id);
+            order = await _orderService.GetOrderByIdAsync(order.Id);
             if (order == null || order.PaymentStatus != PaymentStatus.Pending)
                 return null;
 
-            foreach (var attempt in await GetPaymentAttemptsAsync(order))
+            foreach (var attempt in await GetPreviousPaymentsAsync(order))
             {
                 NetsEasyPayment payment;
                 try
@@ -77,7 +76,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 }
                 catch (Exception ex)
                 {
-                    await ue.WarningAsync(
+                    await _logger.WarningAsync(
                         $"Nets Easy: ignoring unreadable previous payment {attempt.Item1} for order {order.Id}: {ex.Message}", ex);
                     continue;
                 }
@@ -119,9 +118,9 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             {
                 //corrupt attribute value - clean it up rather than breaking every replay forever
                 var raw = attribute.Value ?? "";
-                await ue.WarningAsync(
+                await _logger.WarningAsync(
                     $"Nets Easy: discarding unreadable pending-checkout attribute for customer {customer.Id} store {storeId}: {raw[..Math.Min(1000, raw.Length)]}");
-                await tl.DeleteAsync(attributes, true);
+                await _genericAttributeRepository.DeleteAsync(attributes, true);
                 return null;
             }
 
@@ -145,7 +144,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
             if (attribute == null)
             {
-                await tl.InsertAsync(new GenericAttribute
+                await _genericAttributeRepository.InsertAsync(new GenericAttribute
                 {
                     EntityId = customer.Id,
                     KeyGroup = NetsEasyDefaults.CustomerAttributesKeyGroup,
@@ -159,11 +158,11 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             {
                 attribute.Value = value;
                 attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
-                await tl.UpdateAsync(attribute, true);
+                await _genericAttributeRepository.UpdateAsync(attribute, true);
 
                 //collapse duplicates, keeping the updated one
                 if (attributes.Count > 1)
-                    await tl.DeleteAsync(attributes.Skip(1).ToList(), true);
+                    await _genericAttributeRepository.DeleteAsync(attributes.Skip(1).ToList(), true);
             }
         }
 
@@ -174,7 +173,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
             var attributes = await GetPendingCheckoutAttributesAsync(customer.Id, storeId);
             if (attributes.Any())
-                await tl.DeleteAsync(attributes, true);
+                await _genericAttributeRepository.DeleteAsync(attributes, true);
         }
 
         /// <summary>
@@ -204,23 +203,23 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     item.Id, item.ProductId, item.Quantity, item.AttributesXml,
                     item.CustomerEnteredPrice, item.RentalStartDateUtc, item.RentalEndDateUtc));
 
-            parts.Add(await tk.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, storeId) ?? "");
+            parts.Add(await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, storeId) ?? "");
 
-            var shippingOption = await tk.GetAttributeAsync<ShippingOption>(
+            var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(
                 customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
             parts.Add(shippingOption == null ? "" : shippingOption.Name + "|" + shippingOption.ShippingRateComputationMethodSystemName);
 
-            var pickupPoint = await tk.GetAttributeAsync<PickupPoint>(
+            var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(
                 customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId);
             parts.Add(pickupPoint == null ? "" : pickupPoint.Id + "|" + pickupPoint.ProviderSystemName);
 
             parts.Add(customer.BillingAddressId?.ToString(inv) ?? "");
             parts.Add(customer.ShippingAddressId?.ToString(inv) ?? "");
 
-            parts.Add(await tk.GetAttributeAsync<string>(customer, NopCustomerDefaults.DiscountCouponCodeAttribute, 0) ?? "");
-            parts.Add(await tk.GetAttributeAsync<string>(customer, NopCustomerDefaults.GiftCardCouponCodesAttribute, 0) ?? "");
+            parts.Add(await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.DiscountCouponCodeAttribute, 0) ?? "");
+            parts.Add(await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.GiftCardCouponCodesAttribute, 0) ?? "");
 
-            var usePoints = await tk.GetAttributeAsync<bool>(
+            var usePoints = await _genericAttributeService.GetAttributeAsync<bool>(
                 customer, NopCustomerDefaults.UseRewardPointsDuringCheckoutAttribute, storeId);
             parts.Add(usePoints.ToString(inv));
 

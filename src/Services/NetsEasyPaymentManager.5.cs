@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Constants;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
@@ -17,18 +16,6 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 
 public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
-    #region Fields
-
-    private readonly ICustomerService _customerService;
-    private readonly IGenericAttributeService _genericAttributeService;
-    private readonly IOrderTotalCalculationService _orderTotalCalculationService;
-    private readonly IShoppingCartService _shoppingCartService;
-    private readonly IWorkContext _workContext;
-    private readonly ShippingSettings _shippingSettings;
-    private readonly bool _debugLoggingEnabled;
-
-    #endregion
-
     #region Methods
 
     /// <summary>
@@ -44,7 +31,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <returns>
     /// The Easy create-payment response, the amount in minor units, the currency code and the exchange rate.
     /// </returns>
-    public virtual async Task<(NetsEasyCreatePaymentResponse Response, long AmountMinor, string Currency, decimal ExchangeRate)> CreatePaymentForCartAsync(
+    public virtual async Task<(NetsEasyCreatePaymentResponse payment, long minor, string currency, decimal convertedAmount)> CreatePaymentForCartAsync(
         IList<ShoppingCartItem> cart,
         Customer customer,
         Store store,
@@ -73,13 +60,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         if (amountMinor <= 0)
         {
             throw new NopException(
-                $"Order \"{reference}\" has no payable amount ({FormatMinorAmount(amountMinor, payCurrency?.CurrencyCode)}). "
+                $"Order \"{reference}\" has no payable amount ({FormatGaAmount(amountMinor, payCurrency?.CurrencyCode)}). "
                 + "This happens when the store currency has no ISO 4217 code and the active payment base currency is unset/zero, "
                 + "or when the cart truly totals zero. Set the plugin's PaymentBaseCurrencyCode setting (e.g. NOK) or configure a non-zero currency exchange rate.");
         }
 
         var currencyCode = payCurrency!.CurrencyCode.Trim().ToUpperInvariant();
-        var items = NetsEasyOrderItemsBuilder.MakeSummaryItems(productLines: null, amountMinor: amountMinor);
+        var items = NetsEasyOrderItemsBuilder.MakeSummaryItems(orderNumber: null, amountMinor: amountMinor);
 
         var billing = await _customerService.GetCustomerBillingAddressAsync(customer);
         Address shipping = null;
@@ -93,37 +80,37 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             }
         }
 
-        var consumer = await BuildConsumerAsync(billing, shipping, customer.Id, customer.Email);
+        var consumer = await CreateConsumerAsync(customer.Id, customer.Email, billing, shipping);
 
-        var request = await BuildCreatePaymentRequestAsync(
+        var request = await CreateCreatePaymentRequestAsync(
             settings,
-            store.Id,
+            items,
             amountMinor,
             currencyCode,
-            items,
-            reference: reference,
+            orderReference: reference,
             myReference: orderGuid.ToString(),
             returnUrl: urls?.ReturnUrl,
             cancelUrl: urls?.CancelUrl,
             embeddedPageUrl: urls?.EmbeddedPageUrl,
-            consumer: consumer);
+            consumer: consumer,
+            storeId: store.Id);
 
-        if (_debugLoggingEnabled)
+        if (_debug)
         {
             var debugLogMessage =
                 $"CreatePaymentForCartAsync: customer={customer.Id}, order={orderGuid}, cartTotal={total},"
-                + $" amountMinor={FormatMinorAmount(amountMinor, currencyCode)}, baseCurrencyRate={rate},"
+                + $" amountMinor={FormatGaAmount(amountMinor, currencyCode)}, baseCurrencyRate={rate},"
                 + $" integrationType={request.Checkout.IntegrationType}, charge={request.Checkout.Charge},"
                 + $" testMode={IsTestMode(settings)}, secretKey={NetsEasyKeys.MaskKey(settings.SecretKey)},"
                 + $" consumerPresent={(request.Checkout.Consumer != null ? "yes" : "no")},"
                 + $" notificationsPresent={(request.Notifications != null ? "yes" : "no")},"
                 + $" termsUrl={request.Checkout.TermsUrl}";
-            await LogDebugAsync(debugLogMessage);
+            await DebugAsync(debugLogMessage);
         }
 
-        var response = await CreatePaymentAsync(request, settings, reference);
+        var response = await CreatePaymentAtApiAsync(request, settings, reference);
 
-        if (response == null || !IsValidPaymentId(response.PaymentId))
+        if (response == null || !IsValidGuid(response.PaymentId))
             throw new NetsEasyException(
                 $"Easy CreatePayment for order \"{reference}\" did not return a valid payment id.");
 

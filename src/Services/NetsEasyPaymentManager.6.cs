@@ -51,13 +51,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             #region Nets reservation (accumulate attempts)
             var pending = await GetPendingCheckoutAsync(customer, store.Id);
             var cartTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart)).Item1;
-            var total = cartTotal ?? throw new NopException(await _localization.GetResourceAsync(NetsEasyDefaults.LocaleKeys.CartTotalNotCalculatedMessage));
+            var total = cartTotal ?? throw new NopException(await _localizationService.GetResourceAsync(NetsEasyDefaults.LocaleKeys.CartTotalNotCalculatedMessage));
             var hash = await ComputeCartFingerprintAsync(customer, store.Id, cart, total);
             var currentAttempt = pending?.Current;
             var checkoutUrl = embedded ? buildUrls?.Invoke(pending?.OrderGuid ?? Guid.Empty)?.EmbeddedPageUrl : null;
             NetsEasyPayment payment;
             // Reuse the current attempt only when cart hash, integration mode and embedded checkout URL match; otherwise push it to Previous and create a new attempt.
-            if (currentAttempt is not null && HasPaymentId(currentAttempt.PaymentId) && !currentAttempt.IsReleased)
+            if (currentAttempt is not null && IsValidGuid(currentAttempt.PaymentId) && !currentAttempt.IsReleased)
             {
                 payment = null;
                 var readable = true;
@@ -85,8 +85,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
                     if (IsCompletedForOrder(payment))
                     {
-                        if (_verboseLogging)
-                            await NetsLog($"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} paymentId={currentAttempt.PaymentId} state={state}; returning completed payment");
+                        if (_debug)
+                            await DebugAsync($"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} paymentId={currentAttempt.PaymentId} state={state}; returning completed payment");
 
                         return new NetsEasyStartPaymentResult
                         {
@@ -100,8 +100,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                         var expiresAt = payment.ExpiresAt;
                         if (!expiresAt.HasValue || expiresAt.Value > DateTime.UtcNow.AddMinutes(NetsEasyDefaults.ReuseAttemptMinMinutes))
                         {
-                            if (_verboseLogging)
-                                await NetsLog($"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} reusing paymentId={currentAttempt.PaymentId} (still open)");
+                            if (_debug)
+                                await DebugAsync($"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} reusing paymentId={currentAttempt.PaymentId} (still open)");
 
                             return new NetsEasyStartPaymentResult
                             {
@@ -112,9 +112,9 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                         }
                     }
 
-                    if (_verboseLogging)
+                    if (_debug)
                     {
-                        await NetsLog(
+                        await DebugAsync(
                             $"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} paymentId={currentAttempt.PaymentId} pushed to Previous, creating a new attempt (state={state}, hashChanged={hash != currentAttempt.CartHash}, storedEmbedded={currentAttempt.IsEmbedded}, currentEmbedded={embedded}, cartChange={!checkoutUrlMatches})");
                     }
                 }
@@ -138,14 +138,14 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             #endregion
             
             #region Check previous attempts for a completed payment
-            if (pending is not null && pending.Previous.Any(a => !a.IsReleased && !NetsReferenceEquals(a.PaymentId, currentAttempt?.PaymentId)))
+            if (pending is not null && pending.Previous.Any(a => !a.IsReleased && !AreMatchingGuids(a.PaymentId, currentAttempt?.PaymentId)))
             {
                 (payment, var completedPreviousAttempt) = await FindCompletedPendingAttemptAsync(pending, store.Id, currentAttempt?.PaymentId);
 
                 if (payment is not null)
                 {
-                    if (_verboseLogging)
-                        await NetsLog($"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} previous attempt paymentId={completedPreviousAttempt.PaymentId} state={ResolveState(payment)}; returning completed payment");
+                    if (_debug)
+                        await DebugAsync($"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} previous attempt paymentId={completedPreviousAttempt.PaymentId} state={ResolveState(payment)}; returning completed payment");
 
                     return new NetsEasyStartPaymentResult
                     {
@@ -190,10 +190,10 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             };
             await SavePendingCheckoutAsync(customer, pending);
 
-            if (_verboseLogging)
+            if (_debug)
             {
-                await NetsLog(
-                    $"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} new paymentId={response.PaymentId} amount={FormatMinorAmount(amountMinor, currencyCode)} expires={FormatNetsTimestampUtc(response.ExpiresAt)} previousAttempts={pending.Previous.Count}");
+                await DebugAsync(
+                    $"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} new paymentId={response.PaymentId} amount={FormatGaAmount(amountMinor, currencyCode)} expires={FormatGaTimestamp(response.ExpiresAt)} previousAttempts={pending.Previous.Count}");
             }
 
             return new NetsEasyStartPaymentResult
@@ -221,7 +221,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         
         foreach (var attempt in pending.Previous ?? [])
         {
-            if (attempt is null || attempt.IsReleased || !HasPaymentId(attempt.PaymentId) || NetsReferenceEquals(attempt.PaymentId, skipPaymentId))
+            if (attempt is null || attempt.IsReleased || !IsValidGuid(attempt.PaymentId) || AreMatchingGuids(attempt.PaymentId, skipPaymentId))
                 continue;
             // Bounded number of Nets reads per call.
             if (reads++ >= NetsEasyDefaults.PendingAttemptReadsMax)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api.Responses;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -39,7 +38,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
     ) {
         var warnings = new List<string>();
 
-        if (customer is null || store is null || pending is null || payment is null || !IsValidPaymentId(payment.PaymentId)) {
+        if (customer is null || store is null || pending is null || payment is null || !IsValidGuid(payment.PaymentId)) {
             warnings.Add(await GetResourceAsync(NetsEasyLocales.CheckoutInvalid));
             return (null, warnings);
         }
@@ -48,8 +47,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
 
         var existingOrder = await _orderService.GetOrderByGuidAsync(pending.OrderGuid);
         if (existingOrder is not null) {
-            if (_pluginDebugLogging)
-                await LogDebugAsync($"Reusing existing order {existingOrder.Id} for checkout {pending.OrderGuid}.");
+            if (_debug)
+                await DebugAsync($"Reusing existing order {existingOrder.Id} for checkout {pending.OrderGuid}.");
             return (existingOrder, warnings);
         }
 
@@ -67,21 +66,21 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         var attempt = pending.FindAttempt(payment.PaymentId);
         if (attempt is null) {
             await _logger.ErrorAsync(
-                $"{PluginLog.PluginName}: attempt {payment.PaymentId} ({state}, {FormatAmount(GetAmount(payment), payment.Currency)}) does not belong to pending checkout {pending.OrderGuid} for customer {customer.Id}; it belongs to a different checkout and will not be used for this order.",
+                $"{PluginLog.PluginName}: attempt {payment.PaymentId} ({state}, {FormatGaAmount(GetChargeableQuantity(payment), payment.Currency)}) does not belong to pending checkout {pending.OrderGuid} for customer {customer.Id}; it belongs to a different checkout and will not be used for this order.",
                 null,
                 customer);
             warnings.Add(await GetResourceAsync(NetsEasyLocales.CheckoutInvalid));
             return (null, warnings);
         }
         if (attempt.IsReleased) {
-            if (_pluginDebugLogging)
-                await LogDebugAsync($"Ignoring released attempt {payment.PaymentId} (released {FormatUtc(attempt.ReleasedUtc)}).");
+            if (_debug)
+                await DebugAsync($"Ignoring released attempt {payment.PaymentId} (released {FormatGaTimestamp(attempt.ReleasedUtc)}).");
             warnings.Add(string.Format(await GetResourceAsync(NetsEasyLocales.CheckoutAttemptReleased), payment.PaymentId));
             return (null, warnings);
         }
         if (!IsCompletedForOrder(payment)) {
-            if (_pluginDebugLogging)
-                await LogDebugAsync($"Waiting for completed state on attempt {payment.PaymentId} (state={state}, charged={payment.Charged}, refunded={payment.Refunded}).");
+            if (_debug)
+                await DebugAsync($"Waiting for completed state on attempt {payment.PaymentId} (state={state}, charged={payment.Charged}, refunded={payment.Refunded}).");
             warnings.Add(await GetResourceAsync(NetsEasyLocales.CheckoutPaymentNotComplete));
             return (null, warnings);
         }
@@ -98,7 +97,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
 
         var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, pending.StoreId);
         if (!cart.Any()) {
-            return await FailAsync(customer, pending, payment, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutCartEmpty) });
+            return await CreateOrderFromPaymentAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutCartEmpty) });
         }
 
         // Stamp nopCommerce's selected payment method so its PaymentService.GetPaymentMethodBySystemNameAsync
@@ -107,7 +106,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
 
         var cartTotalAmounts = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
         if (cartTotalAmounts.Item1 is null) {
-            return await FailAsync(customer, pending, payment, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutTotalsUnavailable) });
+            return await CreateOrderFromPaymentAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutTotalsUnavailable) });
         }
         var scriptTotal = cartTotalAmounts.Item1.Value;
 
@@ -140,17 +139,17 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             var placeFailures = new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailed) };
             placeFailures.Add(string.Format(await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailedWithError),
                 exc.InnerException?.Message ?? exc.Message));
-            return await FailAsync(customer, pending, payment, placeFailures);
+            return await CreateOrderFromPaymentAsync(payment, customer, pending, placeFailures);
         }
 
         if (!placeOrderResult.Success || placeOrderResult.PlacedOrder is null) {
             var errors = new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailed) };
             errors.AddRange(placeOrderResult.Errors);
 
-            return await FailAsync(customer, pending, payment, errors);
+            return await CreateOrderFromPaymentAsync(payment, customer, pending, errors);
         }
 
-        await SaveCheckoutPointersToOrderAsync(placeOrderResult.PlacedOrder);
+        await SetCreatedAfterPaymentAsync(placeOrderResult.PlacedOrder);
 
         await _orderProcessingService.SetProcessPaymentRequestAsync(null);
 
@@ -164,7 +163,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         order.AuthorizationTransactionCode = "";
         await _orderService.UpdateOrderAsync(order);
 
-        await SaveLongAttributeAsync(order, NetsEasyDefaults.AmountMinorAttribute, attempt.AmountMinor);
+        await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.AmountMinorAttribute, attempt.AmountMinor);
         await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.CurrencyAttribute, currencyCode ?? string.Empty);
         await _genericAttributeService.SaveAttributeAsync(
             order,
@@ -174,11 +173,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             order,
             NetsEasyDefaults.HostedPageUrlAttribute,
             string.Empty);
-        await SavePaymentAttemptHistoryAsync(
+        await EnsureReceivedAttemptAsync(
             order,
             pending.OtherAttempts(attempt.PaymentId).Select(a => a.ToHistoryEntry()));
 
-        var amountText = FormatAmount(GetAmount(payment), payment.Currency);
+        var amountText = FormatGaAmount(GetChargeableQuantity(payment), payment.Currency);
         await SaveOrderNoteAsync(
             order,
             $"Committed Nets EasyCheckout payment attempt {attempt.PaymentId} ({state}, {amountText}).");
@@ -193,16 +192,16 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         if (orderMinor != attempt.AmountMinor) {
             await SaveOrderNoteAsync(
                 order,
-                $"Amount when recreating cart for attempt {attempt.PaymentId}: {FormatAmount(orderMinor, currencyCode)}. {(state == NetsEasyPaymentState.Charged ? "Cart charged by Nets" : "Nets reservation")} amount: {FormatAmount(attempt.AmountMinor, currencyCode)}.{(cartChanged ? " Shopping cart changed since payment authorization" : "")}.",
-                notifyCustomer: true);
+                $"Amount when recreating cart for attempt {attempt.PaymentId}: {FormatGaAmount(orderMinor, currencyCode)}. {(state == NetsEasyPaymentState.Charged ? "Cart charged by Nets" : "Nets reservation")} amount: {FormatGaAmount(attempt.AmountMinor, currencyCode)}.{(cartChanged ? " Shopping cart changed since payment authorization" : "")}.",
+                displayToCustomer: true);
         } else if (cartChanged) {
             await SaveOrderNoteAsync(order, $"Shopping cart changed since payment attempt {attempt.PaymentId} was authorized.");
         }
 
         await ClearPendingCheckoutAsync(customer, pending.StoreId);
 
-        if (_pluginDebugLogging)
-            await LogDebugAsync($"Created nopCommerce order {order.Id} ({order.CustomOrderNumber}), guid={order.OrderGuid}, total={order.OrderTotal}, attempt={payment.PaymentId}, state={state}, {amountText}, recreatedMinor={orderMinor}, capturedMinor={attempt.AmountMinor}, cartChanged={cartChanged}");
+        if (_debug)
+            await DebugAsync($"Created nopCommerce order {order.Id} ({order.CustomOrderNumber}), guid={order.OrderGuid}, total={order.OrderTotal}, attempt={payment.PaymentId}, state={state}, {amountText}, recreatedMinor={orderMinor}, capturedMinor={attempt.AmountMinor}, cartChanged={cartChanged}");
 
         await UpdatePaymentReferenceAsync(order, payment, attempt);
 

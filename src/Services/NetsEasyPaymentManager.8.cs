@@ -16,12 +16,12 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
     /// <summary>Places the nopCommerce order without processing a payment.</summary>
-    public virtual async Task<(Order? Order, IList<string> Warnings)> PlaceOrderWithoutPaymentAsync(Nop.Core.Domain.Customers.Customer customer, Nop.Core.Domain.Stores.Store store)
+    public virtual async Task<(Order? order, IList<string> warnings)> PlaceOrderWithoutPaymentAsync(Nop.Core.Domain.Customers.Customer customer, Nop.Core.Domain.Stores.Store store)
     {
         IList<string> warnings = new List<string>();
         try
         {
-            PlaceOrderResult result = await ts.PlaceOrderAsync(new ProcessPaymentRequest
+            PlaceOrderResult result = await _orderProcessingService.PlaceOrderAsync(new ProcessPaymentRequest
             {
                 StoreId = store.Id,
                 CustomerId = customer.Id,
@@ -32,20 +32,20 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             if (result.Success && result.PlacedOrder != null)
             {
                 await SaveFlowStartedOrderNoteAsync(result.PlacedOrder);
-                await ts.SetProcessPaymentRequestAsync(null, false);
-                if (uk)
-                    await this.DebugToLogAsync($"Order persisted without payment processing. OrderId: {result.PlacedOrder.Id}, OrderTotal: {result.PlacedOrder.OrderTotal}");
+                await _orderProcessingService.SetProcessPaymentRequestAsync(null, false);
+                if (_debug)
+                    await DebugAsync($"Order persisted without payment processing. OrderId: {result.PlacedOrder.Id}, OrderTotal: {result.PlacedOrder.OrderTotal}");
                 return (result.PlacedOrder, warnings);
             }
 
-            warnings.Add(await this.GetResourceStringAsync(NetsEasyDefaults.Localization.OrderPlaceErrorMessage));
+            warnings.Add(await GetResourceAsync(NetsEasyDefaults.Localization.OrderPlaceErrorMessage));
             foreach (string error in result.Errors)
                 warnings.Add(error);
         }
         catch (Exception exc)
         {
-            await ue.ErrorAsync($"Nets Easy plugin. Error occurred during order processing for customer {customer.Id}: {exc.Message}", exc, customer);
-            warnings.Add(string.Format(await this.GetResourceStringAsync(NetsEasyDefaults.Localization.OrderPlaceErrorMessageStop), exc.InnerException?.Message ?? exc.Message));
+            await _logger.ErrorAsync($"Nets Easy plugin. Error occurred during order processing for customer {customer.Id}: {exc.Message}", exc, customer);
+            warnings.Add(string.Format(await GetResourceAsync(NetsEasyDefaults.Localization.OrderPlaceErrorMessageStop), exc.InnerException?.Message ?? exc.Message));
         }
 
         return (null, warnings);
@@ -66,13 +66,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
             if (reference == null || string.IsNullOrWhiteSpace(checkoutUrl))
             {
-                if (uk)
-                    await this.DebugToLogAsync($"Reference sync skipped for order {order.Id}. checkoutUrl={checkoutUrl}, orderGuid={order.OrderGuid}.");
+                if (_debug)
+                    await DebugAsync($"Reference sync skipped for order {order.Id}. checkoutUrl={checkoutUrl}, orderGuid={order.OrderGuid}.");
                 return;
             }
 
             NetsEasyCheckoutSettings settings = await LoadSettingsAsync(order.StoreId);
-            await th.UpdateReferenceInformationAsync(attempt.PaymentId, new NetsEasyReferenceInformationRequest
+            await _apiClient.UpdateReferenceInformationAsync(attempt.PaymentId, new NetsEasyReferenceInformationRequest
             {
                 CheckoutUrl = checkoutUrl,
                 Reference = reference
@@ -81,12 +81,12 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         }
         catch (NetsEasyException exc)
         {
-            await ue.WarningAsync($"Nets Easy could not update reference information for payment {attempt.PaymentId}, order {order.Id}: {exc.Message}", null, null);
+            await _logger.WarningAsync($"Nets Easy could not update reference information for payment {attempt.PaymentId}, order {order.Id}: {exc.Message}", null, null);
             await SaveOrderNoteAsync(order, $"Nets Easy could not update payment reference data: {exc.Message}. Order GUID: {order.OrderGuid}.", false, false);
         }
         catch (Exception exc)
         {
-            await ue.WarningAsync($"Nets Easy could not update reference information for payment {attempt.PaymentId}, order {order.Id}: {exc.Message}", exc, null);
+            await _logger.WarningAsync($"Nets Easy could not update reference information for payment {attempt.PaymentId}, order {order.Id}: {exc.Message}", exc, null);
         }
     }
 

@@ -34,7 +34,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var settings = await LoadSettingsAsync(order.StoreId);
 
         var paymentId = order.AuthorizationTransactionId;
-        if (!HasValue(paymentId))
+        if (!IsValidGuid(paymentId))
         {
             result.AddError(NetsEasyDefaults.RefundErrors.MissingPaymentId);
             return result;
@@ -49,13 +49,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             CacheTime = 5
         };
 
-        if (await tz.GetAsync(refundInProgressCacheKey, () => false))
+        if (await _staticCacheManager.GetAsync(refundInProgressCacheKey, () => false))
         {
             result.AddError(NetsEasyDefaults.RefundErrors.RefundInProgress);
             return result;
         }
 
-        await tz.SetAsync(refundInProgressCacheKey, true);
+        await _staticCacheManager.SetAsync(refundInProgressCacheKey, true);
 
         try
         {
@@ -67,8 +67,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                 return result;
             }
 
-            var currency       = payment.Currency ?? await GetCustomerCurrencyCodeAsync(order);
-            var storedRefunded = await GetStoredMinorAsync(order, NetsEasyDefaults.RefundedMinorAttribute);
+            var currency       = payment.Currency ?? await GetCurrencyCodeAsync(order);
+            var storedRefunded = await GetMinorAmountAsync(order, NetsEasyDefaults.RefundedMinorAttribute);
 
             var totalMinor    = payment.Charged;                            // total captured amount
             var refundedMinor = Math.Max(payment.Refunded, storedRefunded); // never regress below the stored value
@@ -82,7 +82,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
             if (availableMinor <= 0)
             {
-                result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.PaymentNotFound, paymentId).TrimEnd('.')}: already fully refunded ({ToMoney(refundedMinor, currency)}).");
+                result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.PaymentNotFound, paymentId).TrimEnd('.')}: already fully refunded ({FormatGaAmount(refundedMinor, currency)}).");
                 return result;
             }
 
@@ -93,8 +93,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                     refundPaymentRequest.AmountToRefund,
                     order,
                     settings,
-                    await GetCurrencySingleValueAsync(order) ?? decimal.One,
-                    await GetCustomerCurrencyCodeAsync(order) ?? currency)).Item1;
+                    await GetOrderRateAsync(order) ?? decimal.One,
+                    await GetCurrencyCodeAsync(order) ?? currency)).Item1;
 
                 if (requestedMinor <= 0)
                 {
@@ -104,7 +104,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
                 if (requestedMinor > availableMinor + 1)
                 {
-                    result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.ExceedsRefundable, ToMoney(requestedMinor, currency))} Refundable: {ToMoney(availableMinor, currency)}.");
+                    result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.ExceedsRefundable, FormatGaAmount(requestedMinor, currency))} Refundable: {FormatGaAmount(availableMinor, currency)}.");
                     return result;
                 }
 
@@ -130,7 +130,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             {
                 Amount = NetsEasyAmount.ToInt32(amountToRefundMinor),
                 OrderItems = !isFullRefund
-                    ? BuildMinimalRefundOrderItems("Refund", $"PartialRefund-{order.CustomOrderNumber}", amountToRefundMinor)
+                    ? CreateFallbackOrderItemsForCollect("Refund", $"PartialRefund-{order.CustomOrderNumber}", amountToRefundMinor)
                     : null,
                 MyReference = NetsEasyTextHelper.Clean($"Refund-{order.CustomOrderNumber}", NetsEasyDefaults.MyReferenceMaxLength)
             };
@@ -146,7 +146,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                               : payment.FirstChargeId;
 
             // If the matching charge is smaller than requested, avoid charge-level refund.
-            var matchedCharge = payment.Charges?.FirstOrDefault(c => IdsEqual(c.ChargeId, chargeId));
+            var matchedCharge = payment.Charges?.FirstOrDefault(c => AreMatchingGuids(c.ChargeId, chargeId));
             if (matchedCharge != null && (payment.Charges?.Count ?? 0) > 1 && matchedCharge.Amount < amountToRefundMinor)
                 chargeId = null;
 
@@ -156,31 +156,31 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             if (string.IsNullOrWhiteSpace(chargeId))
             {
                 endpoint = "payment";
-                response = await th.RefundPaymentAsync(paymentId, refundRequest, settings, idempotencyKey);
+                response = await _apiClient.RefundPaymentAsync(paymentId, refundRequest, settings, idempotencyKey);
             }
             else
             {
                 try
                 {
-                    response = await th.RefundChargeAsync(chargeId, refundRequest, settings, idempotencyKey);
+                    response = await _apiClient.RefundChargeAsync(chargeId, refundRequest, settings, idempotencyKey);
                 }
                 catch (NetsEasyException ex) when (ex.IsNotFound || ex.IsMethodNotAllowed)
                 {
                     // 404/405 = charge-level endpoint not supported for this charge; fall back to payment-level refund.
-                    await ue.WarningAsync(
+                    await _logger.WarningAsync(
                         $"Charge-level refund not supported for charge {chargeId} ({ex.Message}). " +
                         $"Falling back to payment-level refund for payment {paymentId}.");
                     endpoint = "payment";
-                    response = await th.RefundPaymentAsync(paymentId, refundRequest, settings, idempotencyKey);
+                    response = await _apiClient.RefundPaymentAsync(paymentId, refundRequest, settings, idempotencyKey);
                 }
             }
 
-            if (uk)
-                await LogDebugAsync(
-                    $"[RefundAsync] OrderId={order.Id} | paymentId={paymentId} | chargeId={chargeId} | endpoint={endpoint} | refundId={response?.RefundId} | amountToRefund={ToMoney(amountToRefundMinor, currency)} | refundedBefore={ToMoney(refundedMinor, currency)} | total={ToMoney(totalMinor, currency)}");
+            if (_debug)
+                await DebugAsync(
+                    $"[RefundAsync] OrderId={order.Id} | paymentId={paymentId} | chargeId={chargeId} | endpoint={endpoint} | refundId={response?.RefundId} | amountToRefund={FormatGaAmount(amountToRefundMinor, currency)} | refundedBefore={FormatGaAmount(refundedMinor, currency)} | total={FormatGaAmount(totalMinor, currency)}");
 
             // Increment totalRefunded attribute by the amount we just refunded
-            await SaveProcessingAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, storedRefunded + amountToRefundMinor);
+            await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, storedRefunded + amountToRefundMinor);
 
             result.NewPaymentStatus = refundPaymentRequest.IsPartialRefund
                 ? PaymentStatus.PartiallyRefunded
@@ -193,25 +193,25 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             await SaveOrderNoteAsync(order,
                 $"Nets Easy refund completed. RefundId={response?.RefundId}, PaymentId={paymentId}, Endpoint={endpoint}" +
                 $"{(endpoint == "charge" ? $", ChargeId={chargeId}" : "")}, " +
-                $"Refunded={ToMoney(amountToRefundMinor, currency)}, CumulativeRefunded={ToMoney(refundedMinor + amountToRefundMinor, currency)} of {ToMoney(totalMinor, currency)}.");
+                $"Refunded={FormatGaAmount(amountToRefundMinor, currency)}, CumulativeRefunded={FormatGaAmount(refundedMinor + amountToRefundMinor, currency)} of {FormatGaAmount(totalMinor, currency)}.");
         }
         catch (NetsEasyException exception)
         {
-            if (uk)
-                await LogDebugAsync($"[RefundAsync] Exception for order {order.Id}: {exception.Message}");
+            if (_debug)
+                await DebugAsync($"[RefundAsync] Exception for order {order.Id}: {exception.Message}");
 
             result.AddError(exception.Message);
         }
         catch (Exception exception)
         {
-            if (uk)
-                await LogDebugAsync($"[RefundAsync] Exception for order {order.Id}: {exception.Message}");
+            if (_debug)
+                await DebugAsync($"[RefundAsync] Exception for order {order.Id}: {exception.Message}");
 
             result.AddError(exception.InnerException?.Message ?? exception.Message);
         }
         finally
         {
-            await tz.RemoveAsync(refundInProgressCacheKey);
+            await _staticCacheManager.RemoveAsync(refundInProgressCacheKey);
         }
 
         return result;

@@ -200,6 +200,20 @@ public static class GatewayStandIn
             });
         });
 
+        // The embedded checkout's script: it shows, in the merchant's container, a link to the payment page.
+        app.MapGet("/v1/checkout.js", () => Results.Content("""
+            (function () {
+                var base = document.currentScript.src.replace(/\/v1\/checkout\.js.*$/, '');
+                window.Dibs = { Checkout: function (options) {
+                    var link = document.createElement('a');
+                    link.id = 'nets-easy-pay'; link.textContent = 'Pay with Nets Easy';
+                    link.href = base + '/hpp/' + options.paymentId + '?language=' + encodeURIComponent(options.language || '');
+                    document.getElementById(options.containerId).appendChild(link);
+                    this.on = function () { };
+                } };
+            })();
+            """, "text/javascript"));
+
         // The hosted payment page (also the page an embedded payment is paid at).
         app.MapGet("/hpp/{paymentId}", (string paymentId, string language) =>
         {
@@ -240,6 +254,7 @@ public static class GatewayStandIn
             return Results.Redirect(payment.CancelUrl ?? WithPaymentId(payment.CheckoutUrl, payment.Id));
         });
 
+        LicenceServerStandIn.Map(app);
         return app;
     }
 

@@ -2,15 +2,35 @@
 // every loaded plug-in assembly (INopStartup, in Order) and resolves services for code that is not
 // created through dependency injection.
 using System.Reflection;
+using System.Text.Json;
+using Nop.Services.Plugins;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Nop.Core.Caching;
 using Nop.Core.Configuration;
 using Nop.Core.Http;
+using Nop.Data;
+using Nop.Services.Affiliates;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Events;
+using Nop.Services.Localization;
 using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using Nop.Services.Topics;
+using Nop.Web.Framework.Mvc.Routing;
+using Nop.Web.Framework.Themes;
 
 namespace Nop.Core.Infrastructure;
 
@@ -68,8 +88,24 @@ public class NopEngine
         var types = pluginAssemblies.Prepend(typeof(NopEngine).Assembly).Distinct().SelectMany(a => a.GetTypes())
             .Where(t => t.IsClass && !t.IsAbstract).ToList();
 
+        // Settings are loaded for the current store: its own values override the shared (store 0) ones.
         foreach (var settingsType in types.Where(t => typeof(ISettings).IsAssignableFrom(t)))
-            services.AddScoped(settingsType, sp => ((SettingService)sp.GetRequiredService<ISettingService>()).LoadSetting(settingsType, 0));
+            services.AddScoped(settingsType, sp =>
+            {
+                var storeId = sp.GetRequiredService<IStoreContext>().GetCurrentStoreAsync().GetAwaiter().GetResult()?.Id ?? 0;
+                return ((SettingService)sp.GetRequiredService<ISettingService>()).LoadSetting(settingsType, storeId);
+            });
+
+        // Plug-ins: the descriptor read from the plugin.json beside the assembly; payment methods registered as such.
+        foreach (var pluginType in types.Where(t => typeof(BasePlugin).IsAssignableFrom(t)))
+        {
+            var descriptorFile = Path.Combine(Path.GetDirectoryName(pluginType.Assembly.Location)!, "plugin.json");
+            if (File.Exists(descriptorFile))
+                BasePlugin.SetPluginDescriptor(pluginType, JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(descriptorFile)));
+            services.AddScoped(pluginType);
+            if (typeof(IPaymentMethod).IsAssignableFrom(pluginType))
+                services.AddScoped(typeof(IPaymentMethod), sp => sp.GetRequiredService(pluginType));
+        }
 
         _startups = types.Where(t => typeof(INopStartup).IsAssignableFrom(t))
             .Select(t => (INopStartup)Activator.CreateInstance(t)).OrderBy(s => s.Order).ToList();
@@ -92,10 +128,46 @@ public class NopPlatformStartup : INopStartup
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
         services.AddHttpContextAccessor();
+        services.AddControllersWithViews();
+#pragma warning disable ASPDEPR006 // the plug-in's payment method takes IActionContextAccessor
+        services.TryAddSingleton<IActionContextAccessor, ActionContextAccessor>();
+#pragma warning restore ASPDEPR006
+
+        // State: kept in singletons (the data of every service lives in the repositories).
         services.AddSingleton<INopFileProvider>(new NopFileProvider(configuration["FileRoot"] ?? AppContext.BaseDirectory));
+        services.AddSingleton(typeof(IRepository<>), typeof(InMemoryRepository<>));
         services.AddSingleton<IStaticCacheManager, MemoryCacheManager>();
         services.AddSingleton<ILogger, DefaultLogger>();
         services.AddSingleton<ISettingService, SettingService>();
+        services.AddSingleton<IThemeContext, ThemeContext>();
+
+        // Request contexts and services: one per scope.
+        services.AddScoped<IWorkContext, WorkContext>();
+        services.AddScoped<IStoreContext, StoreContext>();
+        services.AddScoped<IWebHelper, WebHelper>();
+        services.AddScoped<INopUrlHelper, NopUrlHelper>();
+        services.AddScoped<IGenericAttributeService, GenericAttributeService>();
+        services.AddScoped<IAddressService, AddressService>();
+        services.AddScoped<ICustomerService, CustomerService>();
+        services.AddScoped<ICurrencyService, CurrencyService>();
+        services.AddScoped<ICountryService, CountryService>();
+        services.AddScoped<IStateProvinceService, StateProvinceService>();
+        services.AddScoped<IProductService, ProductService>();
+        services.AddScoped<IPriceCalculationService, PriceCalculationService>();
+        services.AddScoped<IPriceFormatter, PriceFormatter>();
+        services.AddScoped<IStoreService, StoreService>();
+        services.AddScoped<ILanguageService, LanguageService>();
+        services.AddScoped<ILocalizationService, LocalizationService>();
+        services.AddScoped<IShoppingCartService, ShoppingCartService>();
+        services.AddScoped<IOrderService, OrderService>();
+        services.AddScoped<IOrderTotalCalculationService, OrderTotalCalculationService>();
+        services.AddScoped<IOrderProcessingService, OrderProcessingService>();
+        services.AddScoped<IPaymentPluginManager, PaymentPluginManager>();
+        services.AddScoped<IEventPublisher, EventPublisher>();
+        services.AddScoped<INotificationService, NotificationService>();
+        services.AddScoped<ITopicService, TopicService>();
+        services.AddScoped<IEncryptionService, EncryptionService>();
+        services.AddScoped<IAffiliateService, AffiliateService>();
         services.AddHttpClient(NopHttpDefaults.DefaultHttpClient)
             .AddHttpMessageHandler(() => new HostRedirectHandler(configuration.GetSection("HostRedirects")));
     }
