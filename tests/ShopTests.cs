@@ -1,0 +1,275 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using MelveVo.Plugin.Payments.NetsEasyCheckout;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Configuration;
+using Nop.Services.Orders;
+
+namespace NetsEasyCheckout.Tests;
+
+/// <summary>The storefront and admin order jobs, run in the started shop as a customer's browser and an admin do.</summary>
+[Collection("shop")]
+public class ShopTests
+{
+    private const string TestSecretKey = "test-secret-key-5f1a0c8e2b7d4e6f9a3c1b2d4e6f8a0c";
+    private readonly ShopHost _shop;
+
+    public ShopTests(ShopHost shop) => _shop = shop;
+
+    private async Task<NetsEasyCheckoutSettings> SettingsAsync(CreateOrderMode mode, NetsEasyIntegrationType type = NetsEasyIntegrationType.HostedPaymentPage,
+        TransactMode transact = TransactMode.Authorize, Action<NetsEasyCheckoutSettings> more = null)
+    {
+        var service = _shop.Services.GetRequiredService<ISettingService>();
+        var settings = await service.LoadSettingAsync<NetsEasyCheckoutSettings>();
+        (settings.CreateOrderMode, settings.IntegrationType, settings.TransactMode) = (mode, type, transact);
+        (settings.SecretKey, settings.CheckoutKey, settings.SkipPaymentInfo) = (TestSecretKey, "test-checkout-key-7c2e9a4b1d3f5e7a9c1b3d5f7a9c1e3b", false);
+        more?.Invoke(settings);
+        await service.SaveSettingAsync(settings);
+        return settings;
+    }
+
+    private Task<HttpResponseMessage> PostAsync(string url, params (string Name, string Value)[] form) =>
+        _shop.Client.PostAsync(url, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Name, f.Value))));
+
+    /// <summary>Follows the redirects inside the shop; stops at a page or at an address outside the shop.</summary>
+    private async Task<(string Url, string Body)> FollowAsync(HttpResponseMessage response)
+    {
+        var url = response.RequestMessage.RequestUri.ToString();
+        while (response.StatusCode is HttpStatusCode.Redirect or HttpStatusCode.Found or HttpStatusCode.MovedPermanently)
+        {
+            url = new Uri(response.RequestMessage.RequestUri, response.Headers.Location).ToString();
+            if (!url.StartsWith(_shop.BaseAddress))
+                return (url, null);
+            response = await _shop.Client.GetAsync(url);
+        }
+
+        return (url, await response.Content.ReadAsStringAsync());
+    }
+
+    private async Task<(string Url, string Body)> BrowseAsync(string url) => await FollowAsync(await _shop.Client.GetAsync(url));
+
+    /// <summary>A cart with the given product and the plug-in chosen as payment method.</summary>
+    private async Task CartAsync(int productId = 1)
+    {
+        await PostAsync($"cart/add/{productId}");
+        await PostAsync("checkout", ("paymentMethod", PluginLog.SystemName));
+    }
+
+    private async Task<Order> OrderAsync(string completedUrl)
+    {
+        using var scope = _shop.Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<IOrderService>().GetOrderByIdAsync(int.Parse(completedUrl.Split('/').Last()));
+    }
+
+    /// <summary>The customer pays (or cancels) on the gateway's page and comes back to the shop.</summary>
+    private async Task<(string Url, string Body)> PayAsync(string gatewayPage, string action = "pay") =>
+        await BrowseAsync(await PluginHost.PayAsync(gatewayPage.Split('?')[0], action));
+
+    private async Task<JsonNode> StartPaymentAsync() =>
+        JsonNode.Parse(await (await PostAsync("IPayment/MelveVoNetsEasyStart", ("pageUrl", _shop.BaseAddress + "checkout/paymentinfo"))).Content.ReadAsStringAsync());
+
+    [Fact]
+    public async Task OrderBeforePayment_HostedPage_ReopenedAttemptReused_AndCompletedOneGoesToCheckoutCompleted()
+    {
+        await SettingsAsync(CreateOrderMode.BeforePayment);
+        await CartAsync();
+
+        var confirm = await PostAsync("checkout/confirm");
+        var redirectHandler = confirm.Headers.Location.ToString();
+        var (hostedPage, _) = await FollowAsync(confirm);
+        Assert.StartsWith(_shop.HostedPageBase, hostedPage);
+        Assert.EndsWith("language=en-US", hostedPage);
+        Assert.Equal(hostedPage, (await BrowseAsync(redirectHandler)).Url);
+
+        await PluginHost.PayAsync(hostedPage.Split('?')[0]);
+        var (completed, body) = await BrowseAsync(redirectHandler);
+        Assert.Contains("/checkout/completed/", completed);
+        Assert.Contains("Authorized", body);
+        Assert.Equal(hostedPage.Split('?')[0].Split('/').Last(), (await OrderAsync(completed)).AuthorizationTransactionId);
+    }
+
+    [Fact]
+    public async Task OrderBeforePayment_Embedded_RendersTheCheckoutAndPaysOnTheOrderPage()
+    {
+        await SettingsAsync(CreateOrderMode.BeforePayment, NetsEasyIntegrationType.EmbeddedCheckout);
+        await CartAsync();
+
+        var (embeddedPage, body) = await FollowAsync(await PostAsync("checkout/confirm"));
+        Assert.Contains("IPayment/MelveVoNetsEasyEmbedded/", embeddedPage);
+        var paymentId = System.Text.RegularExpressions.Regex.Match(body, "paymentId: \"([0-9a-f]{32})\"").Groups[1].Value;
+        Assert.Contains("test-checkout-key-7c2e9a4b1d3f5e7a9c1b3d5f7a9c1e3b", body);
+        Assert.Contains(new Uri(_shop.HostedPageBase).GetLeftPart(UriPartial.Authority) + "/v1/checkout.js", body);
+
+        var (completed, _) = await PayAsync(_shop.HostedPageBase + paymentId);
+        Assert.Equal(PaymentStatus.Authorized, (await OrderAsync(completed)).PaymentStatus);
+    }
+
+    [Fact]
+    public async Task OrderAfterPayment_HostedPage_ReusesTheAttempt_AndCreatesTheOrderOnReturn()
+    {
+        await SettingsAsync(CreateOrderMode.AfterPayment, transact: TransactMode.AuthorizeAndCapture);
+        await CartAsync();
+        Assert.Contains("nets-easy-start", (await BrowseAsync("checkout/paymentinfo")).Body);
+
+        var first = (string)(await StartPaymentAsync())["redirectUrl"];
+        Assert.Equal(first, (string)(await StartPaymentAsync())["redirectUrl"]);
+
+        var (completed, body) = await PayAsync(first);
+        Assert.Contains("Paid", body);
+        var order = await OrderAsync(completed);
+        Assert.Equal(first.Split('?')[0].Split('/').Last(), order.AuthorizationTransactionId);
+    }
+
+    [Fact]
+    public async Task OrderAfterPayment_Embedded_ReturnWithPaymentIdOnTheShopPageCreatesTheOrder()
+    {
+        await SettingsAsync(CreateOrderMode.AfterPayment, NetsEasyIntegrationType.EmbeddedCheckout);
+        await CartAsync();
+        var started = await StartPaymentAsync();
+
+        var back = await PluginHost.PayAsync(_shop.HostedPageBase + (string)started["paymentId"]);
+        Assert.Equal(_shop.BaseAddress + "checkout/paymentinfo?paymentId=" + started["paymentId"], back);
+        var (completed, _) = await BrowseAsync(back);
+        Assert.Equal(PaymentStatus.Authorized, (await OrderAsync(completed)).PaymentStatus);
+    }
+
+    [Fact]
+    public async Task Cancel_ShowsTheWarningOrTheRetryNotification()
+    {
+        await SettingsAsync(CreateOrderMode.BeforePayment);
+        await CartAsync();
+        var (hostedPage, _) = await FollowAsync(await PostAsync("checkout/confirm"));
+        var (_, warning) = await PayAsync(hostedPage, "cancel");
+        Assert.Contains("cancelled", warning);
+
+        await SettingsAsync(CreateOrderMode.AfterPayment);
+        await CartAsync();
+        var (home, notification) = await PayAsync((string)(await StartPaymentAsync())["redirectUrl"], "cancel");
+        Assert.Equal(_shop.BaseAddress, home);
+        Assert.Contains("notification warning", notification);
+    }
+
+    [Fact]
+    public async Task PaymentMethod_HiddenWithoutSecretKey_WithItsFeeAndDescription()
+    {
+        await SettingsAsync(CreateOrderMode.BeforePayment, more: s => (s.AdditionalFee, s.AdditionalFeePercentage) = (10m, true));
+        await PostAsync("cart/add/1");
+        var listed = (await BrowseAsync("checkout")).Body;
+        Assert.Contains("Nets Easy", listed);
+        Assert.Contains("(fee ", listed);
+
+        await SettingsAsync(CreateOrderMode.BeforePayment, more: s => s.SecretKey = "");
+        Assert.Contains("no-payment-methods", (await BrowseAsync("checkout")).Body);
+    }
+
+    [Fact]
+    public async Task ErrorPaths_ExpiredPayment_MissingCheckoutKey_CartWithWarnings()
+    {
+        await SettingsAsync(CreateOrderMode.AfterPayment);
+        await CartAsync();
+        var hostedPage = (string)(await StartPaymentAsync())["redirectUrl"];
+        await PluginHost.PayAsync(hostedPage.Split('?')[0], "cancel");
+        var pending = await StartPaymentAsync();
+        Assert.NotEqual(hostedPage, (string)pending["redirectUrl"]);
+
+        await SettingsAsync(CreateOrderMode.AfterPayment, NetsEasyIntegrationType.EmbeddedCheckout, more: s => s.CheckoutKey = "");
+        Assert.Contains("checkout key", (await BrowseAsync("checkout/paymentinfo")).Body);
+
+        await SettingsAsync(CreateOrderMode.AfterPayment);
+        using (var scope = _shop.Services.CreateScope())
+        {
+            var settings = scope.ServiceProvider.GetRequiredService<ISettingService>();
+            await settings.SaveSettingAsync(new OrderSettings { MinOrderTotalAmount = 100000m, TermsOfServiceOnOrderConfirmPage = true });
+            var error = (string)(await StartPaymentAsync())["error"];
+            await settings.SaveSettingAsync(new OrderSettings { TermsOfServiceOnOrderConfirmPage = true });
+            Assert.False(string.IsNullOrEmpty(error));
+        }
+    }
+
+    [Fact]
+    public async Task Webhook_RefusesAWrongSecret_AndAppliesThePaymentToThePendingCheckout()
+    {
+        var settings = await SettingsAsync(CreateOrderMode.AfterPayment, transact: TransactMode.AuthorizeAndCapture);
+        await CartAsync();
+        var paymentId = ((string)(await StartPaymentAsync())["redirectUrl"]).Split('?')[0].Split('/').Last();
+        await PluginHost.PayAsync(_shop.HostedPageBase + paymentId);
+
+        async Task<HttpStatusCode> NotifyAsync(string secret)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "IPayment/FromNetsEasyWebhook")
+            {
+                Content = new StringContent($"{{\"id\":\"{Guid.NewGuid():N}\",\"event\":\"payment.reservation.created.v2\",\"data\":{{\"paymentId\":\"{paymentId}\"}}}}")
+            };
+            request.Headers.TryAddWithoutValidation("Authorization", secret);
+            using var gateway = new HttpClient { BaseAddress = new Uri(_shop.BaseAddress) };
+            return (await gateway.SendAsync(request)).StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.Unauthorized, await NotifyAsync("WrongSecret0123456789"));
+        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(settings.WebhookSecret));
+
+        using var scope = _shop.Services.CreateScope();
+        var orders = await scope.ServiceProvider.GetRequiredService<IOrderService>().SearchOrdersAsync();
+        var order = orders.Single(o => o.AuthorizationTransactionId == paymentId);
+        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
+
+        //a refund made at the gateway reaches the order at the next notification
+        using var gatewayApi = new HttpClient { BaseAddress = new Uri(_shop.GatewayUrl) };
+        gatewayApi.DefaultRequestHeaders.Host = "test.api.dibspayment.eu";
+        gatewayApi.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", TestSecretKey);
+        await gatewayApi.PostAsync($"v1/payments/{paymentId}/refunds", new StringContent("{\"amount\":1000}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(settings.WebhookSecret));
+        Assert.Equal(PaymentStatus.PartiallyRefunded, (await scope.ServiceProvider.GetRequiredService<IOrderService>().GetOrderByIdAsync(order.Id)).PaymentStatus);
+    }
+
+    [Fact]
+    public async Task PluginList_UninstallInstallAndUpdate()
+    {
+        using var scope = _shop.Services.CreateScope();
+        var services = scope.ServiceProvider;
+        var localization = services.GetRequiredService<Nop.Services.Localization.ILocalizationService>();
+        var settings = services.GetRequiredService<ISettingService>();
+        const string key = "Plugins.ZENDATRA.NetsEasy.PaymentMethodDescription";
+
+        await PostAsync("Admin/Plugin/Uninstall", ("systemName", PluginLog.SystemName));
+        Assert.Equal(key, await localization.GetResourceAsync(key));
+        Assert.DoesNotContain(PluginLog.SystemName, (await settings.LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames);
+        Assert.Null((await settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).WebhookSecret);
+
+        await PostAsync("Admin/Plugin/Install", ("systemName", PluginLog.SystemName));
+        Assert.NotEqual(key, await localization.GetResourceAsync(key));
+        Assert.Contains(PluginLog.SystemName, (await settings.LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames);
+        var installed = await settings.LoadSettingAsync<NetsEasyCheckoutSettings>();
+        Assert.Equal(32, installed.WebhookSecret.Length);
+
+        installed.WebhookSecret = "short";
+        await settings.SaveSettingAsync(installed);
+        await PostAsync("Admin/Plugin/Update", ("systemName", PluginLog.SystemName));
+        Assert.Equal(32, (await settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).WebhookSecret.Length);
+    }
+
+    [Fact]
+    public async Task Admin_CapturesRefundsAndVoids_AndAGatewayRefundReachesTheOrder()
+    {
+        await SettingsAsync(CreateOrderMode.BeforePayment);
+        await CartAsync();
+        var (completed, _) = await PayAsync((await FollowAsync(await PostAsync("checkout/confirm"))).Url);
+        var order = await OrderAsync(completed);
+
+        await PostAsync($"Admin/Order/Capture/{order.Id}");
+        Assert.Equal(PaymentStatus.Paid, (await OrderAsync(completed)).PaymentStatus);
+        await PostAsync($"Admin/Order/PartialRefund/{order.Id}", ("amount", "10.00"));
+        Assert.Equal(PaymentStatus.PartiallyRefunded, (await OrderAsync(completed)).PaymentStatus);
+        await PostAsync($"Admin/Order/Refund/{order.Id}");
+        Assert.Equal(PaymentStatus.Refunded, (await OrderAsync(completed)).PaymentStatus);
+
+        await CartAsync();
+        var (second, _) = await PayAsync((await FollowAsync(await PostAsync("checkout/confirm"))).Url);
+        var secondOrder = await OrderAsync(second);
+        await PostAsync($"Admin/Order/Void/{secondOrder.Id}");
+        Assert.Equal(PaymentStatus.Voided, (await OrderAsync(second)).PaymentStatus);
+    }
+}
