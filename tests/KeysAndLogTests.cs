@@ -1,5 +1,7 @@
 using System.Text;
 using MelveVo.Plugin.Payments.NetsEasyCheckout;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -50,11 +52,20 @@ public class KeysAndLogTests
         await Assert.ThrowsAsync<NetsEasyException>(() => scope.ServiceProvider.GetRequiredService<INetsEasyApiClient>()
             .GetPaymentAsync("5b0c1a6e3f2d4c8b9a7e6d5c4b3a2910", new NetsEasyCheckoutSettings { SecretKey = secret }));
 
+        await scope.ServiceProvider.GetRequiredService<INetsEasyApiClient>().CreatePaymentAsync(new NetsEasyCreatePaymentRequest
+        {
+            Order = new NetsEasyOrder { Amount = 100, Currency = "DKK", Items = NetsEasyOrderItemsBuilder.MakeSummaryItems("1", 100) },
+            Checkout = new NetsEasyCheckoutSection { ReturnUrl = "https://shop.test/return" },
+            Notifications = new NetsEasyNotifications { WebHooks = new() { new NetsEasyWebhook { EventName = "payment.charge.created", Url = "https://shop.test/hook", Authorization = "WebhookSecretValue42" } } }
+        }, new NetsEasyCheckoutSettings { SecretKey = secret });
+
         Assert.StartsWith(_host.FileRoot, log.GetLogFilePath());
         var text = Encoding.UTF8.GetString(await log.ReadAllBytesAsync());
         Assert.Contains("Nets Easy request: GET https://test.api.dibspayment.eu/v1/payments/5b0c1a6e3f2d4c8b9a7e6d5c4b3a2910", text);
         Assert.Contains("HTTP 404", text);
         Assert.DoesNotContain(secret, text);
+        Assert.DoesNotContain("WebhookSecretValue42", text);
+        Assert.Contains("\"authorization\":\"*****\"", text);
 
         log.ClearLogFile();
         Assert.Null(await log.ReadAllBytesAsync());

@@ -90,11 +90,11 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             try
             {
                 var root = JObject.Parse(json);
-                //Go find all webhook request headers and redact their values before logging. 
-                foreach (var header in root.SelectTokens("$..webHooks..requestHeaders..value").OfType<JObject>())
+                //Go find all webhook registrations and redact their authorization before logging.
+                foreach (var header in root.SelectTokens("$..webHooks[*]").OfType<JObject>())
                 {
-                    if (header["value"] != null)
-                        header["value"] = "*****";
+                    if (header["authorization"] != null)
+                        header["authorization"] = "*****";
                 }
 
                 return root.ToString(Formatting.None);
