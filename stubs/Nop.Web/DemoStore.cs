@@ -69,5 +69,12 @@ public static class DemoStore
             Body = "<p>Goods are shipped within three working days. You may return them within 14 days.</p>"
         });
         await settings.SaveSettingAsync(new OrderSettings { TermsOfServiceOnOrderConfirmPage = true });
+
+        // the platform's own texts that the plug-in shows
+        await services.GetRequiredService<Nop.Services.Localization.ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.Plugins.Saved"] = "The plug-in settings have been saved.",
+            ["ShoppingCart.CannotLoadProduct"] = "A product in the cart cannot be loaded."
+        });
     }
 }
