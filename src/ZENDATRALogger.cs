@@ -60,8 +60,9 @@ public class ZENDATRALogger
         _fileLock.Wait();
         try
         {
-            if (File.Exists(GetLogFilePath()))
-                File.Delete(GetLogFilePath());
+            var path = GetLogFilePath();
+            if (File.Exists(path))
+                File.Delete(path);
         }
         finally
         {

@@ -10,8 +10,8 @@ namespace NetsEasyCheckout.Tests;
 public class SettingsPageTests
 {
     private const string Page = "Admin/NetsEasyCheckoutSettings/Configure";
-    private const string TestSecretKey = "test-secret-key-5f1a0c8e2b7d4e6f9a3c1b2d4e6f8a0c";
-    private const string TestCheckoutKey = "test-checkout-key-7c2e9a4b1d3f5e7a9c1b3d5f7a9c1e3b";
+    private const string TestSecretKey = ShopHost.TestSecretKey;
+    private const string TestCheckoutKey = ShopHost.TestCheckoutKey;
     private readonly ShopHost _shop;
 
     public SettingsPageTests(ShopHost shop) => _shop = shop;
@@ -66,7 +66,8 @@ public class SettingsPageTests
 
         Assert.Equal(0m, (await Settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).AdditionalFee);
         Assert.Equal(5m, (await Settings.LoadSettingAsync<NetsEasyCheckoutSettings>(1)).AdditionalFee);
-        var localization = _shop.Services.CreateScope().ServiceProvider.GetRequiredService<Nop.Services.Localization.ILocalizationService>();
+        using var scope = _shop.Services.CreateScope();
+        var localization = scope.ServiceProvider.GetRequiredService<Nop.Services.Localization.ILocalizationService>();
         Assert.Equal("Sie zahlen bei Nets Easy", await localization.GetLocalizedSettingAsync(new NetsEasyCheckoutSettings(), x => x.RedirectionTip, 1, 0, false, false));
 
         await _shop.Client.PostAsync("cart/add/1", null);
@@ -91,8 +92,12 @@ public class SettingsPageTests
         Assert.DoesNotContain(await TextAsync("NetsEasyCheckout.Keys"), clean);
     }
 
-    private async Task<string> TextAsync(string key) => System.Net.WebUtility.HtmlEncode(await _shop.Services.CreateScope().ServiceProvider
-        .GetRequiredService<Nop.Services.Localization.ILocalizationService>().GetResourceAsync(key));
+    private async Task<string> TextAsync(string key)
+    {
+        using var scope = _shop.Services.CreateScope();
+        return System.Net.WebUtility.HtmlEncode(await scope.ServiceProvider
+            .GetRequiredService<Nop.Services.Localization.ILocalizationService>().GetResourceAsync(key));
+    }
 
     [Fact]
     public async Task RegenerateWebhookSecret_SavesANewSecret()

@@ -14,6 +14,10 @@ namespace NetsEasyCheckout.Tests;
 /// </summary>
 public sealed class ShopHost : IAsyncLifetime
 {
+    /// <summary>The test merchant's keys of stubs/Nop.Web/appsettings.json.</summary>
+    public const string TestSecretKey = "test-secret-key-5f1a0c8e2b7d4e6f9a3c1b2d4e6f8a0c";
+    public const string TestCheckoutKey = "test-checkout-key-7c2e9a4b1d3f5e7a9c1b3d5f7a9c1e3b";
+
     public string FileRoot { get; } = Directory.CreateTempSubdirectory("netseasy-shop").FullName;
 
     public WebApplication App { get; private set; }

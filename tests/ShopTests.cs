@@ -14,7 +14,7 @@ namespace NetsEasyCheckout.Tests;
 [Collection("shop")]
 public class ShopTests
 {
-    private const string TestSecretKey = "test-secret-key-5f1a0c8e2b7d4e6f9a3c1b2d4e6f8a0c";
+    private const string TestSecretKey = ShopHost.TestSecretKey;
     private readonly ShopHost _shop;
 
     public ShopTests(ShopHost shop) => _shop = shop;
@@ -25,7 +25,7 @@ public class ShopTests
         var service = _shop.Services.GetRequiredService<ISettingService>();
         var settings = await service.LoadSettingAsync<NetsEasyCheckoutSettings>();
         (settings.CreateOrderMode, settings.IntegrationType, settings.TransactMode) = (mode, type, transact);
-        (settings.SecretKey, settings.CheckoutKey, settings.SkipPaymentInfo) = (TestSecretKey, "test-checkout-key-7c2e9a4b1d3f5e7a9c1b3d5f7a9c1e3b", false);
+        (settings.SecretKey, settings.CheckoutKey, settings.SkipPaymentInfo) = (TestSecretKey, ShopHost.TestCheckoutKey, false);
         more?.Invoke(settings);
         await service.SaveSettingAsync(settings);
         return settings;
@@ -100,7 +100,7 @@ public class ShopTests
         var (embeddedPage, body) = await FollowAsync(await PostAsync("checkout/confirm"));
         Assert.Contains("IPayment/MelveVoNetsEasyEmbedded/", embeddedPage);
         var paymentId = System.Text.RegularExpressions.Regex.Match(body, "paymentId: \"([0-9a-f]{32})\"").Groups[1].Value;
-        Assert.Contains("test-checkout-key-7c2e9a4b1d3f5e7a9c1b3d5f7a9c1e3b", body);
+        Assert.Contains(ShopHost.TestCheckoutKey, body);
         Assert.Contains(new Uri(_shop.HostedPageBase).GetLeftPart(UriPartial.Authority) + "/v1/checkout.js", body);
 
         var (completed, _) = await PayAsync(_shop.HostedPageBase + paymentId);
