@@ -116,19 +116,4 @@ public class LicenceTests
 
         Assert.Equal(new[] { LicenseStatus.Unregistered, LicenseStatus.TrialExpired, LicenseStatus.TrialExpired }, statuses);
     }
-
-    [Fact]
-    public async Task SystemWarnings_GetTheLicenceMessage()
-    {
-        await InstallLocaleResources.InstallAsync();
-        using var scope = await _host.ScopeAsync(new NetsEasyCheckoutSettings());
-        var systemWarnings = new SystemWarningCreatedEvent();
-
-        await scope.ServiceProvider.GetRequiredService<IEventPublisher>().PublishAsync(systemWarnings);
-
-        var warning = Assert.Single(systemWarnings.SystemWarnings);
-        Assert.Equal(SystemWarningLevel.CopyrightRemovalKey, warning.Level);
-        Assert.Equal(PluginLog.SystemName + ": " + await scope.ServiceProvider.GetRequiredService<TestDataPlugin>().GetMessageAboutLicenceAsync(), warning.Text);
-        Assert.Contains("trial period", warning.Text);
-    }
 }

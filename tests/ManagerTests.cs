@@ -221,6 +221,7 @@ public class ManagerTests
         Assert.Contains("exceeds the refundable amount", tooMuch.Errors.Single());
 
         order.RefundedAmount = 0.01m;
+        await Get<IOrderService>(scope).UpdateOrderAsync(order);
         var nearlyAll = await manager.RefundAsync(new RefundPaymentRequest { Order = order, IsPartialRefund = true, AmountToRefund = 299.99m });
         Assert.Empty(nearlyAll.Errors);
         Assert.Equal(PaymentStatus.Refunded, nearlyAll.NewPaymentStatus);

@@ -131,11 +131,12 @@ public sealed class PluginHost : IAsyncLifetime
             CustomerId = customer.Id, StoreId = Store.Id, ProductId = (product ?? Product).Id, Quantity = quantity
         }).GetAwaiter().GetResult();
 
-    /// <summary>Pays (or cancels) on the gateway's payment page the way a customer's browser does; returns where the customer is sent.</summary>
-    public static async Task<string> PayAsync(string pageUrl, string action = "pay")
+    /// <summary>Pays with a card (or cancels) on the gateway's payment page the way a customer's browser does; returns where the customer is sent.</summary>
+    public static async Task<string> PayAsync(string pageUrl, string action = "pay", string cardNumber = "4925 0000 0000 0004")
     {
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        var response = await browser.PostAsync(pageUrl + "/" + action, null);
+        var response = await browser.PostAsync(pageUrl + "/" + action,
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["cardNumber"] = cardNumber, ["expiry"] = "1230" }));
         return response.Headers.Location?.ToString();
     }
 

@@ -52,6 +52,7 @@ public class SettingsPageTests
         Assert.Contains("IPayment/FromNetsEasyWebhook", page);
         Assert.Contains("id=\"api-mode\">Test", page);
         Assert.Contains("id=\"licence-status\">Unregistered", page);
+        Assert.Contains(">Hosted payment page</option>", page);
         Assert.Contains("notification warning", page);
         Assert.DoesNotContain("_OverrideForStore", page);
 

@@ -84,11 +84,12 @@ public class ShopTests
         Assert.EndsWith("language=en-US", hostedPage);
         Assert.Equal(hostedPage, (await BrowseAsync(redirectHandler)).Url);
 
-        await PluginHost.PayAsync(hostedPage.Split('?')[0]);
+        await PluginHost.PayAsync(hostedPage.Split('?')[0], cardNumber: "5500 0000 0000 0004");
         var (completed, body) = await BrowseAsync(redirectHandler);
         Assert.Contains("/checkout/completed/", completed);
         Assert.Contains("Authorized", body);
-        Assert.Equal(hostedPage.Split('?')[0].Split('/').Last(), (await OrderAsync(completed)).AuthorizationTransactionId);
+        var order = await OrderAsync(completed);
+        Assert.Equal((hostedPage.Split('?')[0].Split('/').Last(), "MasterCard"), (order.AuthorizationTransactionId, order.AuthorizationTransactionCode));
     }
 
     [Fact]
@@ -236,6 +237,7 @@ public class ShopTests
 
         await PostAsync("Admin/Plugin/Uninstall", ("systemName", PluginLog.SystemName));
         Assert.Equal(key, await localization.GetResourceAsync(key));
+        Assert.DoesNotContain(PluginLog.SystemName + ":", (await BrowseAsync("Admin/System/Warnings")).Body);
         Assert.DoesNotContain(PluginLog.SystemName, (await settings.LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames);
         Assert.Null((await settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).WebhookSecret);
 

@@ -5,8 +5,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Nop.Core.Infrastructure;
-using Nop.Services.Events;
-using Nop.Web.Areas.Admin.Models.Common;
 
 namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Infrastructure;
 
@@ -24,7 +22,6 @@ public class PluginNopStartup : INopStartup
         services.AddScoped<INetsEasyApiClient, NetsEasyApiClient>();
         services.TryAddSingleton(TimeProvider.System);
         services.AddScoped<TestDataPlugin>();
-        services.AddScoped<IConsumer<SystemWarningCreatedEvent>, SystemWarningCreatedEventConsumer>();
         services.AddScoped<INetsEasyPaymentManager, NetsEasyPaymentManager>();
         services.Configure<MvcOptions>(options => options.Filters.Add<NetsEasyEmbeddedReturnFilter>());
     }

@@ -1,6 +1,6 @@
 // Stand-in of the Nets Easy payment gateway: the REST API v1 calls the plug-in makes (create, get, charge,
 // refund a charge, refund a payment, cancel, reference information) with payments kept in memory, and the
-// hosted payment page where a customer pays or cancels. Merchants (a test and a live one) come from the
+// hosted payment page where a customer pays with the card details typed in, or cancels. Merchants (a test and a live one) come from the
 // configuration; a request for a host that starts with "test." is a test-environment call.
 using System.Collections.Concurrent;
 using System.Net;
@@ -38,6 +38,9 @@ public class Payment
     public DateTime ExpiresAt { get; init; }
     public DateTime? Terminated { get; set; }
     public long Reserved { get; set; }
+    public string MaskedPan { get; set; }
+    public string ExpiryDate { get; set; }
+    public string CardBrand { get; set; }
     public long Cancelled { get; set; }
     public List<Charge> Charges { get; } = new();
     public List<JsonObject> Refunds { get; } = new();
@@ -214,29 +217,44 @@ public static class GatewayStandIn
             })();
             """, "text/javascript"));
 
-        // The hosted payment page (also the page an embedded payment is paid at).
-        app.MapGet("/hpp/{paymentId}", (string paymentId, string language) =>
+        // The hosted payment page (also the page an embedded payment is paid at): the payer types a card number and
+        // its expiry; a malformed one is refused on the page and nothing is paid.
+        IResult Page(Payment payment, string language, string message = null)
         {
-            if (!Payments.TryGetValue(paymentId, out var payment))
-                return Results.NotFound();
             var state = payment.Terminated.HasValue ? "cancelled" : payment.Reserved > 0 ? "paid" : "open";
             var html = $"<!DOCTYPE html><html lang=\"{WebUtility.HtmlEncode(language ?? "en")}\"><head><title>Nets Easy stand-in</title></head><body>"
                 + $"<h1>Nets Easy stand-in: payment</h1><p>Payment <span id=\"paymentId\">{payment.Id}</span> of <b id=\"amount\">{payment.Amount / 100m:0.00} {payment.Currency}</b>, "
                 + $"reference {WebUtility.HtmlEncode(payment.Reference)}, language {WebUtility.HtmlEncode(language ?? "")}: <span id=\"state\">{state}</span></p>"
-                + (state == "open" ? $"<form method=\"post\" action=\"/hpp/{payment.Id}/pay\"><button id=\"pay\">Pay</button></form><form method=\"post\" action=\"/hpp/{payment.Id}/cancel\"><button id=\"cancel\">Cancel</button></form>" : "")
+                + (message == null ? "" : $"<p id=\"error\">{WebUtility.HtmlEncode(message)}</p>")
+                + (state == "open" ? $"<form method=\"post\" action=\"/hpp/{payment.Id}/pay?language={WebUtility.UrlEncode(language ?? "")}\">"
+                    + "<label>Card number <input id=\"cardNumber\" name=\"cardNumber\" autocomplete=\"cc-number\"></label> "
+                    + "<label>Expiry (MMYY) <input id=\"expiry\" name=\"expiry\" autocomplete=\"cc-exp\"></label> "
+                    + $"<button id=\"pay\">Pay</button></form><form method=\"post\" action=\"/hpp/{payment.Id}/cancel\"><button id=\"cancel\">Cancel</button></form>" : "")
                 + "</body></html>";
-            return Results.Content(html, "text/html");
-        });
+            return Results.Content(html, "text/html", statusCode: message == null ? 200 : 400);
+        }
 
-        app.MapPost("/hpp/{paymentId}/pay", (string paymentId) =>
+        app.MapGet("/hpp/{paymentId}", (string paymentId, string language) =>
+            Payments.TryGetValue(paymentId, out var payment) ? Page(payment, language) : Results.NotFound());
+
+        app.MapPost("/hpp/{paymentId}/pay", async (HttpContext context, string paymentId, string language) =>
         {
             if (!Payments.TryGetValue(paymentId, out var payment))
                 return Results.NotFound();
+            var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
+            var number = form?["cardNumber"].ToString().Replace(" ", "") ?? "";
+            var expiry = form?["expiry"].ToString().Replace("/", "").Trim() ?? "";
+            if (number.Length is < 12 or > 19 || !number.All(char.IsAsciiDigit)
+                || expiry.Length != 4 || !expiry.All(char.IsAsciiDigit) || int.Parse(expiry[..2]) is < 1 or > 12)
+                return Page(payment, language, "The card was refused: enter a card number of 12 to 19 digits and its expiry as MMYY.");
             lock (Lock)
             {
                 if (payment.Reserved == 0 && !payment.Terminated.HasValue)
                 {
                     payment.Reserved = payment.Amount;
+                    payment.MaskedPan = number[..6] + new string('*', number.Length - 10) + number[^4..];
+                    payment.ExpiryDate = expiry;
+                    payment.CardBrand = number[0] switch { '4' => "Visa", '5' => "MasterCard", _ => "Card" };
                     if (payment.ChargeOnPay)
                         payment.Charges.Add(new Charge { Amount = payment.Amount });
                 }
@@ -306,8 +324,8 @@ public static class GatewayStandIn
         if (payment.Reserved > 0)
             json["paymentDetails"] = new JsonObject
             {
-                ["paymentType"] = "CARD", ["paymentMethod"] = "Visa",
-                ["cardDetails"] = new JsonObject { ["maskedPan"] = "492500******0004", ["expiryDate"] = "1230" }
+                ["paymentType"] = "CARD", ["paymentMethod"] = payment.CardBrand,
+                ["cardDetails"] = new JsonObject { ["maskedPan"] = payment.MaskedPan, ["expiryDate"] = payment.ExpiryDate }
             };
         return json;
     }

@@ -54,7 +54,6 @@ public static class ShopApp
             mvc.AddApplicationPart(pluginAssembly);
         builder.Services.AddDistributedMemoryCache();
         builder.Services.AddSession(o => o.Cookie.IsEssential = true);
-        builder.Services.AddSingleton<PluginRegistry>();
 
         var app = builder.Build();
         engine.ServiceProvider = app.Services;
@@ -250,30 +249,4 @@ public sealed class GatewayStandInHost : IHostedLifecycleService
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
     public Task StoppingAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-}
-
-/// <summary>The platform's record of installed plug-ins (system name -> installed version), kept while the shop runs.</summary>
-public class PluginRegistry
-{
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _installed = new(StringComparer.OrdinalIgnoreCase);
-
-    public string InstalledVersion(BasePlugin plugin) => _installed.GetValueOrDefault(plugin.PluginDescriptor?.SystemName ?? "");
-
-    public async Task InstallAsync(BasePlugin plugin)
-    {
-        await plugin.InstallAsync();
-        _installed[plugin.PluginDescriptor.SystemName] = plugin.PluginDescriptor.Version;
-    }
-
-    public async Task UpdateAsync(BasePlugin plugin)
-    {
-        await plugin.UpdateAsync(InstalledVersion(plugin), plugin.PluginDescriptor.Version);
-        _installed[plugin.PluginDescriptor.SystemName] = plugin.PluginDescriptor.Version;
-    }
-
-    public async Task UninstallAsync(BasePlugin plugin)
-    {
-        await plugin.UninstallAsync();
-        _installed.TryRemove(plugin.PluginDescriptor.SystemName, out _);
-    }
 }

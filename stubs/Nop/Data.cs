@@ -1,11 +1,13 @@
-// Stand-in of the platform's data access: one in-memory list per entity type behind IRepository<T>.
+// Stand-in of the platform's data access: one in-memory list per entity type behind IRepository<T>; as a database
+// does, it hands out copies of its rows and stores copies of what it is given.
+using System.Reflection;
 using Nop.Core;
 
 namespace Nop.Data;
 
 public interface IRepository<TEntity> where TEntity : BaseEntity
 {
-    /// <summary>The rows, for LINQ queries (a snapshot of the list).</summary>
+    /// <summary>The rows, for LINQ queries (copies, as read from a database).</summary>
     IQueryable<TEntity> Table { get; }
 
     Task<TEntity> GetByIdAsync(int? id);
@@ -25,19 +27,24 @@ public class InMemoryRepository<TEntity> : IRepository<TEntity> where TEntity : 
     private readonly object _lock = new();
     private int _lastId;
 
+    private static readonly MethodInfo _memberwiseClone =
+        typeof(object).GetMethod(nameof(MemberwiseClone), BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    private static TEntity Copy(TEntity entity) => entity == null ? null : (TEntity)_memberwiseClone.Invoke(entity, null);
+
     public IQueryable<TEntity> Table
     {
         get
         {
             lock (_lock)
-                return _rows.ToList().AsQueryable();
+                return _rows.Select(Copy).ToList().AsQueryable();
         }
     }
 
     public Task<TEntity> GetByIdAsync(int? id)
     {
         lock (_lock)
-            return Task.FromResult(id is > 0 ? _rows.FirstOrDefault(e => e.Id == id) : null);
+            return Task.FromResult(id is > 0 ? Copy(_rows.FirstOrDefault(e => e.Id == id)) : null);
     }
 
     public Task InsertAsync(TEntity entity, bool publishEvent = true)
@@ -51,7 +58,7 @@ public class InMemoryRepository<TEntity> : IRepository<TEntity> where TEntity : 
                 throw new InvalidOperationException($"{typeof(TEntity).Name} {entity.Id} exists already.");
             else
                 _lastId = Math.Max(_lastId, entity.Id);
-            _rows.Add(entity);
+            _rows.Add(Copy(entity));
         }
 
         return Task.CompletedTask;
@@ -65,7 +72,7 @@ public class InMemoryRepository<TEntity> : IRepository<TEntity> where TEntity : 
             var index = _rows.FindIndex(e => e.Id == entity.Id);
             if (index < 0)
                 throw new InvalidOperationException($"{typeof(TEntity).Name} {entity.Id} does not exist.");
-            _rows[index] = entity;
+            _rows[index] = Copy(entity);
         }
 
         return Task.CompletedTask;

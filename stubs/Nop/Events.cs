@@ -1,6 +1,7 @@
-// Stand-in of the platform's events: consumers registered in dependency injection get each published event;
-// plus the system-warning event of the admin area that plug-ins may add warnings to.
+// Stand-in of the platform's events: consumers registered in dependency injection get each published event while
+// their plug-in is installed; plus the system-warning event of the admin area that plug-ins may add warnings to.
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Services.Plugins;
 
 namespace Nop.Services.Events
 {
@@ -22,8 +23,10 @@ namespace Nop.Services.Events
 
         public async Task PublishAsync<TEvent>(TEvent @event)
         {
+            var plugins = _serviceProvider.GetService<PluginRegistry>();
             foreach (var consumer in _serviceProvider.GetServices<IConsumer<TEvent>>())
-                await consumer.HandleEventAsync(@event);
+                if (plugins?.IsInstalled(consumer.GetType()) != false)
+                    await consumer.HandleEventAsync(@event);
         }
     }
 }

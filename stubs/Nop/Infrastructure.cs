@@ -1,5 +1,5 @@
-// Stand-in of the platform's engine: it registers the platform's services, runs the startup class of
-// every loaded plug-in assembly (INopStartup, in Order) and resolves services for code that is not
+// Stand-in of the platform's engine: it registers the platform's services and the event consumers, runs the startup
+// class of every loaded plug-in assembly (INopStartup, in Order) and resolves services for code that is not
 // created through dependency injection.
 using System.Reflection;
 using System.Text.Json;
@@ -97,15 +97,27 @@ public class NopEngine
             });
 
         // Plug-ins: the descriptor read from the plugin.json beside the assembly; payment methods registered as such.
+        var registry = new PluginRegistry();
+        services.AddSingleton(registry);
         foreach (var pluginType in types.Where(t => typeof(BasePlugin).IsAssignableFrom(t)))
         {
             var descriptorFile = Path.Combine(Path.GetDirectoryName(pluginType.Assembly.Location)!, "plugin.json");
             if (File.Exists(descriptorFile))
-                BasePlugin.SetPluginDescriptor(pluginType, JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(descriptorFile)));
+            {
+                var descriptor = JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(descriptorFile));
+                BasePlugin.SetPluginDescriptor(pluginType, descriptor);
+                registry.Load(pluginType, descriptor);
+            }
+
             services.AddScoped(pluginType);
             if (typeof(IPaymentMethod).IsAssignableFrom(pluginType))
                 services.AddScoped(typeof(IPaymentMethod), sp => sp.GetRequiredService(pluginType));
         }
+
+        // Event consumers, found as the platform finds them.
+        foreach (var consumerType in types)
+            foreach (var consumer in consumerType.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                services.AddScoped(consumer, consumerType);
 
         _startups = types.Where(t => typeof(INopStartup).IsAssignableFrom(t))
             .Select(t => (INopStartup)Activator.CreateInstance(t)).OrderBy(s => s.Order).ToList();

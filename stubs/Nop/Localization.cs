@@ -78,11 +78,6 @@ public class LocalizationService : ILocalizationService
             ? member.Member.Name
             : throw new ArgumentException($"Expression '{keySelector}' does not name a property.", nameof(keySelector));
 
-    /// <summary>All texts of one language (key -> text).</summary>
-    public IDictionary<string, string> GetAllResources(int languageId) =>
-        _resources.Table.Where(r => r.LanguageId == languageId)
-            .ToDictionary(r => r.ResourceName, r => r.ResourceValue, StringComparer.OrdinalIgnoreCase);
-
     public async Task<string> GetResourceAsync(string resourceKey)
     {
         if (string.IsNullOrEmpty(resourceKey))
@@ -179,11 +174,6 @@ public class LocalizationService : ILocalizationService
     public Task SaveLocalizedSettingAsync<TSettings>(TSettings settings, Expression<Func<TSettings, string>> keySelector,
         int languageId, string value) where TSettings : ISettings, new() =>
         SaveLocalizedValueAsync(SettingKeyGroup, 0, SettingService.GetKey(typeof(TSettings), MemberName(keySelector)), languageId, value);
-
-    /// <summary>Saves an entity's property value for one language (an empty value deletes it).</summary>
-    public Task SaveLocalizedValueAsync<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector, string value, int languageId)
-        where TEntity : BaseEntity =>
-        SaveLocalizedValueAsync(typeof(TEntity).Name, entity.Id, MemberName(keySelector), languageId, value);
 
     public async Task<TProp> GetLocalizedAsync<TEntity, TProp>(TEntity entity, Expression<Func<TEntity, TProp>> keySelector, int? languageId = null)
         where TEntity : BaseEntity

@@ -398,8 +398,6 @@ namespace Nop.Services.Orders
         /// <summary>Keeps the payment request of the checkout in the session (null removes it).</summary>
         Task SetProcessPaymentRequestAsync(ProcessPaymentRequest processPaymentRequest, bool useNewOrderGuid = false);
 
-        Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync();
-
         Task<bool> IsPaymentWorkflowRequiredAsync(IList<ShoppingCartItem> cart, bool? useRewardPoints = null);
 
         Task<bool> ValidateMinOrderSubtotalAmountAsync(IList<ShoppingCartItem> cart);
@@ -449,7 +447,6 @@ namespace Nop.Services.Orders
         private readonly IOrderTotalCalculationService _orderTotalCalculationService;
         private readonly IPaymentPluginManager _paymentPluginManager;
         private readonly OrderSettings _orderSettings;
-        private ProcessPaymentRequest _processPaymentRequest;
 
         public OrderProcessingService(IHttpContextAccessor httpContextAccessor, IWorkContext workContext,
             IRepository<Customer> customers, IRepository<ShoppingCartItem> cartItems, IOrderService orderService,
@@ -556,7 +553,6 @@ namespace Nop.Services.Orders
         {
             if (processPaymentRequest != null && useNewOrderGuid)
                 processPaymentRequest.OrderGuid = Guid.NewGuid();
-            _processPaymentRequest = processPaymentRequest;
 
             var session = Session;
             if (session == null)
@@ -566,16 +562,6 @@ namespace Nop.Services.Orders
                 session.Remove(ProcessPaymentRequestSessionKey);
             else
                 session.SetString(ProcessPaymentRequestSessionKey, JsonSerializer.Serialize(processPaymentRequest));
-        }
-
-        public async Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync()
-        {
-            var session = Session;
-            if (session == null)
-                return _processPaymentRequest;
-            await session.LoadAsync();
-            var json = session.GetString(ProcessPaymentRequestSessionKey);
-            return string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize<ProcessPaymentRequest>(json);
         }
 
         public async Task<bool> IsPaymentWorkflowRequiredAsync(IList<ShoppingCartItem> cart, bool? useRewardPoints = null) =>

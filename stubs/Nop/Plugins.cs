@@ -41,3 +41,38 @@ public abstract class BasePlugin
 
     public virtual Task UpdateAsync(string currentVersion, string targetVersion) => Task.CompletedTask;
 }
+
+/// <summary>
+/// The platform's record of the loaded plug-ins (assembly -> system name, made by the engine) and of the installed ones
+/// (system name -> installed version), kept while the shop runs.
+/// </summary>
+public class PluginRegistry
+{
+    private readonly ConcurrentDictionary<string, string> _installed = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<System.Reflection.Assembly, string> _loaded = new();
+
+    public void Load(Type pluginType, PluginDescriptor descriptor) => _loaded[pluginType.Assembly] = descriptor.SystemName;
+
+    /// <summary>Whether code of this type runs: the platform's always, a plug-in's only while the plug-in is installed.</summary>
+    public bool IsInstalled(Type type) => !_loaded.TryGetValue(type.Assembly, out var systemName) || _installed.ContainsKey(systemName);
+
+    public string InstalledVersion(BasePlugin plugin) => _installed.GetValueOrDefault(plugin.PluginDescriptor?.SystemName ?? "");
+
+    public async Task InstallAsync(BasePlugin plugin)
+    {
+        await plugin.InstallAsync();
+        _installed[plugin.PluginDescriptor.SystemName] = plugin.PluginDescriptor.Version;
+    }
+
+    public async Task UpdateAsync(BasePlugin plugin)
+    {
+        await plugin.UpdateAsync(InstalledVersion(plugin), plugin.PluginDescriptor.Version);
+        _installed[plugin.PluginDescriptor.SystemName] = plugin.PluginDescriptor.Version;
+    }
+
+    public async Task UninstallAsync(BasePlugin plugin)
+    {
+        await plugin.UninstallAsync();
+        _installed.TryRemove(plugin.PluginDescriptor.SystemName, out _);
+    }
+}

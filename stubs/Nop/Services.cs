@@ -6,17 +6,30 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Topics;
+using Nop.Core.Infrastructure;
 using Nop.Data;
+using Nop.Services.Localization;
 
 namespace Nop.Services
 {
     public static class EnumExtensions
     {
-        /// <summary>The enum's values as a select list (value = number, text = name), the given value selected.</summary>
-        public static Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true) where TEnum : struct, Enum
+        /// <summary>
+        /// The enum's values as a select list (value = number, text = the localized text "Enums.{type}.{value}", or the
+        /// value's name where there is none), the given value selected.
+        /// </summary>
+        public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true) where TEnum : struct, Enum
         {
-            var items = Enum.GetValues<TEnum>().Select(v => new { ID = Convert.ToInt32(v), Name = v.ToString() }).ToList();
-            return Task.FromResult(new SelectList(items, "ID", "Name", markCurrentAsSelected ? Convert.ToInt32(enumObj) : null));
+            var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
+            var items = new List<object>();
+            foreach (var value in Enum.GetValues<TEnum>())
+            {
+                var key = $"Enums.{typeof(TEnum).FullName}.{value}";
+                var text = await localizationService.GetResourceAsync(key);
+                items.Add(new { ID = Convert.ToInt32(value), Name = text == key ? value.ToString() : text });
+            }
+
+            return new SelectList(items, "ID", "Name", markCurrentAsSelected ? Convert.ToInt32(enumObj) : null);
         }
     }
 }
