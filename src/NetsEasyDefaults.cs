@@ -317,11 +317,6 @@ public static class NetsEasyDefaults
     public static string CaptureInProgressCacheKey => "NetsEasy.Capture.InProgress.{0}";
 
     /// <summary>
-    /// Gets the cache key marking a void in progress.
-    /// </summary>
-    public static string VoidInProgressCacheKey => "NetsEasy.Void.InProgress.{0}";
-
-    /// <summary>
     /// Gets the key group of the customer attributes (the pending checkout).
     /// </summary>
     public static string CustomerAttributesKeyGroup => "Customer";

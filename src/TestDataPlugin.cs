@@ -48,7 +48,6 @@ public class TestDataPlugin
     private readonly INopFileProvider _fileProvider;
     private readonly ISettingService _settingService;
     private readonly IStoreContext _storeContext;
-    private readonly TimeProvider _timeProvider;
     private readonly List<string> _errors = new();
     private readonly StringBuilder _debug = new();
     private DateTimeOffset? _trialStart;
@@ -61,15 +60,13 @@ public class TestDataPlugin
         ILocalizationService localizationService,
         INopFileProvider fileProvider,
         ISettingService settingService,
-        IStoreContext storeContext,
-        TimeProvider timeProvider)
+        IStoreContext storeContext)
     {
         _httpClientFactory = httpClientFactory;
         _localizationService = localizationService;
         _fileProvider = fileProvider;
         _settingService = settingService;
         _storeContext = storeContext;
-        _timeProvider = timeProvider;
     }
 
     #endregion
@@ -94,7 +91,7 @@ public class TestDataPlugin
                 try
                 {
                     using var writer = new StreamWriter(new FileStream(path, FileMode.CreateNew, FileAccess.Write));
-                    _trialStart = _timeProvider.GetUtcNow();
+                    _trialStart = DateTimeOffset.UtcNow;
                     writer.Write(_trialStart.Value.ToString("O", CultureInfo.InvariantCulture));
                     return _trialStart.Value;
                 }
@@ -186,7 +183,7 @@ public class TestDataPlugin
     public Task<LicenseStatus> GetLicenseStatusAsync()
     {
         var start = GetTrialStart();
-        var now = _timeProvider.GetUtcNow();
+        var now = DateTimeOffset.UtcNow;
         var inTrial = start <= now && now < GetTrialEnd();
         return Task.FromResult(inTrial ? LicenseStatus.Unregistered : LicenseStatus.TrialExpired);
     }

@@ -64,6 +64,7 @@ public class SettingsPageTests
     {
         await SubmitAsync("save", more: new[] { ("RedirectionTip", "You pay at Nets Easy"), ("Locales[0].LanguageId", "1"), ("Locales[0].RedirectionTip", "Sie zahlen bei Nets Easy") });
         await SubmitAsync("save", query: "?storeScope=1", more: new[] { ("AdditionalFee", "5"), ("AdditionalFee_OverrideForStore", "true") });
+        Assert.Contains("validation-summary-errors", await SubmitAsync("save", query: "?storeScope=1", more: new[] { ("AdditionalFee", "abc"), ("AdditionalFee_OverrideForStore", "true") }));
 
         Assert.Equal(0m, (await Settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).AdditionalFee);
         Assert.Equal(5m, (await Settings.LoadSettingAsync<NetsEasyCheckoutSettings>(1)).AdditionalFee);
@@ -138,6 +139,26 @@ public class SettingsPageTests
         await SubmitAsync("save", more: ("showDebugInfo", "false"));
         await _shop.Client.GetAsync("Admin/NetsEasyCheckoutSettings/ClearLogFile");
         Assert.NotNull((await _shop.Client.GetAsync("Admin/NetsEasyCheckoutSettings/GetLogFile")).Headers.Location);
+    }
+
+    [Fact]
+    public async Task AnInstallation31DaysOld_ShowsTrialExpired_OnThePageAndThePaymentStep()
+    {
+        await OpenAsync();
+        var trialFile = Path.Combine(_shop.FileRoot, "App_Data", PluginLog.SystemName + ".trial");
+        var recorded = await File.ReadAllTextAsync(trialFile);
+        await File.WriteAllTextAsync(trialFile, DateTimeOffset.UtcNow.AddDays(-31).ToString("O"));
+        try
+        {
+            Assert.Contains("id=\"licence-status\">TrialExpired", await OpenAsync());
+            await _shop.Client.PostAsync("cart/add/1", null);
+            await _shop.Client.PostAsync("checkout", new FormUrlEncodedContent(new Dictionary<string, string> { ["paymentMethod"] = PluginLog.SystemName }));
+            Assert.Contains("The trial period ended on ", await OpenAsync("checkout/paymentinfo"));
+        }
+        finally
+        {
+            await File.WriteAllTextAsync(trialFile, recorded);
+        }
     }
 
     [Fact]

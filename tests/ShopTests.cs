@@ -5,6 +5,7 @@ using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
+using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Orders;
 
@@ -135,6 +136,29 @@ public class ShopTests
         Assert.Equal(_shop.BaseAddress + "checkout/paymentinfo?paymentId=" + started["paymentId"], back);
         var (completed, _) = await BrowseAsync(back);
         Assert.Equal(PaymentStatus.Authorized, (await OrderAsync(completed)).PaymentStatus);
+    }
+
+    [Fact]
+    public async Task OrderAfterPayment_Embedded_AnOlderAttemptPaidInAnotherTabCreatesItsOrder()
+    {
+        await SettingsAsync(CreateOrderMode.AfterPayment, NetsEasyIntegrationType.EmbeddedCheckout);
+        await CartAsync();
+        var older = (string)(await StartPaymentAsync())["paymentId"];
+        await CartAsync(2);
+        Assert.NotEqual(older, (string)(await StartPaymentAsync())["paymentId"]);
+
+        var notTheCustomers = "checkout/paymentinfo?paymentId=" + Guid.NewGuid().ToString("N");
+        Assert.Equal(_shop.BaseAddress + notTheCustomers, (await BrowseAsync(notTheCustomers)).Url);
+
+        var (completed, _) = await BrowseAsync(await PluginHost.PayAsync(_shop.HostedPageBase + older));
+        var order = await OrderAsync(completed);
+        using var gateway = new HttpClient { BaseAddress = new Uri(_shop.GatewayUrl) };
+        gateway.DefaultRequestHeaders.Host = "test.api.dibspayment.eu";
+        gateway.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", TestSecretKey);
+        var amount = (long)JsonNode.Parse(await gateway.GetStringAsync($"v1/payments/{older}"))!["payment"]!["orderDetails"]!["amount"];
+        using var scope = _shop.Services.CreateScope();
+        var paidAmount = await scope.ServiceProvider.GetRequiredService<IGenericAttributeService>().GetAttributeAsync<string>(order, NetsEasyDefaults.AmountMinorAttribute);
+        Assert.Equal((older, amount.ToString()), (order.AuthorizationTransactionId, paidAmount));
     }
 
     [Fact]

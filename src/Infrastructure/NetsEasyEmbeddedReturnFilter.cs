@@ -92,7 +92,7 @@ public class NetsEasyEmbeddedReturnFilter : IAsyncActionFilter
                 if (easyManager.IsCompletedForOrder(payment))
                 {
                     return new RedirectToRouteResult(NetsEasyDefaults.ReturnHandlerRoute,
-                        new { customerGuid = customer.CustomerGuid, orderGuid = pending.OrderGuid });
+                        new { customerGuid = customer.CustomerGuid, orderGuid = pending.OrderGuid, paymentId });
                 }
 
                 return null;

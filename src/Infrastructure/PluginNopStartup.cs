@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Infrastructure;
@@ -20,7 +19,6 @@ public class PluginNopStartup : INopStartup
     {
         services.AddScoped<ZENDATRALogger>();
         services.AddScoped<INetsEasyApiClient, NetsEasyApiClient>();
-        services.TryAddSingleton(TimeProvider.System);
         services.AddScoped<TestDataPlugin>();
         services.AddScoped<INetsEasyPaymentManager, NetsEasyPaymentManager>();
         services.Configure<MvcOptions>(options => options.Filters.Add<NetsEasyEmbeddedReturnFilter>());

@@ -33,7 +33,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             return result;
         }
 
-        var cacheKey = new CacheKey(string.Format(NetsEasyDefaults.VoidInProgressCacheKey, order.Id))
+        var cacheKey = new CacheKey(string.Format(NetsEasyDefaults.CaptureInProgressCacheKey, order.Id))
         {
             CacheTime = 1
         };

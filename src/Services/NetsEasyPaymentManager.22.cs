@@ -68,12 +68,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     }
 
     /// <summary>
-    /// True while a capture or a void of the order runs.
+    /// True while a capture or a void of the order runs (both take the capture lock).
     /// </summary>
     private async Task<bool> IsOrderProcessingBlockedAsync(Order order)
     {
-        return await IsCaptureLockedAsync(order)
-            || await _staticCacheManager.GetAsync(new CacheKey(string.Format(NetsEasyDefaults.VoidInProgressCacheKey, order.Id)), () => false);
+        return await IsCaptureLockedAsync(order);
     }
 
     #endregion
