@@ -23,7 +23,7 @@ public class ManagerTests
     private static readonly NetsEasyCheckoutSettings Gateway = new() { SecretKey = PluginHost.TestSecretKey };
 
     /// <summary>The order placed at checkout confirm (order before payment) with its payment created and paid.</summary>
-    private async Task<Order> PaidOrderAsync(IServiceScope scope, Customer customer, bool embedded = false)
+    private async Task<Order> PaidOrderAsync(IServiceScope scope, Customer customer)
     {
         var placed = await Get<IOrderProcessingService>(scope).PlaceOrderAsync(new ProcessPaymentRequest
         {
@@ -34,8 +34,7 @@ public class ManagerTests
         var manager = Get<INetsEasyPaymentManager>(scope);
         var created = await manager.CreatePaymentForOrderAsync(placed.PlacedOrder, customer, _host.Store,
             "https://shop.test/return", "https://shop.test/cancel", "https://shop.test/embedded");
-        Assert.Equal(embedded, created.HostedPaymentPageUrl == null);
-        await PluginHost.PayAsync(embedded ? _host.HostedPageBase + created.PaymentId : created.HostedPaymentPageUrl);
+        await PluginHost.PayAsync(created.HostedPaymentPageUrl);
 
         var order = await Get<IOrderService>(scope).GetOrderByIdAsync(placed.PlacedOrder.Id);
         Assert.Equal(created.PaymentId, order.AuthorizationTransactionId);
@@ -45,87 +44,6 @@ public class ManagerTests
 
     private static async Task<string> NotesAsync(IServiceScope scope, Order order) =>
         string.Join("\n", (await Get<IOrderService>(scope).GetOrderNotesByOrderIdAsync(order.Id)).Select(n => n.Note));
-
-    [Fact]
-    public async Task OrderBeforePayment_Hosted_IsAuthorizedCapturedAndRefunded()
-    {
-        var (scope, customer) = _host.CheckoutScope(PluginHost.Settings(CreateOrderMode.BeforePayment), 2);
-        using var _ = scope;
-        var order = await PaidOrderAsync(scope, customer);
-        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
-        Assert.Contains("has been reserved: 200.00 DKK", await NotesAsync(scope, order));
-
-        var processing = Get<IOrderProcessingService>(scope);
-        Assert.Empty(await processing.CaptureAsync(order));
-        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
-        var payment = await Get<INetsEasyApiClient>(scope).GetPaymentAsync(order.AuthorizationTransactionId, Gateway);
-        Assert.Equal((20000L, payment.FirstChargeId), (payment.Charged, order.CaptureTransactionId));
-
-        Assert.Empty(await processing.PartiallyRefundAsync(order, 50m));
-        Assert.Equal(PaymentStatus.PartiallyRefunded, order.PaymentStatus);
-        Assert.Empty(await processing.RefundAsync(order));
-        Assert.Equal(PaymentStatus.Refunded, order.PaymentStatus);
-        payment = await Get<INetsEasyApiClient>(scope).GetPaymentAsync(order.AuthorizationTransactionId, Gateway);
-        Assert.Equal(20000L, payment.Refunded);
-    }
-
-    [Fact]
-    public async Task OrderBeforePayment_Embedded_ChargedPaymentMarksThePaid()
-    {
-        var settings = PluginHost.Settings(CreateOrderMode.BeforePayment, NetsEasyIntegrationType.EmbeddedCheckout, TransactMode.AuthorizeAndCapture);
-        var (scope, customer) = _host.CheckoutScope(settings);
-        using var _ = scope;
-        var order = await PaidOrderAsync(scope, customer, embedded: true);
-        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
-        Assert.Equal("", await Get<INetsEasyPaymentManager>(scope).GetHostedPageUrlAsync(order));
-    }
-
-    [Fact]
-    public async Task Void_CancelsTheReservation()
-    {
-        var (scope, customer) = _host.CheckoutScope(PluginHost.Settings(CreateOrderMode.BeforePayment));
-        using var _ = scope;
-        var order = await PaidOrderAsync(scope, customer);
-        Assert.Empty(await Get<IOrderProcessingService>(scope).VoidAsync(order));
-        Assert.Equal(PaymentStatus.Voided, order.PaymentStatus);
-        Assert.Equal(10000L, (await Get<INetsEasyApiClient>(scope).GetPaymentAsync(order.AuthorizationTransactionId, Gateway)).Cancelled);
-    }
-
-    [Fact]
-    public async Task OrderAfterPayment_AttemptIsReusedRenewedAndTheOrderCreatedFromThePayment()
-    {
-        var (scope, customer) = _host.CheckoutScope(PluginHost.Settings(CreateOrderMode.AfterPayment));
-        using var _ = scope;
-        var manager = Get<INetsEasyPaymentManager>(scope);
-        async Task<NetsEasyStartPaymentResult> StartAsync() => await manager.StartCartPaymentAsync(customer, _host.Store,
-            await Get<IShoppingCartService>(scope).GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, _host.Store.Id),
-            guid => new NetsEasyCheckoutUrls("https://shop.test/return/" + guid, "https://shop.test/cancel", null));
-
-        var first = await StartAsync();
-        var again = await StartAsync();
-        Assert.True(again.Reused);
-        Assert.Equal(first.Attempt.PaymentId, again.Attempt.PaymentId);
-
-        _host.AddToCart(customer, 1);
-        var changed = await StartAsync();
-        Assert.False(changed.Reused);
-        Assert.NotEqual(first.Attempt.PaymentId, changed.Attempt.PaymentId);
-        Assert.Equal(20000L, changed.Attempt.AmountMinor);
-
-        await PluginHost.PayAsync(changed.Attempt.HostedPageUrl);
-        var completed = await StartAsync();
-        Assert.Equal(changed.Attempt.PaymentId, completed.CompletedPayment.PaymentId);
-
-        var (order, warnings) = await manager.CreateOrderForPendingCheckoutAsync(customer, _host.Store, completed.Pending, completed.CompletedPayment);
-        Assert.Empty(warnings);
-        Assert.Equal((changed.Attempt.PaymentId, completed.Pending.OrderGuid), (order.AuthorizationTransactionId, order.OrderGuid));
-        Assert.True(await manager.IsCreatedAfterPaymentAsync(order));
-        Assert.Null(await manager.GetPendingCheckoutAsync(customer, _host.Store.Id));
-        Assert.True(await manager.IsPaymentOfOrderAsync(order, first.Attempt.PaymentId));
-
-        await manager.CheckPaymentAsync(completed.CompletedPayment, order);
-        Assert.Equal(PaymentStatus.Authorized, (await Get<IOrderService>(scope).GetOrderByIdAsync(order.Id)).PaymentStatus);
-    }
 
     [Fact]
     public async Task PlaceOrderWithoutPayment_PlacesTheFreeOrder()
@@ -151,37 +69,10 @@ public class ManagerTests
         Assert.Equal((customer.Id, pending.OrderGuid), (found.Id, foundPending.OrderGuid));
 
         Assert.Null(await manager.GetPendingCheckoutAsync(customer, _host.Store.Id + 1));
-        var (other, _) = _host.CheckoutScope(PluginHost.Settings(CreateOrderMode.AfterPayment));
-        Assert.Null(await manager.GetPendingCheckoutAsync(Get<Nop.Core.IWorkContext>(other).GetCurrentCustomerAsync().Result, _host.Store.Id));
+        var (other, otherCustomer) = _host.CheckoutScope(PluginHost.Settings(CreateOrderMode.AfterPayment));
+        using var __ = other;
+        Assert.Null(await manager.GetPendingCheckoutAsync(otherCustomer, _host.Store.Id));
         Assert.Equal((null, null), await manager.FindPendingCheckoutByOrderGuidAsync(Guid.NewGuid()));
-    }
-
-    [Fact]
-    public async Task ChangesMadeAtTheGateway_ReachTheOrder()
-    {
-        var settings = PluginHost.Settings(CreateOrderMode.BeforePayment, transact: TransactMode.AuthorizeAndCapture);
-        var (scope, customer) = _host.CheckoutScope(settings);
-        using var _ = scope;
-        var manager = Get<INetsEasyPaymentManager>(scope);
-        var client = Get<INetsEasyApiClient>(scope);
-        var order = await PaidOrderAsync(scope, customer);
-        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
-
-        await client.RefundPaymentAsync(order.AuthorizationTransactionId, new NetsEasyRefundRequest { Amount = 2500 }, Gateway, "portal-1");
-        await manager.CheckPaymentAsync(await manager.GetPaymentAsync(order.AuthorizationTransactionId, order.StoreId), order);
-        order = await Get<IOrderService>(scope).GetOrderByIdAsync(order.Id);
-        Assert.Equal((PaymentStatus.PartiallyRefunded, 25m), (order.PaymentStatus, order.RefundedAmount));
-
-        await client.RefundPaymentAsync(order.AuthorizationTransactionId, new NetsEasyRefundRequest { Amount = 7500 }, Gateway, "portal-2");
-        await manager.CheckPaymentAsync(await manager.GetPaymentAsync(order.AuthorizationTransactionId, order.StoreId), order);
-        Assert.Equal(PaymentStatus.Refunded, (await Get<IOrderService>(scope).GetOrderByIdAsync(order.Id)).PaymentStatus);
-
-        var (authorizedScope, authorizedCustomer) = _host.CheckoutScope(PluginHost.Settings(CreateOrderMode.BeforePayment));
-        using var __ = authorizedScope;
-        var authorized = await PaidOrderAsync(authorizedScope, authorizedCustomer);
-        await client.CancelAsync(authorized.AuthorizationTransactionId, new NetsEasyCancelRequest { Amount = 10000 }, Gateway);
-        await manager.CheckPaymentAsync(await manager.GetPaymentAsync(authorized.AuthorizationTransactionId, authorized.StoreId), authorized);
-        Assert.Equal(PaymentStatus.Voided, (await Get<IOrderService>(authorizedScope).GetOrderByIdAsync(authorized.Id)).PaymentStatus);
     }
 
     [Fact]

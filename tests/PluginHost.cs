@@ -41,8 +41,6 @@ public sealed class PluginHost : IAsyncLifetime
 
     public string GatewayUrl { get; private set; }
 
-    public string HostedPageBase { get; private set; }
-
     public IServiceProvider Services { get; private set; }
 
     public async Task InitializeAsync()
@@ -56,7 +54,6 @@ public sealed class PluginHost : IAsyncLifetime
         await _gateway.StartAsync();
         var addresses = _gateway.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses;
         GatewayUrl = addresses.First(a => a.StartsWith("http://"));
-        HostedPageBase = addresses.First(a => a.StartsWith("https://")) + "/hpp/";
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
@@ -125,7 +122,7 @@ public sealed class PluginHost : IAsyncLifetime
         return (scope, customer);
     }
 
-    public void AddToCart(Customer customer, int quantity, Product product = null) =>
+    private void AddToCart(Customer customer, int quantity, Product product = null) =>
         Services.GetRequiredService<IRepository<ShoppingCartItem>>().InsertAsync(new ShoppingCartItem
         {
             CustomerId = customer.Id, StoreId = Store.Id, ProductId = (product ?? Product).Id, Quantity = quantity

@@ -1,5 +1,8 @@
 using MelveVo.Plugin.Payments.NetsEasyCheckout;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
+using MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Services.Configuration;
 
@@ -53,7 +56,7 @@ public class SettingsPageTests
         Assert.Contains("id=\"api-mode\">Test", page);
         Assert.Contains("id=\"licence-status\">Unregistered", page);
         Assert.Contains(">Hosted payment page</option>", page);
-        Assert.Contains("notification warning", page);
+        Assert.Contains(await TextAsync("NetsEasyCheckout.Fields.WebhookUrl.Warning"), page);
         Assert.DoesNotContain("_OverrideForStore", page);
 
         Assert.Contains("SecretKey_OverrideForStore", await OpenAsync(Page + "?storeScope=1"));
@@ -94,12 +97,7 @@ public class SettingsPageTests
         Assert.DoesNotContain(await TextAsync("NetsEasyCheckout.Keys"), clean);
     }
 
-    private async Task<string> TextAsync(string key)
-    {
-        using var scope = _shop.Services.CreateScope();
-        return System.Net.WebUtility.HtmlEncode(await scope.ServiceProvider
-            .GetRequiredService<Nop.Services.Localization.ILocalizationService>().GetResourceAsync(key));
-    }
+    private Task<string> TextAsync(string key) => _shop.TextAsync(key);
 
     [Fact]
     public async Task RegenerateWebhookSecret_SavesANewSecret()
@@ -116,25 +114,35 @@ public class SettingsPageTests
     public async Task TestConnection_KeyNotSet_Success_EnvironmentMismatch()
     {
         await SubmitAsync("save", secretKey: "");
-        Assert.Contains("notification error", await SubmitAsync("testconnection"));
+        Assert.Contains(await TextAsync("NetsEasyCheckout.APIKey.NotSet"), await SubmitAsync("testconnection"));
 
         await SubmitAsync("save");
-        Assert.Contains("notification success", await SubmitAsync("testconnection"));
+        Assert.Contains(await TextAsync("NetsEasyCheckout.Connection.Success"), await SubmitAsync("testconnection"));
 
         var settings = await Settings.LoadSettingAsync<NetsEasyCheckoutSettings>();
         settings.SecretKey = "test-secret-key-of-another-merchant";
         await Settings.SaveSettingAsync(settings);
-        Assert.Contains("notification error", await SubmitAsync("testconnection"));
+        Assert.Contains(await TextAsync("NetsEasyCheckout.Connection.EnvironmentMismatch"), await SubmitAsync("testconnection"));
         await SubmitAsync("save");
     }
 
     [Fact]
-    public async Task Log_IsWrittenWithDebugInfo_DownloadedAndCleared()
+    public async Task Log_IsWrittenWithDebugInfo_KeysAndWebhookSecretsMasked_DownloadedAndCleared()
     {
         await SubmitAsync("save", more: ("showDebugInfo", "true"));
         await SubmitAsync("testconnection");
-        var log = await _shop.Client.GetAsync("Admin/NetsEasyCheckoutSettings/GetLogFile");
-        Assert.Contains("Nets Easy request: GET https://test.api.dibspayment.eu/v1/payments/", await log.Content.ReadAsStringAsync());
+        using (var scope = _shop.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<INetsEasyApiClient>().CreatePaymentAsync(new NetsEasyCreatePaymentRequest
+            {
+                Order = new NetsEasyOrder { Amount = 100, Currency = "DKK", Items = NetsEasyOrderItemsBuilder.MakeSummaryItems("1", 100) },
+                Checkout = new NetsEasyCheckoutSection { ReturnUrl = "https://shop.test/return" },
+                Notifications = new NetsEasyNotifications { WebHooks = new() { new NetsEasyWebhook { EventName = "payment.charge.created", Url = "https://shop.test/hook", Authorization = "WebhookSecretValue42" } } }
+            }, await Settings.LoadSettingAsync<NetsEasyCheckoutSettings>());
+        var log = await (await _shop.Client.GetAsync("Admin/NetsEasyCheckoutSettings/GetLogFile")).Content.ReadAsStringAsync();
+        Assert.Contains("Nets Easy request: GET https://test.api.dibspayment.eu/v1/payments/", log);
+        Assert.DoesNotContain(TestSecretKey, log);
+        Assert.DoesNotContain("WebhookSecretValue42", log);
+        Assert.Contains("\"authorization\":\"*****\"", log);
 
         await SubmitAsync("save", more: ("showDebugInfo", "false"));
         await _shop.Client.GetAsync("Admin/NetsEasyCheckoutSettings/ClearLogFile");
@@ -164,7 +172,7 @@ public class SettingsPageTests
     [Fact]
     public async Task ExtendTrial_IsRefused_AndTheLicenceMessageIsASystemWarning()
     {
-        Assert.Contains("notification error", await OpenAsync("Admin/NetsEasyCheckoutSettings/ExtendTrial"));
+        Assert.Contains("The trial period of this store cannot be extended.", await OpenAsync("Admin/NetsEasyCheckoutSettings/ExtendTrial"));
         Assert.Contains(PluginLog.SystemName + ": ", await OpenAsync("Admin/System/Warnings"));
     }
 }

@@ -55,6 +55,13 @@ public sealed class ShopHost : IAsyncLifetime
         Client = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseAddress) };
     }
 
+    /// <summary>The shop's text of a resource key, HTML-encoded as its pages show it.</summary>
+    public async Task<string> TextAsync(string key)
+    {
+        using var scope = Services.CreateScope();
+        return WebUtility.HtmlEncode(await scope.ServiceProvider.GetRequiredService<Nop.Services.Localization.ILocalizationService>().GetResourceAsync(key));
+    }
+
     /// <summary>stubs/Nop.Web, found above the test binaries.</summary>
     private static string ShopFolder()
     {

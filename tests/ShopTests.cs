@@ -69,6 +69,27 @@ public class ShopTests
     private async Task<(string Url, string Body)> PayAsync(string gatewayPage, string action = "pay") =>
         await BrowseAsync(await PluginHost.PayAsync(gatewayPage.Split('?')[0], action));
 
+    /// <summary>The gateway's API as the merchant's own tools call it (a change made at the gateway).</summary>
+    private HttpClient GatewayApi()
+    {
+        var gateway = new HttpClient { BaseAddress = new Uri(_shop.GatewayUrl) };
+        gateway.DefaultRequestHeaders.Host = "test.api.dibspayment.eu";
+        gateway.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", TestSecretKey);
+        return gateway;
+    }
+
+    /// <summary>The gateway notifies the shop's webhook of an event of the payment.</summary>
+    private async Task<HttpStatusCode> NotifyAsync(string paymentId, string secret, string eventName = "payment.reservation.created.v2")
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "IPayment/FromNetsEasyWebhook")
+        {
+            Content = new StringContent($"{{\"id\":\"{Guid.NewGuid():N}\",\"event\":\"{eventName}\",\"data\":{{\"paymentId\":\"{paymentId}\"}}}}")
+        };
+        request.Headers.TryAddWithoutValidation("Authorization", secret);
+        using var gateway = new HttpClient { BaseAddress = new Uri(_shop.BaseAddress) };
+        return (await gateway.SendAsync(request)).StatusCode;
+    }
+
     private async Task<JsonNode> StartPaymentAsync() =>
         JsonNode.Parse(await (await PostAsync("IPayment/MelveVoNetsEasyStart", ("pageUrl", _shop.BaseAddress + "checkout/paymentinfo"))).Content.ReadAsStringAsync());
 
@@ -94,9 +115,9 @@ public class ShopTests
     }
 
     [Fact]
-    public async Task OrderBeforePayment_Embedded_RendersTheCheckoutAndPaysOnTheOrderPage()
+    public async Task OrderBeforePayment_Embedded_RendersTheCheckout_AndAChargedPaymentMarksThePaid()
     {
-        await SettingsAsync(CreateOrderMode.BeforePayment, NetsEasyIntegrationType.EmbeddedCheckout);
+        await SettingsAsync(CreateOrderMode.BeforePayment, NetsEasyIntegrationType.EmbeddedCheckout, TransactMode.AuthorizeAndCapture);
         await CartAsync();
 
         var (embeddedPage, body) = await FollowAsync(await PostAsync("checkout/confirm"));
@@ -106,7 +127,7 @@ public class ShopTests
         Assert.Contains(new Uri(_shop.HostedPageBase).GetLeftPart(UriPartial.Authority) + "/v1/checkout.js", body);
 
         var (completed, _) = await PayAsync(_shop.HostedPageBase + paymentId);
-        Assert.Equal(PaymentStatus.Authorized, (await OrderAsync(completed)).PaymentStatus);
+        Assert.Equal(PaymentStatus.Paid, (await OrderAsync(completed)).PaymentStatus);
     }
 
     [Fact]
@@ -152,9 +173,7 @@ public class ShopTests
 
         var (completed, _) = await BrowseAsync(await PluginHost.PayAsync(_shop.HostedPageBase + older));
         var order = await OrderAsync(completed);
-        using var gateway = new HttpClient { BaseAddress = new Uri(_shop.GatewayUrl) };
-        gateway.DefaultRequestHeaders.Host = "test.api.dibspayment.eu";
-        gateway.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", TestSecretKey);
+        using var gateway = GatewayApi();
         var amount = (long)JsonNode.Parse(await gateway.GetStringAsync($"v1/payments/{older}"))!["payment"]!["orderDetails"]!["amount"];
         using var scope = _shop.Services.CreateScope();
         var paidAmount = await scope.ServiceProvider.GetRequiredService<IGenericAttributeService>().GetAttributeAsync<string>(order, NetsEasyDefaults.AmountMinorAttribute);
@@ -162,7 +181,7 @@ public class ShopTests
     }
 
     [Fact]
-    public async Task Cancel_ShowsTheWarningOrTheRetryNotification()
+    public async Task Cancel_ShowsTheWarningOrTheRetryNotification_OrGoesToTheReturnOfACompletedPayment()
     {
         await SettingsAsync(CreateOrderMode.BeforePayment);
         await CartAsync();
@@ -175,6 +194,12 @@ public class ShopTests
         var (home, notification) = await PayAsync((string)(await StartPaymentAsync())["redirectUrl"], "cancel");
         Assert.Equal(_shop.BaseAddress, home);
         Assert.Contains("notification warning", notification);
+
+        //paid after all (another tab), then cancelled on the gateway's page
+        var paidPage = (string)(await StartPaymentAsync())["redirectUrl"];
+        await PluginHost.PayAsync(paidPage.Split('?')[0]);
+        var (completed, _) = await PayAsync(paidPage, "cancel");
+        Assert.Equal(paidPage.Split('?')[0].Split('/').Last(), (await OrderAsync(completed)).AuthorizationTransactionId);
     }
 
     [Fact]
@@ -183,7 +208,7 @@ public class ShopTests
         await SettingsAsync(CreateOrderMode.BeforePayment, more: s => (s.AdditionalFee, s.AdditionalFeePercentage) = (10m, true));
         await PostAsync("cart/add/1");
         var listed = (await BrowseAsync("checkout")).Body;
-        Assert.Contains("Nets Easy", listed);
+        Assert.Contains(await _shop.TextAsync("Plugins.ZENDATRA.NetsEasy.PaymentMethodDescription"), listed);
         Assert.Contains("(fee ", listed);
 
         await SettingsAsync(CreateOrderMode.BeforePayment, more: s => s.SecretKey = "");
@@ -210,7 +235,7 @@ public class ShopTests
             await settings.SaveSettingAsync(new OrderSettings { MinOrderTotalAmount = 100000m, TermsOfServiceOnOrderConfirmPage = true });
             var error = (string)(await StartPaymentAsync())["error"];
             await settings.SaveSettingAsync(new OrderSettings { TermsOfServiceOnOrderConfirmPage = true });
-            Assert.False(string.IsNullOrEmpty(error));
+            Assert.StartsWith("The minimum order total amount is ", error);
         }
     }
 
@@ -222,32 +247,40 @@ public class ShopTests
         var paymentId = ((string)(await StartPaymentAsync())["redirectUrl"]).Split('?')[0].Split('/').Last();
         await PluginHost.PayAsync(_shop.HostedPageBase + paymentId);
 
-        async Task<HttpStatusCode> NotifyAsync(string secret)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "IPayment/FromNetsEasyWebhook")
-            {
-                Content = new StringContent($"{{\"id\":\"{Guid.NewGuid():N}\",\"event\":\"payment.reservation.created.v2\",\"data\":{{\"paymentId\":\"{paymentId}\"}}}}")
-            };
-            request.Headers.TryAddWithoutValidation("Authorization", secret);
-            using var gateway = new HttpClient { BaseAddress = new Uri(_shop.BaseAddress) };
-            return (await gateway.SendAsync(request)).StatusCode;
-        }
-
-        Assert.Equal(HttpStatusCode.Unauthorized, await NotifyAsync("WrongSecret0123456789"));
-        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(settings.WebhookSecret));
+        Assert.Equal(HttpStatusCode.Unauthorized, await NotifyAsync(paymentId, "WrongSecret0123456789"));
+        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(paymentId, settings.WebhookSecret));
 
         using var scope = _shop.Services.CreateScope();
-        var orders = await scope.ServiceProvider.GetRequiredService<IOrderService>().SearchOrdersAsync();
-        var order = orders.Single(o => o.AuthorizationTransactionId == paymentId);
+        var orderService = scope.ServiceProvider.GetRequiredService<IOrderService>();
+        var order = (await orderService.SearchOrdersAsync()).Single(o => o.AuthorizationTransactionId == paymentId);
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
 
-        //a refund made at the gateway reaches the order at the next notification
-        using var gatewayApi = new HttpClient { BaseAddress = new Uri(_shop.GatewayUrl) };
-        gatewayApi.DefaultRequestHeaders.Host = "test.api.dibspayment.eu";
-        gatewayApi.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", TestSecretKey);
-        await gatewayApi.PostAsync($"v1/payments/{paymentId}/refunds", new StringContent("{\"amount\":1000}", System.Text.Encoding.UTF8, "application/json"));
-        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(settings.WebhookSecret));
-        Assert.Equal(PaymentStatus.PartiallyRefunded, (await scope.ServiceProvider.GetRequiredService<IOrderService>().GetOrderByIdAsync(order.Id)).PaymentStatus);
+        //refunds made at the gateway reach the order at the next notification
+        using var gateway = GatewayApi();
+        var total = (long)(order.OrderTotal * 100);
+        await gateway.PostAsync($"v1/payments/{paymentId}/refunds", new StringContent("{\"amount\":1000}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(paymentId, settings.WebhookSecret, "payment.refund.completed"));
+        Assert.Equal(PaymentStatus.PartiallyRefunded, (await orderService.GetOrderByIdAsync(order.Id)).PaymentStatus);
+        await gateway.PostAsync($"v1/payments/{paymentId}/refunds", new StringContent($"{{\"amount\":{total - 1000}}}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(paymentId, settings.WebhookSecret, "payment.refund.completed"));
+        Assert.Equal(PaymentStatus.Refunded, (await orderService.GetOrderByIdAsync(order.Id)).PaymentStatus);
+    }
+
+    [Fact]
+    public async Task Webhook_AppliesACancelAtTheGatewayToAnOrderMadeBeforePayment()
+    {
+        var settings = await SettingsAsync(CreateOrderMode.BeforePayment);
+        await CartAsync();
+        var (hostedPage, _) = await FollowAsync(await PostAsync("checkout/confirm"));
+        var (completed, _) = await PayAsync(hostedPage);
+        var order = await OrderAsync(completed);
+        Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
+
+        using var gateway = GatewayApi();
+        await gateway.PostAsync($"v1/payments/{order.AuthorizationTransactionId}/cancels",
+            new StringContent($"{{\"amount\":{(long)(order.OrderTotal * 100)}}}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, await NotifyAsync(order.AuthorizationTransactionId, settings.WebhookSecret, "payment.cancel.created"));
+        Assert.Equal(PaymentStatus.Voided, (await OrderAsync(completed)).PaymentStatus);
     }
 
     [Fact]
@@ -257,28 +290,42 @@ public class ShopTests
         var services = scope.ServiceProvider;
         var localization = services.GetRequiredService<Nop.Services.Localization.ILocalizationService>();
         var settings = services.GetRequiredService<ISettingService>();
-        const string key = "Plugins.ZENDATRA.NetsEasy.PaymentMethodDescription";
+        var keys = new[]
+        {
+            "Plugins.Payments.NetsEasyCheckout.Checkout.Warning.PaymentIsExpired", "Payment.Warning.ButtonText",
+            "MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.Cart.Empty", "Admin.MelveVo.Plugin.Payments.NetsEasyCheckout.SecretKey",
+            "Plugins.ZENDATRA.NetsEasy.SecretKeyNotSet", "NetsEasyCheckout.Connection.Success",
+            NetsEasyDefaults.ResourcePrefix + NetsEasyLocales.CheckoutInvalid, NetsEasyDefaults.ResourcePrefix + NetsEasyPaymentDefaults.ERROR_CALC_TOTAL.Key
+        };
 
         await PostAsync("Admin/Plugin/Uninstall", ("systemName", PluginLog.SystemName));
-        Assert.Equal(key, await localization.GetResourceAsync(key));
+        foreach (var key in keys)
+            Assert.Equal(key, await localization.GetResourceAsync(key));
         Assert.DoesNotContain(PluginLog.SystemName + ":", (await BrowseAsync("Admin/System/Warnings")).Body);
         Assert.DoesNotContain(PluginLog.SystemName, (await settings.LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames);
         Assert.Null((await settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).WebhookSecret);
 
         await PostAsync("Admin/Plugin/Install", ("systemName", PluginLog.SystemName));
-        Assert.NotEqual(key, await localization.GetResourceAsync(key));
+        foreach (var key in keys)
+            Assert.NotEqual(key, await localization.GetResourceAsync(key));
+        Assert.Equal(NetsEasyPaymentDefaults.ERROR_CALC_TOTAL.Value, await localization.GetResourceAsync(keys[^1]));
         Assert.Contains(PluginLog.SystemName, (await settings.LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames);
         var installed = await settings.LoadSettingAsync<NetsEasyCheckoutSettings>();
         Assert.Equal(32, installed.WebhookSecret.Length);
 
+        //an admin changed one text, another went missing, the webhook secret is not valid
+        await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["NetsEasyCheckout.Connection.Success"] = "Connected." });
+        await localization.DeleteLocaleResourcesAsync(new List<string> { "Payment.Warning.ButtonText" });
         installed.WebhookSecret = "short";
         await settings.SaveSettingAsync(installed);
         await PostAsync("Admin/Plugin/Update", ("systemName", PluginLog.SystemName));
+        Assert.Equal("Connected.", await localization.GetResourceAsync("NetsEasyCheckout.Connection.Success"));
+        Assert.Equal("Go back", await localization.GetResourceAsync("Payment.Warning.ButtonText"));
         Assert.Equal(32, (await settings.LoadSettingAsync<NetsEasyCheckoutSettings>()).WebhookSecret.Length);
     }
 
     [Fact]
-    public async Task Admin_CapturesRefundsAndVoids_AndAGatewayRefundReachesTheOrder()
+    public async Task Admin_CapturesRefundsAndVoids()
     {
         await SettingsAsync(CreateOrderMode.BeforePayment);
         await CartAsync();
