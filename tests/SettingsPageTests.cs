@@ -4,6 +4,7 @@ using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Helpers;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
 
 namespace NetsEasyCheckout.Tests;
@@ -75,9 +76,7 @@ public class SettingsPageTests
         var localization = scope.ServiceProvider.GetRequiredService<Nop.Services.Localization.ILocalizationService>();
         Assert.Equal("Sie zahlen bei Nets Easy", await localization.GetLocalizedSettingAsync(new NetsEasyCheckoutSettings(), x => x.RedirectionTip, 1, 0, false, false));
 
-        await _shop.Client.PostAsync("cart/add/1", null);
-        await _shop.Client.PostAsync("checkout", new FormUrlEncodedContent(new Dictionary<string, string> { ["paymentMethod"] = PluginLog.SystemName }));
-        Assert.Contains("You pay at Nets Easy", await OpenAsync("checkout/paymentinfo"));
+        Assert.Contains("You pay at Nets Easy", await PaymentStepAsync());
         await SubmitAsync("save", query: "?storeScope=1");
     }
 
@@ -98,6 +97,14 @@ public class SettingsPageTests
     }
 
     private Task<string> TextAsync(string key) => _shop.TextAsync(key);
+
+    /// <summary>A cart with the plug-in chosen as payment method; the answer is the checkout's payment step.</summary>
+    private async Task<string> PaymentStepAsync()
+    {
+        await _shop.Client.PostAsync("cart/add/1", null);
+        await _shop.Client.PostAsync("checkout", new FormUrlEncodedContent(new Dictionary<string, string> { ["paymentMethod"] = PluginLog.SystemName }));
+        return await OpenAsync("checkout/paymentinfo");
+    }
 
     [Fact]
     public async Task RegenerateWebhookSecret_SavesANewSecret()
@@ -153,15 +160,13 @@ public class SettingsPageTests
     public async Task AnInstallation31DaysOld_ShowsTrialExpired_OnThePageAndThePaymentStep()
     {
         await OpenAsync();
-        var trialFile = Path.Combine(_shop.FileRoot, "App_Data", PluginLog.SystemName + ".trial");
+        var trialFile = _shop.Services.GetRequiredService<INopFileProvider>().MapPath(TestDataPlugin.TrialStartPath);
         var recorded = await File.ReadAllTextAsync(trialFile);
         await File.WriteAllTextAsync(trialFile, DateTimeOffset.UtcNow.AddDays(-31).ToString("O"));
         try
         {
             Assert.Contains("id=\"licence-status\">TrialExpired", await OpenAsync());
-            await _shop.Client.PostAsync("cart/add/1", null);
-            await _shop.Client.PostAsync("checkout", new FormUrlEncodedContent(new Dictionary<string, string> { ["paymentMethod"] = PluginLog.SystemName }));
-            Assert.Contains("The trial period ended on ", await OpenAsync("checkout/paymentinfo"));
+            Assert.Contains("The trial period ended on ", await PaymentStepAsync());
         }
         finally
         {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Payments.NetsEasyCheckout;
 using MelveVo.Plugin.Payments.NetsEasyCheckout.Domain;
@@ -90,6 +91,9 @@ public class ShopTests
         return (await gateway.SendAsync(request)).StatusCode;
     }
 
+    /// <summary>The payment id at the end of a gateway page's address.</summary>
+    private static string PaymentIdOf(string gatewayPage) => gatewayPage.Split('?')[0].Split('/').Last();
+
     private async Task<JsonNode> StartPaymentAsync() =>
         JsonNode.Parse(await (await PostAsync("IPayment/MelveVoNetsEasyStart", ("pageUrl", _shop.BaseAddress + "checkout/paymentinfo"))).Content.ReadAsStringAsync());
 
@@ -111,7 +115,7 @@ public class ShopTests
         Assert.Contains("/checkout/completed/", completed);
         Assert.Contains("Authorized", body);
         var order = await OrderAsync(completed);
-        Assert.Equal((hostedPage.Split('?')[0].Split('/').Last(), "MasterCard"), (order.AuthorizationTransactionId, order.AuthorizationTransactionCode));
+        Assert.Equal((PaymentIdOf(hostedPage), "MasterCard"), (order.AuthorizationTransactionId, order.AuthorizationTransactionCode));
     }
 
     [Fact]
@@ -143,7 +147,7 @@ public class ShopTests
         var (completed, body) = await PayAsync(first);
         Assert.Contains("Paid", body);
         var order = await OrderAsync(completed);
-        Assert.Equal(first.Split('?')[0].Split('/').Last(), order.AuthorizationTransactionId);
+        Assert.Equal(PaymentIdOf(first), order.AuthorizationTransactionId);
     }
 
     [Fact]
@@ -199,7 +203,7 @@ public class ShopTests
         var paidPage = (string)(await StartPaymentAsync())["redirectUrl"];
         await PluginHost.PayAsync(paidPage.Split('?')[0]);
         var (completed, _) = await PayAsync(paidPage, "cancel");
-        Assert.Equal(paidPage.Split('?')[0].Split('/').Last(), (await OrderAsync(completed)).AuthorizationTransactionId);
+        Assert.Equal(PaymentIdOf(paidPage), (await OrderAsync(completed)).AuthorizationTransactionId);
     }
 
     [Fact]
@@ -244,7 +248,7 @@ public class ShopTests
     {
         var settings = await SettingsAsync(CreateOrderMode.AfterPayment, transact: TransactMode.AuthorizeAndCapture);
         await CartAsync();
-        var paymentId = ((string)(await StartPaymentAsync())["redirectUrl"]).Split('?')[0].Split('/').Last();
+        var paymentId = PaymentIdOf((string)(await StartPaymentAsync())["redirectUrl"]);
         await PluginHost.PayAsync(_shop.HostedPageBase + paymentId);
 
         Assert.Equal(HttpStatusCode.Unauthorized, await NotifyAsync(paymentId, "WrongSecret0123456789"));
@@ -258,10 +262,10 @@ public class ShopTests
         //refunds made at the gateway reach the order at the next notification
         using var gateway = GatewayApi();
         var total = (long)(order.OrderTotal * 100);
-        await gateway.PostAsync($"v1/payments/{paymentId}/refunds", new StringContent("{\"amount\":1000}", System.Text.Encoding.UTF8, "application/json"));
+        await gateway.PostAsJsonAsync($"v1/payments/{paymentId}/refunds", new { amount = 1000 });
         Assert.Equal(HttpStatusCode.OK, await NotifyAsync(paymentId, settings.WebhookSecret, "payment.refund.completed"));
         Assert.Equal(PaymentStatus.PartiallyRefunded, (await orderService.GetOrderByIdAsync(order.Id)).PaymentStatus);
-        await gateway.PostAsync($"v1/payments/{paymentId}/refunds", new StringContent($"{{\"amount\":{total - 1000}}}", System.Text.Encoding.UTF8, "application/json"));
+        await gateway.PostAsJsonAsync($"v1/payments/{paymentId}/refunds", new { amount = total - 1000 });
         Assert.Equal(HttpStatusCode.OK, await NotifyAsync(paymentId, settings.WebhookSecret, "payment.refund.completed"));
         Assert.Equal(PaymentStatus.Refunded, (await orderService.GetOrderByIdAsync(order.Id)).PaymentStatus);
     }
@@ -277,8 +281,7 @@ public class ShopTests
         Assert.Equal(PaymentStatus.Authorized, order.PaymentStatus);
 
         using var gateway = GatewayApi();
-        await gateway.PostAsync($"v1/payments/{order.AuthorizationTransactionId}/cancels",
-            new StringContent($"{{\"amount\":{(long)(order.OrderTotal * 100)}}}", System.Text.Encoding.UTF8, "application/json"));
+        await gateway.PostAsJsonAsync($"v1/payments/{order.AuthorizationTransactionId}/cancels", new { amount = (long)(order.OrderTotal * 100) });
         Assert.Equal(HttpStatusCode.OK, await NotifyAsync(order.AuthorizationTransactionId, settings.WebhookSecret, "payment.cancel.created"));
         Assert.Equal(PaymentStatus.Voided, (await OrderAsync(completed)).PaymentStatus);
     }

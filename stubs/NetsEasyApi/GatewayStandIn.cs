@@ -1,7 +1,7 @@
 // Stand-in of the Nets Easy payment gateway: the REST API v1 calls the plug-in makes (create, get, charge,
 // refund a charge, refund a payment, cancel, reference information) with payments kept in memory, and the
-// hosted payment page where a customer pays with the card details typed in, or cancels. Merchants (a test and a live one) come from the
-// configuration; a request for a host that starts with "test." is a test-environment call.
+// hosted payment page where a customer pays with the card details typed in, or cancels. Merchants (a test and
+// a live one) come from the configuration; a request for a host that starts with "test." is a test-environment call.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;

@@ -23,9 +23,9 @@ namespace Nop.Services.Events
 
         public async Task PublishAsync<TEvent>(TEvent @event)
         {
-            var plugins = _serviceProvider.GetService<PluginRegistry>();
+            var plugins = _serviceProvider.GetRequiredService<PluginRegistry>();
             foreach (var consumer in _serviceProvider.GetServices<IConsumer<TEvent>>())
-                if (plugins?.IsInstalled(consumer.GetType()) != false)
+                if (plugins.IsInstalled(consumer.GetType()))
                     await consumer.HandleEventAsync(@event);
         }
     }

@@ -122,6 +122,8 @@ namespace Nop.Core.Domain.Orders
 
         public bool TryGetValue(string name, out CustomValue value) => _values.TryGetValue(name, out value);
 
+        public IEnumerable<CustomValue> Values => _values.Values;
+
         public void FillByXml(string xml)
         {
             _values.Clear();
