@@ -40,8 +40,7 @@ public static class InstallLocaleResources
                 [prefix + "Checkout.Warning.PaymentIsCancelled"] = "The payment has been cancelled.",
                 [prefix + "Checkout.Warning.StatusIsUnknown"] = "The payment status is unknown.",
                 [prefix + "Checkout.Button.Retry"] = "Retry",
-                // formatted with one argument (an error) and with two (order number, payment status)
-                [prefix + "Checkout.Warning.OrderIsProcessed"] = "The order has already been processed or cannot be paid ({0}).",
+                [prefix + "Checkout.Warning.OrderIsProcessed"] = "Order {0} has already been processed or cannot be paid ({1}).",
                 [prefix + "Checkout.Warning.ErrorProcessingPayment"] = errorProcessingPayment,
                 [prefix + "Payment.Warning.ErrorProcessingPayment"] = errorProcessingPayment,
                 [prefix + "Checkout.Warning.EmbeddedKeyMissing"] = "The embedded checkout cannot be shown because the checkout key is not set.",

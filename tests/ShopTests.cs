@@ -27,7 +27,7 @@ public class ShopTests
         var service = _shop.Services.GetRequiredService<ISettingService>();
         var settings = await service.LoadSettingAsync<NetsEasyCheckoutSettings>();
         (settings.CreateOrderMode, settings.IntegrationType, settings.TransactMode) = (mode, type, transact);
-        (settings.SecretKey, settings.CheckoutKey, settings.SkipPaymentInfo) = (TestSecretKey, ShopHost.TestCheckoutKey, false);
+        (settings.SecretKey, settings.CheckoutKey, settings.SkipPaymentInfo, settings.showDebugInfo) = (TestSecretKey, ShopHost.TestCheckoutKey, false, false);
         more?.Invoke(settings);
         await service.SaveSettingAsync(settings);
         return settings;
@@ -100,7 +100,7 @@ public class ShopTests
     [Fact]
     public async Task OrderBeforePayment_HostedPage_ReopenedAttemptReused_AndCompletedOneGoesToCheckoutCompleted()
     {
-        await SettingsAsync(CreateOrderMode.BeforePayment);
+        await SettingsAsync(CreateOrderMode.BeforePayment, more: s => s.showDebugInfo = true);
         await CartAsync();
 
         var confirm = await PostAsync("checkout/confirm");
@@ -108,6 +108,8 @@ public class ShopTests
         var (hostedPage, _) = await FollowAsync(confirm);
         Assert.StartsWith(_shop.HostedPageBase, hostedPage);
         Assert.EndsWith("language=en-US", hostedPage);
+        var log = await _shop.Client.GetStringAsync("Admin/NetsEasyCheckoutSettings/GetLogFile");
+        Assert.Contains("\"phoneNumber\":{\"prefix\":\"+45\",\"number\":\"12345678\"}", log);
         Assert.Equal(hostedPage, (await BrowseAsync(redirectHandler)).Url);
 
         await PluginHost.PayAsync(hostedPage.Split('?')[0], cardNumber: "5500 0000 0000 0004");
@@ -220,8 +222,15 @@ public class ShopTests
     }
 
     [Fact]
-    public async Task ErrorPaths_ExpiredPayment_MissingCheckoutKey_CartWithWarnings()
+    public async Task ErrorPaths_ExpiredPayment_MissingCheckoutKey_CartWithWarnings_GatewayRefusal()
     {
+        await SettingsAsync(CreateOrderMode.BeforePayment);
+        await CartAsync();
+        var confirm = await PostAsync("checkout/confirm");
+        await SettingsAsync(CreateOrderMode.BeforePayment, more: s => s.SecretKey = "test-secret-key-of-another-merchant");
+        var (_, refused) = await FollowAsync(confirm);
+        Assert.Contains(string.Format(await _shop.TextAsync("Plugins.Payments.NetsEasyCheckout.Checkout.Warning.ErrorProcessingPayment"), "The Nets Easy secret key was rejected"), refused);
+
         await SettingsAsync(CreateOrderMode.AfterPayment);
         await CartAsync();
         var hostedPage = (string)(await StartPaymentAsync())["redirectUrl"];

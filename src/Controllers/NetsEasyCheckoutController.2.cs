@@ -429,7 +429,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             if (!IsValidHttpsUrl(response.HostedPaymentPageUrl))
             {
                 await _netsEasyPaymentManager.SaveOrderNoteAsync(order, $"WARNING: Create payment '{response.PaymentId}' returned invalid hosted payment page url '{response.HostedPaymentPageUrl}'", true, false);
-                var invalidUrlWarning = string.Format(await GetLocaleStringAsync("Checkout.Warning.OrderIsProcessed"), "invalid hosted payment page url");
+                var invalidUrlWarning = string.Format(await GetLocaleStringAsync("Checkout.Warning.ErrorProcessingPayment"), "invalid hosted payment page url");
                 var invalidUrlReturnUrl = GetOrderDetailsUrl(order.Id);
                 var invalidUrlReturnText = await GetReturnTextAsync();
 
@@ -445,7 +445,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
         {
             await _logger.ErrorAsync($"Error while preparing payment for order {order.Id}: {exc.Message}", exc);
             await _netsEasyPaymentManager.SaveOrderNoteAsync(order, "ERROR: " + exc.Message, false, false);
-            var errorWarning = string.Format(await GetLocaleStringAsync("Checkout.Warning.OrderIsProcessed"), exc.Message);
+            var errorWarning = string.Format(await GetLocaleStringAsync("Checkout.Warning.ErrorProcessingPayment"), exc.Message);
             var errorReturnUrl = GetOrderDetailsUrl(order.Id);
             var errorReturnText = await GetReturnTextAsync();
 

@@ -8,10 +8,17 @@ public static class NetsEasyOrderLock
 
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
-        var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
-        var acquired = await semaphore.WaitAsync(timeoutMs);
+        while (true)
+        {
+            var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+            var acquired = await semaphore.WaitAsync(timeoutMs);
 
-        return new Releaser(orderGuid, semaphore, acquired);
+            //the last holder removed this semaphore before releasing it: wait on the current one
+            if (!acquired || Locks.TryGetValue(orderGuid, out var current) && current == semaphore)
+                return new Releaser(orderGuid, semaphore, acquired);
+
+            semaphore.Release();
+        }
     }
 
     private sealed class Releaser : IDisposable
@@ -39,12 +46,8 @@ public static class NetsEasyOrderLock
 
             if (_owned)
             {
+                Locks.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(_orderGuid, _semaphore));
                 _semaphore.Release();
-            }
-
-            if (_semaphore.CurrentCount == 1)
-            {
-                Locks.TryRemove(_orderGuid, out _);
             }
         }
     }

@@ -119,7 +119,7 @@ public static class NetsEasyTextHelper
             return null;
         }
 
-        var cleaned = Regex.Replace(phone, "[.*+@#\\-$%^&\\/\\(\\)\\s]+", "");
+        var cleaned = Regex.Replace(phone, "[.*@#\\-$%^&\\/\\(\\)\\s]+", "");
 
         if (cleaned.StartsWith("00"))
         {

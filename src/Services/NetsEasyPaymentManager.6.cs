@@ -184,7 +184,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                 Rate = rate,
                 CartHash = hash,
                 HostedPageUrl = embedded ? string.Empty : (response.HostedPaymentPageUrl ?? string.Empty).Trim(),
-                CheckoutUrl = checkoutUrl,
+                CheckoutUrl = embedded ? buildUrls?.Invoke(pending.OrderGuid)?.EmbeddedPageUrl : null,
                 CreatedUtc = DateTime.UtcNow,
                 ExpiresAtUtc = response.ExpiresAt
             };

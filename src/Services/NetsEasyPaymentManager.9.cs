@@ -179,8 +179,8 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                 await DebugAsync(
                     $"[RefundAsync] OrderId={order.Id} | paymentId={paymentId} | chargeId={chargeId} | endpoint={endpoint} | refundId={response?.RefundId} | amountToRefund={FormatGaAmount(amountToRefundMinor, currency)} | refundedBefore={FormatGaAmount(refundedMinor, currency)} | total={FormatGaAmount(totalMinor, currency)}");
 
-            // Increment totalRefunded attribute by the amount we just refunded
-            await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, storedRefunded + amountToRefundMinor);
+            // Store the refunded total: the larger of the gateway's and the stored one, plus the amount we just refunded
+            await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, refundedMinor + amountToRefundMinor);
 
             result.NewPaymentStatus = refundPaymentRequest.IsPartialRefund
                 ? PaymentStatus.PartiallyRefunded
