@@ -169,12 +169,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             pending.LanguageId = language?.Id ?? 0;
             pending.CurrencyId = currency?.Id ?? 0;
 
+            var urls = buildUrls?.Invoke(pending.OrderGuid);
             var (response, amountMinor, currencyCode, rate) = await CreatePaymentForCartAsync(
                 cart,
                 customer,
                 store,
                 pending.OrderGuid,
-                buildUrls?.Invoke(pending.OrderGuid));
+                urls);
 
             pending.Current = new NetsEasyPendingAttempt
             {
@@ -184,7 +185,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                 Rate = rate,
                 CartHash = hash,
                 HostedPageUrl = embedded ? string.Empty : (response.HostedPaymentPageUrl ?? string.Empty).Trim(),
-                CheckoutUrl = embedded ? buildUrls?.Invoke(pending.OrderGuid)?.EmbeddedPageUrl : null,
+                CheckoutUrl = embedded ? urls?.EmbeddedPageUrl : null,
                 CreatedUtc = DateTime.UtcNow,
                 ExpiresAtUtc = response.ExpiresAt
             };
