@@ -11,7 +11,7 @@ public static class InstallLocaleResources
 {
     /// <summary>
     /// Gets the English text of every resource key the plugin reads. The keys come from:
-    /// Controllers/NetsEasyCheckoutController.2.cs (GetLocaleStringAsync adds "Plugins.Payments.NetsEasyCheckout.";
+    /// Controllers/NetsEasyCheckoutController.Handlers.cs (GetLocaleStringAsync adds "Plugins.Payments.NetsEasyCheckout.";
     /// GetReturnTextAsync reads "Payment.Warning.ButtonText" as it is), Controllers/NetsEasyCheckoutSettingsController.cs,
     /// Components/NetsEasyCheckoutViewComponent.cs, NetsEasyCheckoutProcessor.cs, Models/ConfigurationModel.cs,
     /// Models/ResourceKeys.cs, NetsEasyLocales.cs, NetsEasyDefaults.cs (LocaleKeys, Localization, TestMode, LiveMode),
@@ -34,7 +34,7 @@ public static class InstallLocaleResources
                 [prefix + "Licence.ServerUnreachable"] = "The licence server could not be reached: {0}",
                 ["NetsEasyCheckout.ExtensionMessage"] = "The trial period has been extended.",
 
-                // Storefront pages (NetsEasyCheckoutController.2.cs)
+                // Storefront pages (NetsEasyCheckoutController.Handlers.cs)
                 [prefix + "Checkout.Warning.PaymentIsNotCompleted"] = "The payment has not been completed.",
                 [prefix + "Checkout.Warning.PaymentIsExpired"] = "The payment has expired.",
                 [prefix + "Checkout.Warning.PaymentIsCancelled"] = "The payment has been cancelled.",

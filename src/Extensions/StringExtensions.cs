@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Html;
 
-namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Extentions;
+namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Extensions;
 
 public static class StringExtensions
 {
