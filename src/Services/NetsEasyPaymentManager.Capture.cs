@@ -50,7 +50,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             order.CaptureTransactionId = charge.ChargeId;
             order.CaptureTransactionResult = "Captured";
             await _orderService.UpdateOrderAsync(order);
-            await SaveOrderNoteAsync(order, $"Nets Easy payment {paymentId} captured {FormatGaAmount(open, payment.Currency)}, charge {charge.ChargeId}.");
+            await SaveOrderNoteAsync(order, $"Nets Easy payment {paymentId} captured {FormatAmount(open, payment.Currency)}, charge {charge.ChargeId}.");
 
             result.NewPaymentStatus = PaymentStatus.Paid;
         }
@@ -133,7 +133,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var expectedMinor = await GetMinorAmountFromOrderAsync(order);
         var paymentMinor = payment.OrderDetails?.Amount ?? 0L;
         if (expectedMinor > 0 && paymentMinor > 0 && paymentMinor != expectedMinor)
-            await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} is for {FormatGaAmount(paymentMinor, payment.Currency)}, the order expects {FormatGaAmount(expectedMinor, payment.Currency)}. Check the payment.", true);
+            await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} is for {FormatAmount(paymentMinor, payment.Currency)}, the order expects {FormatAmount(expectedMinor, payment.Currency)}. Check the payment.", true);
     }
 
     /// <summary>

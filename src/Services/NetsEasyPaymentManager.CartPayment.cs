@@ -60,7 +60,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         if (amountMinor <= 0)
         {
             throw new NopException(
-                $"Order \"{reference}\" has no payable amount ({FormatGaAmount(amountMinor, payCurrency?.CurrencyCode)}). "
+                $"Order \"{reference}\" has no payable amount ({FormatAmount(amountMinor, payCurrency?.CurrencyCode)}). "
                 + "This happens when the store currency has no ISO 4217 code and the active payment base currency is unset/zero, "
                 + "or when the cart truly totals zero. Set the plugin's PaymentBaseCurrencyCode setting (e.g. NOK) or configure a non-zero currency exchange rate.");
         }
@@ -99,7 +99,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         {
             var debugLogMessage =
                 $"CreatePaymentForCartAsync: customer={customer.Id}, order={orderGuid}, cartTotal={total},"
-                + $" amountMinor={FormatGaAmount(amountMinor, currencyCode)}, baseCurrencyRate={rate},"
+                + $" amountMinor={FormatAmount(amountMinor, currencyCode)}, baseCurrencyRate={rate},"
                 + $" integrationType={request.Checkout.IntegrationType}, charge={request.Checkout.Charge},"
                 + $" testMode={IsTestMode(settings)}, secretKey={NetsEasyKeys.MaskKey(settings.SecretKey)},"
                 + $" consumerPresent={(request.Checkout.Consumer != null ? "yes" : "no")},"

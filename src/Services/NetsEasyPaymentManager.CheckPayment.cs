@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     {
                         long amount = state == NetsEasyPaymentState.Charged ? payment.Charged : payment.Reserved - payment.Cancelled;
 
-                        string warning = $"Unclaimed payment PID={payment.PaymentId}, state={state}, amount {FormatGaAmount(amount, payment.Currency)}.";
+                        string warning = $"Unclaimed payment PID={payment.PaymentId}, state={state}, amount {FormatAmount(amount, payment.Currency)}.";
                         if (!(await _orderService.GetOrderNotesByOrderIdAsync(order.Id)).Any(n => (n.Note ?? "").StartsWith(warning, StringComparison.Ordinal)))
                         {
                             await SaveOrderNoteAsync(order,
@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     order = await _orderService.GetOrderByIdAsync(order.Id);
                 }
 
-                string statusText = SummarizeGaAmounts(state, payment);
+                string statusText = SummarizeAmounts(state, payment);
 
                 // Is anything new?
                 bool changed = !AreMatchingGuids(order.AuthorizationTransactionId, payment.PaymentId) || !string.Equals(order.AuthorizationTransactionResult ?? "", statusText, StringComparison.Ordinal);
@@ -119,10 +119,10 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     await _orderService.UpdateOrderAsync(order);
                     await SaveOrderNoteAsync(order,
                         $"PID={payment.PaymentId}, state={state}"
-                        + $" → reserved {FormatGaAmount(payment.Reserved, null)}"
-                        + $" charged {FormatGaAmount(payment.Charged, null)}"
-                        + $" refunded {FormatGaAmount(payment.Refunded, null)}"
-                        + $" cancelled {FormatGaAmount(payment.Cancelled, null)}"
+                        + $" → reserved {FormatAmount(payment.Reserved, null)}"
+                        + $" charged {FormatAmount(payment.Charged, null)}"
+                        + $" refunded {FormatAmount(payment.Refunded, null)}"
+                        + $" cancelled {FormatAmount(payment.Cancelled, null)}"
                         + $" {payment.Currency}"
                         + $", payment {payment.PaymentDetails?.PaymentType ?? "n/a"}/{payment.PaymentDetails?.PaymentMethod ?? "n/a"}",
                         false, false);
@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     if (doublePayment)
                     {
                         await SaveOrderNoteAsync(order,
-                            $"PID={payment.PaymentId}: possible double payment, charged {FormatGaAmount(payment.Charged, payment.Currency)}"
+                            $"PID={payment.PaymentId}: possible double payment, charged {FormatAmount(payment.Charged, payment.Currency)}"
                             + $" while the order is already {order.PaymentStatus}"
                             + $" with capture transaction id {order.CaptureTransactionId}. Check the payment and refund it manually if needed.",
                             true, false);
@@ -164,7 +164,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                     case NetsEasyPaymentState.Expired:
                         if (changed)
                         {
-                            await SaveOrderNoteAsync(order, $"PID={payment.PaymentId}, state=Expired. Expires {FormatGaTimestamp(payment.ExpiresAt)}, terminated {FormatGaTimestamp(payment.Terminated)}.", false, false);
+                            await SaveOrderNoteAsync(order, $"PID={payment.PaymentId}, state=Expired. Expires {FormatTimestamp(payment.ExpiresAt)}, terminated {FormatTimestamp(payment.Terminated)}.", false, false);
                         }
                         break;
                 }

@@ -55,7 +55,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             (payment.Charged > 0 && totalRefundedMinor >= payment.Charged) ||
             Math.Abs(order.OrderTotal - totalRefundedPrimaryAbsolute) < 0.01M;
 
-        string refundDescription = FormatGaAmount(totalRefundedMinor, payment.Currency);
+        string refundDescription = FormatAmount(totalRefundedMinor, payment.Currency);
 
         if (fullyRefunded && _orderProcessingService.CanRefundOffline(order))
         {

@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             var outcome = ResolveState(payment);
             var plan = new StringBuilder();
             
-            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={FormatGaAmount(GetChargeableQuantity(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
+            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={FormatAmount(GetChargeableQuantity(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
             
             foreach (var reason in allReasons)
                 plan.AppendLine($"- {reason}");
@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             order = await _orderService.GetOrderByIdAsync(order.Id);
             
             if (changed)
-                await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} state changed to {FormatGaAmount(payment.Reserved, payment.Currency)}", displayToCustomer: false);
+                await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} state changed to {FormatAmount(payment.Reserved, payment.Currency)}", displayToCustomer: false);
             
             if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order) && !await ApproveOrderAsync(order))
             {

@@ -54,7 +54,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         if (amountMinor <= 0)
             throw new NopException(
-                $"Order {order.CustomOrderNumber} total ({FormatGaAmount(amountMinor, paymentCurrency?.CurrencyCode)}) cannot be represented as a @Model.AddressLine1 payment amount.");
+                $"Order {order.CustomOrderNumber} total ({FormatAmount(amountMinor, paymentCurrency?.CurrencyCode)}) cannot be represented as a @Model.AddressLine1 payment amount.");
 
         var currencyCode = paymentCurrency!.CurrencyCode.Trim().ToUpperInvariant();
 
@@ -86,7 +86,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         if (_debug)
         {
             await LogAsync(
-                $"Order {order.Id}: creating payment {FormatGaAmount(amountMinor, currencyCode)} at rate {rate}, " +
+                $"Order {order.Id}: creating payment {FormatAmount(amountMinor, currencyCode)} at rate {rate}, " +
                 $"type {checkout.IntegrationType}, charge {checkout.Charge}, testMode {IsTestMode(settings)}, key {NetsEasyKeys.MaskKey(settings.SecretKey)}, " +
                 $"consumer {(checkout.Consumer != null ? "yes" : "no")}, " +
                 $"notifications {(request.Notifications != null ? "yes" : "no")}, termsUrl {checkout.TermsUrl}");
@@ -152,9 +152,9 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.HostedPageUrlAttribute,
             embedded ? "" : (response.HostedPaymentPageUrl ?? "").Trim());
 
-        var note = $"Payment created: {response.PaymentId}, amount {FormatGaAmount(amountMinor, currencyCode)}, " +
+        var note = $"Payment created: {response.PaymentId}, amount {FormatAmount(amountMinor, currencyCode)}, " +
                    $"type {checkout.IntegrationType}, charge {(checkout.Charge == true ? "yes" : "no")}, " +
-                   $"expires {FormatGaTimestamp(response.ExpiresAt)}.";
+                   $"expires {FormatTimestamp(response.ExpiresAt)}.";
 
         if (request.Notifications == null)
             note += " (notification webhook not set - relying on the polling task.)";

@@ -66,7 +66,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         var attempt = pending.FindAttempt(payment.PaymentId);
         if (attempt is null) {
             await _logger.ErrorAsync(
-                $"{PluginLog.PluginName}: attempt {payment.PaymentId} ({state}, {FormatGaAmount(GetChargeableQuantity(payment), payment.Currency)}) does not belong to pending checkout {pending.OrderGuid} for customer {customer.Id}; it belongs to a different checkout and will not be used for this order.",
+                $"{PluginLog.PluginName}: attempt {payment.PaymentId} ({state}, {FormatAmount(GetChargeableQuantity(payment), payment.Currency)}) does not belong to pending checkout {pending.OrderGuid} for customer {customer.Id}; it belongs to a different checkout and will not be used for this order.",
                 null,
                 customer);
             warnings.Add(await GetResourceAsync(NetsEasyLocales.CheckoutInvalid));
@@ -74,7 +74,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         }
         if (attempt.IsReleased) {
             if (_debug)
-                await DebugAsync($"Ignoring released attempt {payment.PaymentId} (released {FormatGaTimestamp(attempt.ReleasedUtc)}).");
+                await DebugAsync($"Ignoring released attempt {payment.PaymentId} (released {FormatTimestamp(attempt.ReleasedUtc)}).");
             warnings.Add(string.Format(await GetResourceAsync(NetsEasyLocales.CheckoutAttemptReleased), payment.PaymentId));
             return (null, warnings);
         }
@@ -177,7 +177,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             order,
             pending.OtherAttempts(attempt.PaymentId).Select(a => a.ToHistoryEntry()));
 
-        var amountText = FormatGaAmount(GetChargeableQuantity(payment), payment.Currency);
+        var amountText = FormatAmount(GetChargeableQuantity(payment), payment.Currency);
         await SaveOrderNoteAsync(
             order,
             $"Committed Nets EasyCheckout payment attempt {attempt.PaymentId} ({state}, {amountText}).");
@@ -192,7 +192,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         if (orderMinor != attempt.AmountMinor) {
             await SaveOrderNoteAsync(
                 order,
-                $"Amount when recreating cart for attempt {attempt.PaymentId}: {FormatGaAmount(orderMinor, currencyCode)}. {(state == NetsEasyPaymentState.Charged ? "Cart charged by Nets" : "Nets reservation")} amount: {FormatGaAmount(attempt.AmountMinor, currencyCode)}.{(cartChanged ? " Shopping cart changed since payment authorization" : "")}.",
+                $"Amount when recreating cart for attempt {attempt.PaymentId}: {FormatAmount(orderMinor, currencyCode)}. {(state == NetsEasyPaymentState.Charged ? "Cart charged by Nets" : "Nets reservation")} amount: {FormatAmount(attempt.AmountMinor, currencyCode)}.{(cartChanged ? " Shopping cart changed since payment authorization" : "")}.",
                 displayToCustomer: true);
         } else if (cartChanged) {
             await SaveOrderNoteAsync(order, $"Shopping cart changed since payment attempt {attempt.PaymentId} was authorized.");

@@ -82,7 +82,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
             if (availableMinor <= 0)
             {
-                result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.PaymentNotFound, paymentId).TrimEnd('.')}: already fully refunded ({FormatGaAmount(refundedMinor, currency)}).");
+                result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.PaymentNotFound, paymentId).TrimEnd('.')}: already fully refunded ({FormatAmount(refundedMinor, currency)}).");
                 return result;
             }
 
@@ -104,7 +104,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
                 if (requestedMinor > availableMinor + 1)
                 {
-                    result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.ExceedsRefundable, FormatGaAmount(requestedMinor, currency))} Refundable: {FormatGaAmount(availableMinor, currency)}.");
+                    result.AddError($"{string.Format(NetsEasyDefaults.RefundErrors.ExceedsRefundable, FormatAmount(requestedMinor, currency))} Refundable: {FormatAmount(availableMinor, currency)}.");
                     return result;
                 }
 
@@ -177,7 +177,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
             if (_debug)
                 await DebugAsync(
-                    $"[RefundAsync] OrderId={order.Id} | paymentId={paymentId} | chargeId={chargeId} | endpoint={endpoint} | refundId={response?.RefundId} | amountToRefund={FormatGaAmount(amountToRefundMinor, currency)} | refundedBefore={FormatGaAmount(refundedMinor, currency)} | total={FormatGaAmount(totalMinor, currency)}");
+                    $"[RefundAsync] OrderId={order.Id} | paymentId={paymentId} | chargeId={chargeId} | endpoint={endpoint} | refundId={response?.RefundId} | amountToRefund={FormatAmount(amountToRefundMinor, currency)} | refundedBefore={FormatAmount(refundedMinor, currency)} | total={FormatAmount(totalMinor, currency)}");
 
             // Store the refunded total: the larger of the gateway's and the stored one, plus the amount we just refunded
             await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.RefundedMinorAttribute, refundedMinor + amountToRefundMinor);
@@ -193,7 +193,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             await SaveOrderNoteAsync(order,
                 $"Nets Easy refund completed. RefundId={response?.RefundId}, PaymentId={paymentId}, Endpoint={endpoint}" +
                 $"{(endpoint == "charge" ? $", ChargeId={chargeId}" : "")}, " +
-                $"Refunded={FormatGaAmount(amountToRefundMinor, currency)}, CumulativeRefunded={FormatGaAmount(refundedMinor + amountToRefundMinor, currency)} of {FormatGaAmount(totalMinor, currency)}.");
+                $"Refunded={FormatAmount(amountToRefundMinor, currency)}, CumulativeRefunded={FormatAmount(refundedMinor + amountToRefundMinor, currency)} of {FormatAmount(totalMinor, currency)}.");
         }
         catch (NetsEasyException exception)
         {

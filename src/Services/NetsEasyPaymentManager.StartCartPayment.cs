@@ -194,7 +194,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             if (_debug)
             {
                 await DebugAsync(
-                    $"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} new paymentId={response.PaymentId} amount={FormatGaAmount(amountMinor, currencyCode)} expires={FormatGaTimestamp(response.ExpiresAt)} previousAttempts={pending.Previous.Count}");
+                    $"[Nets:StartCart] customerId={customer.Id} orderGuid={pending.OrderGuid} new paymentId={response.PaymentId} amount={FormatAmount(amountMinor, currencyCode)} expires={FormatTimestamp(response.ExpiresAt)} previousAttempts={pending.Previous.Count}");
             }
 
             return new NetsEasyStartPaymentResult

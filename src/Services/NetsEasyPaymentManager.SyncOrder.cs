@@ -25,15 +25,15 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         }
         else if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized)
         {
-            long num = await GetMinorAmountFromOrderAsync(order);
-            long num2 = payment.Reserved - payment.Cancelled - payment.Charged;
-            if (payment.Charged + payment.Cancelled < num && num2 > 0)
+            long orderMinor = await GetMinorAmountFromOrderAsync(order);
+            long openMinor = payment.Reserved - payment.Cancelled - payment.Charged;
+            if (payment.Charged + payment.Cancelled < orderMinor && openMinor > 0)
             {
                 if (changed)
                     await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been updated to {
-                        FormatGaAmount(payment.Charged, payment.Currency)} charged of {
-                        FormatGaAmount(num, payment.Currency)} total and {
-                        FormatGaAmount(num2, payment.Currency)} remaining balance to be captured", false, false);
+                        FormatAmount(payment.Charged, payment.Currency)} charged of {
+                        FormatAmount(orderMinor, payment.Currency)} total and {
+                        FormatAmount(openMinor, payment.Currency)} remaining balance to be captured", false, false);
                 if (_orderProcessingService.CanMarkOrderAsAuthorized(order))
                 {
                     await VerifyPaymentAsync(order, payment.Reserved, payment);
@@ -44,11 +44,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             else if (_orderProcessingService.CanMarkOrderAsPaid(order))
             {
                 await VerifyPaymentAsync(order, payment.Charged + payment.Cancelled, payment);
-                if (payment.Charged < num)
+                if (payment.Charged < orderMinor)
                     await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been updated to {
-                        FormatGaAmount(payment.Charged, payment.Currency)} charged of {
-                        FormatGaAmount(num, payment.Currency)} total ({
-                        FormatGaAmount(payment.Cancelled, payment.Currency)} cancelled)", false, false);
+                        FormatAmount(payment.Charged, payment.Currency)} charged of {
+                        FormatAmount(orderMinor, payment.Currency)} total ({
+                        FormatAmount(payment.Cancelled, payment.Currency)} cancelled)", false, false);
                 if (!payment.HasCharge(order.CaptureTransactionId))
                 {
                     order.CaptureTransactionId = payment.FirstChargeId;
@@ -73,10 +73,10 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         switch ((await LoadSettingsAsync(order.StoreId)).TransactMode)
         {
             case TransactMode.Authorize:
-            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been reserved: {FormatGaAmount(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
+            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been reserved: {FormatAmount(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
             break;
             default:
-            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been authorized: {FormatGaAmount(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
+            await SaveOrderNoteAsync(order, $"Payment {payment.PaymentId} has been authorized: {FormatAmount(payment.Reserved - payment.Cancelled, payment.Currency)}", false, false);
             break;
         }
     }

@@ -24,16 +24,16 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 			sb.AppendLine("Nets Easy payment sync");
 			sb.AppendLine($"New status: {order.PaymentStatus}");
 			sb.AppendLine($"PaymentId: {payment.PaymentId}");
-			sb.AppendLine($"Created: {FormatGaTimestamp(payment.Created)}");
+			sb.AppendLine($"Created: {FormatTimestamp(payment.Created)}");
 			if (payment.ExpiresAt != null)
-				sb.AppendLine($"ExpiresAt: {FormatGaTimestamp(payment.ExpiresAt)}");
+				sb.AppendLine($"ExpiresAt: {FormatTimestamp(payment.ExpiresAt)}");
 			if (payment.Terminated != null)
-				sb.AppendLine($"Terminated: {FormatGaTimestamp(payment.Terminated)}");
+				sb.AppendLine($"Terminated: {FormatTimestamp(payment.Terminated)}");
 			if (payment.OrderDetails != null)
-				sb.AppendLine($"Amount: {FormatGaAmount(payment.OrderDetails.Amount, currency)}, Reference: {payment.OrderDetails.Reference}");
+				sb.AppendLine($"Amount: {FormatAmount(payment.OrderDetails.Amount, currency)}, Reference: {payment.OrderDetails.Reference}");
 			if (!string.IsNullOrWhiteSpace(payment.MyReference))
 				sb.AppendLine($"MyReference: {payment.MyReference}");
-			sb.AppendLine($"Summary: Reserved {FormatGaAmount(payment.Reserved, currency)}, Charged {FormatGaAmount(payment.Charged, currency)}, Refunded {FormatGaAmount(payment.Refunded, currency)}, Cancelled {FormatGaAmount(payment.Cancelled, currency)}");
+			sb.AppendLine($"Summary: Reserved {FormatAmount(payment.Reserved, currency)}, Charged {FormatAmount(payment.Charged, currency)}, Refunded {FormatAmount(payment.Refunded, currency)}, Cancelled {FormatAmount(payment.Cancelled, currency)}");
 			if (!string.IsNullOrWhiteSpace(payment.PaymentDetails?.PaymentType))
 				sb.AppendLine($"PaymentType: {payment.PaymentDetails.PaymentType}");
 			if (!string.IsNullOrWhiteSpace(payment.PaymentDetails?.PaymentMethod))
@@ -41,9 +41,9 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 			if (!string.IsNullOrWhiteSpace(payment.PaymentDetails?.CardDetails?.MaskedPan))
 				sb.AppendLine($"Card: {payment.PaymentDetails.CardDetails.MaskedPan} - Exp {payment.PaymentDetails.CardDetails.ExpiryDate}");
 			foreach (var ch in payment.Charges ?? [])
-				sb.AppendLine($"Charge: {ch.ChargeId} | {FormatGaAmount(ch.Amount, currency)} ({FormatGaTimestamp(ch.Created)}");
+				sb.AppendLine($"Charge: {ch.ChargeId} | {FormatAmount(ch.Amount, currency)} ({FormatTimestamp(ch.Created)}");
 			foreach (var re in payment.Refunds ?? [])
-				sb.AppendLine($"Refund: {re.RefundId} | {FormatGaAmount(re.Amount, currency)} ({re.State}");
+				sb.AppendLine($"Refund: {re.RefundId} | {FormatAmount(re.Amount, currency)} ({re.State}");
 			var name = payment.Consumer?.SelectToken("shippingAddress.firstName")?.ToString()
 						?? payment.Consumer?.SelectToken("billingAddress.firstName")?.ToString();
 			var lastname = payment.Consumer?.SelectToken("shippingAddress.lastName")?.ToString()

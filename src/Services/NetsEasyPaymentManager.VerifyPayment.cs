@@ -21,7 +21,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
     var orderCurrency = await GetCurrencyCodeAsync(order);
 
     if (_debug) {
-      await DebugAsync($"Verifying Nets payment for order {order.Id}: order total {order.OrderTotal} ({FormatGaAmount(convertedOrderMinor, orderCurrency)}), Nets amount {FormatGaAmount(observedMinor, payment.Currency)}. Payment: {payment}");
+      await DebugAsync($"Verifying Nets payment for order {order.Id}: order total {order.OrderTotal} ({FormatAmount(convertedOrderMinor, orderCurrency)}), Nets amount {FormatAmount(observedMinor, payment.Currency)}. Payment: {payment}");
     }
 
     if (!string.IsNullOrWhiteSpace(orderCurrency) && !string.IsNullOrWhiteSpace(payment.Currency) &&
@@ -36,11 +36,11 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
     }
 
     if (observedMinor > convertedOrderMinor) {
-      await SaveOrderNoteAsync(order, $"Nets payment {payment.PaymentId} paid {FormatGaAmount(observedMinor, payment.Currency)}, more than the expected {FormatGaAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)}.", false, false);
+      await SaveOrderNoteAsync(order, $"Nets payment {payment.PaymentId} paid {FormatAmount(observedMinor, payment.Currency)}, more than the expected {FormatAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)}.", false, false);
       return;
     }
 
-    var mismatchMessage = $"Nets payment {payment.PaymentId} paid {FormatGaAmount(observedMinor, payment.Currency)}, less than the expected {FormatGaAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)} (order total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}), order {order.Id}.";
+    var mismatchMessage = $"Nets payment {payment.PaymentId} paid {FormatAmount(observedMinor, payment.Currency)}, less than the expected {FormatAmount(convertedOrderMinor, orderCurrency ?? payment.Currency)} (order total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}), order {order.Id}.";
     await SaveOrderNoteAsync(order, mismatchMessage, true, false);
     throw new NopException(mismatchMessage);
   }

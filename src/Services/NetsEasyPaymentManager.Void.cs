@@ -65,7 +65,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                 {
                     await _apiClient.CancelAsync(paymentId, new NetsEasyCancelRequest { Amount = NetsEasyAmount.ToInt32(open) }, settings);
                     cancelled += open;
-                    await SaveOrderNoteAsync(order, $"ADMIN - Nets Easy payment {paymentId} reservation for the open ({FormatGaAmount(open, payment.Currency)}) has been void", false);
+                    await SaveOrderNoteAsync(order, $"ADMIN - Nets Easy payment {paymentId} reservation for the open ({FormatAmount(open, payment.Currency)}) has been void", false);
                 }
                 catch (NetsEasyException exc) when (exc.IsBadRequest || exc.IsConflict)
                 {

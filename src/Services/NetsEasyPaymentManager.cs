@@ -165,13 +165,13 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <summary>
     /// Formats a minor-unit amount together with its currency code.
     /// </summary>
-    private static string FormatGaAmount(long amountMinor, string currencyCode) =>
+    private static string FormatAmount(long amountMinor, string currencyCode) =>
         NetsEasyAmount.Format(amountMinor, currencyCode);
 
     /// <summary>
     /// Formats a UTC timestamp with invariant culture, or a placeholder when there is none.
     /// </summary>
-    private static string FormatGaTimestamp(DateTime? utcTimestamp) =>
+    private static string FormatTimestamp(DateTime? utcTimestamp) =>
         utcTimestamp.HasValue
             ? $"{utcTimestamp.Value.ToString("dd-MM-yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture)} UTC"
             : "n.a.";
@@ -187,7 +187,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <summary>
     /// Compact summary of a payment's state and amounts for debug log messages.
     /// </summary>
-    private static string SummarizeGaAmounts(NetsEasyPaymentState state, NetsEasyPayment? payment) =>
+    private static string SummarizeAmounts(NetsEasyPaymentState state, NetsEasyPayment? payment) =>
         FormatPaymentAmounts(state,
             payment?.Reserved ?? 0L,
             payment?.Charged ?? 0L,
