@@ -83,7 +83,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout
 
         #region Methods
 
-        private async Task MessageAsync(string message)
+        private async Task LogDebugAsync(string message)
         {
             if (_showDebugInfo && _zendatraLogger != null)
                 await _zendatraLogger.LogMessageAsync(message);
@@ -111,11 +111,11 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout
                 var session = _httpContextAccessor.HttpContext?.Session;
 
                 var guid = session != null
-                ? await session.GetAsync<Guid>(NetsEasyDefaults.SessionToken)
+                ? await session.GetAsync<Guid>(NetsEasyDefaults.PendingOrderGuidSessionKey)
                 : Guid.Empty;
 
                 if (session != null)
-                    await session.RemoveAsync(NetsEasyDefaults.SessionToken);
+                    await session.RemoveAsync(NetsEasyDefaults.PendingOrderGuidSessionKey);
 
                 if (guid != Guid.Empty && processPaymentRequest.OrderGuid == guid)
                     return result;
@@ -124,8 +124,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout
                 var errorMessage = $"Invalid order guid\r\nOriginal: {processPaymentRequest.OrderGuid}, Form: {guid}, " +
                                    $"Total: {processPaymentRequest.OrderTotal}, CustomerId: {processPaymentRequest.CustomerId}";
                 await _logger.ErrorAsync(errorMessage);
-                await MessageAsync(errorMessage);
-                session = null; errorMessage = null; //память
+                await LogDebugAsync(errorMessage);
         }
         catch (Exception exc)
         {
@@ -149,7 +148,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout
         if (await _netsEasyPaymentManager.IsCreatedAfterPaymentAsync(order))
         {
             if (_showDebugInfo)
-                await MessageAsync($"Order: {order.Id}, already created after payment");
+                await LogDebugAsync($"Order: {order.Id}, already created after payment");
             return;
         }
 
@@ -158,7 +157,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout
             _webHelper.GetCurrentRequestProtocol());
 
         if (_showDebugInfo)
-            await MessageAsync($"Order: {order.Id}, Url: {redirectUrl}");
+            await LogDebugAsync($"Order: {order.Id}, Url: {redirectUrl}");
 
         _httpContextAccessor.HttpContext.Response.Redirect(redirectUrl);
     }

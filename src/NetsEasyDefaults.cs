@@ -247,9 +247,9 @@ public static class NetsEasyDefaults
     #region Session
 
     /// <summary>
-    /// Gets the session key storing the Nets payment id.
+    /// Gets the session key storing the GUID of the pending checkout order being placed.
     /// </summary>
-    public static string SessionToken => "NetsEasy.SessionToken";
+    public static string PendingOrderGuidSessionKey => "NetsEasy.SessionToken";
 
     /// <summary>
     /// Gets the customer attribute key storing the pending checkout state.

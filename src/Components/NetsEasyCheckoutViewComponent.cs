@@ -236,8 +236,8 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Components
 
                     if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
                     {
-                        var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
-                        model.Warnings.Add(WebUtility.HtmlEncode(string.Format(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.NetsEasy.MinOrderTotalAmount.NotReached"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false))));
+                        var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
+                        model.Warnings.Add(WebUtility.HtmlEncode(string.Format(await _localizationService.GetResourceAsync("Plugins.ZENDATRA.NetsEasy.MinOrderTotalAmount.NotReached"), await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false))));
                     }
                 }
 

@@ -60,7 +60,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             return false;
 
         if (payment.ExpiresAt.HasValue)
-            return payment.ExpiresAt.Value > DateTime.UtcNow.AddMinutes(10);
+            return payment.ExpiresAt.Value > DateTime.UtcNow.AddMinutes(NetsEasyDefaults.ReuseAttemptMinMinutes);
 
         return true;
     }
@@ -68,7 +68,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
     /// <summary>
     /// Check whether the payment checkout url is the embedded page of the order
     /// </summary>
-    private static bool IsMyPage(NetsEasyPayment payment, int orderId)
+    private static bool IsEmbeddedPageOfOrder(NetsEasyPayment payment, int orderId)
     {
         if (!Uri.TryCreate(payment?.Checkout?.Url ?? "", UriKind.Absolute, out var checkoutUrl))
             return false;
@@ -83,7 +83,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
     /// <param name="returnUrl">URL to return</param>
     /// <param name="returnText">TExt for the Return</param>
     /// <returns></returns>
-    private async Task<IActionResult> ConfigureWarningView(string warning, string returnUrl = null, string returnText = null)
+    private async Task<IActionResult> ConfigureWarningViewAsync(string warning, string returnUrl = null, string returnText = null)
     {
         var model = new ErrorMessageModel
         {
@@ -172,7 +172,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
     /// Get a language code (supported by Nets API) by an order's language
     /// </summary>
     /// <returns></returns>
-    private async Task<string> GetLanguageBySelectedWorkingLanguageAsync(Order order)
+    private async Task<string> GetLanguageByOrderAsync(Order order)
     {
         var fromOrder = order.CustomerLanguageId > 0 ? await _languageService.GetLanguageByIdAsync(order.CustomerLanguageId) : null;
         var language = fromOrder ?? await _workContext.GetWorkingLanguageAsync();
@@ -209,7 +209,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
         if (settings.IntegrationType == NetsEasyIntegrationType.EmbeddedCheckout)
             return RedirectToRoute(NetsEasyDefaults.EmbeddedPageRoute, new { orderId = order.Id });
 
-        var language = await GetLanguageBySelectedWorkingLanguageAsync(order);
+        var language = await GetLanguageByOrderAsync(order);
 
         return Redirect(NetsEasyLanguageHelper.AppendToHostedUrl(hostedUrl, language));
     }
@@ -346,7 +346,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var returnUrl = GetOrderDetailsUrl(order.Id);
             var returnText = await GetReturnTextAsync();
 
-            return await ConfigureWarningView(warning, returnUrl, returnText);
+            return await ConfigureWarningViewAsync(warning, returnUrl, returnText);
         }
 
         //load settings for a chosen store scope
@@ -396,7 +396,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
                     }
 
                     //if the payment window is valid and needed to be reopen
-                    if (embedded && IsResumablePayment(existingPayment, existingState) && IsMyPage(existingPayment, order.Id))
+                    if (embedded && IsResumablePayment(existingPayment, existingState) && IsEmbeddedPageOfOrder(existingPayment, order.Id))
                     {
                         if (_showDebugInfo)
                             await LogAsync($"RedirectHandler: Order {order.Id} has active payment {existingPayment.PaymentId}, embedded = true, resuming it");
@@ -433,7 +433,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
                 var invalidUrlReturnUrl = GetOrderDetailsUrl(order.Id);
                 var invalidUrlReturnText = await GetReturnTextAsync();
 
-                return await ConfigureWarningView(invalidUrlWarning, invalidUrlReturnUrl, invalidUrlReturnText);
+                return await ConfigureWarningViewAsync(invalidUrlWarning, invalidUrlReturnUrl, invalidUrlReturnText);
             }
 
             if (_showDebugInfo)
@@ -449,7 +449,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var errorReturnUrl = GetOrderDetailsUrl(order.Id);
             var errorReturnText = await GetReturnTextAsync();
 
-            return await ConfigureWarningView(errorWarning, errorReturnUrl, errorReturnText);
+            return await ConfigureWarningViewAsync(errorWarning, errorReturnUrl, errorReturnText);
         }
         catch (Exception exc)
         {
@@ -458,7 +458,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var errorReturnUrl = GetOrderDetailsUrl(order.Id);
             var errorReturnText = await GetReturnTextAsync();
 
-            return await ConfigureWarningView(errorWarning, errorReturnUrl, errorReturnText);
+            return await ConfigureWarningViewAsync(errorWarning, errorReturnUrl, errorReturnText);
         }
     }
 
@@ -491,7 +491,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var returnUrl = GetOrderDetailsUrl(order.Id);
             var returnText = await GetReturnTextAsync();
 
-            return await ConfigureWarningView(warning, returnUrl, returnText);
+            return await ConfigureWarningViewAsync(warning, returnUrl, returnText);
         }
 
         //load settings for a chosen store scope
@@ -507,7 +507,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var retryUrl = GetOrderDetailsUrl(order.Id);
             var retryText = await GetReturnTextAsync();
 
-            return await ConfigureWarningView(keyMissing, retryUrl, retryText);
+            return await ConfigureWarningViewAsync(keyMissing, retryUrl, retryText);
         }
 
         //an embedded payment has a payment id and no hosted payment page url
@@ -545,7 +545,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var errorReturnUrl = GetOrderDetailsUrl(order.Id);
             var errorReturnText = await GetReturnTextAsync();
 
-            return await ConfigureWarningView(errorWarning, errorReturnUrl, errorReturnText);
+            return await ConfigureWarningViewAsync(errorWarning, errorReturnUrl, errorReturnText);
         }
 
         var model = new EmbeddedCheckoutModel
@@ -556,7 +556,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             CheckoutKey = settings.CheckoutKey.Trim(),
             ScriptUrl = _netsEasyPaymentManager.GetCheckoutScriptUrl(settings),
             ContainerId = NetsEasyDefaults.EmbeddedContainerId,
-            Language = await GetLanguageBySelectedWorkingLanguageAsync(order),
+            Language = await GetLanguageByOrderAsync(order),
             ReturnUrl = GetReturnUrl(customer.CustomerGuid, order.OrderGuid),
             OrderDetailsUrl = GetOrderDetailsUrl(order.Id)
         };
@@ -621,7 +621,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
         }
 
         if (order.Deleted)
-            return await ConfigureWarningView(string.Format(await GetLocaleStringAsync("Checkout.Warning.OrderIsDeleted"), orderGuid), GetHomepageUrl(), await GetReturnTextAsync());
+            return await ConfigureWarningViewAsync(string.Format(await GetLocaleStringAsync("Checkout.Warning.OrderIsDeleted"), orderGuid), GetHomepageUrl(), await GetReturnTextAsync());
 
         if (order.CustomerId != customer.Id)
             return Challenge();
@@ -672,7 +672,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
             var deletedReturnUrl = Url.RouteUrl("Homepage");
             var deletedReturnText = await GetLocaleStringAsync("Payment.Warning.ButtonText");
 
-            return await ConfigureWarningView(deletedWarning, deletedReturnUrl, deletedReturnText);
+            return await ConfigureWarningViewAsync(deletedWarning, deletedReturnUrl, deletedReturnText);
         }
 
         //check customer's guid
@@ -722,7 +722,7 @@ public partial class NetsEasyCheckoutController : BasePaymentController
         var returnUrl = differentCustomer ? null : GetOrderDetailsUrl(order.Id);
         var returnText = await GetReturnTextAsync();
 
-        return await ConfigureWarningView(warning, returnUrl, returnText);
+        return await ConfigureWarningViewAsync(warning, returnUrl, returnText);
     }
 
     /// <summary>

@@ -501,7 +501,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Controllers
             {
                 await _settingService.SaveSettingAsync(netsEasyCheckoutSettings, x => x.RedirectionTip, 0, true);
             }
-            await _staticCacheManager.RemoveAsync(Nop.Services.Configuration.NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             // Save locales
             foreach (var locale in model.Locales)
@@ -519,8 +519,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Controllers
             // API environment detection message
             if (environmentDetectionResult == EnvironmentDetectionResult.MissingPrefixDetectedSandbox || environmentDetectionResult == EnvironmentDetectionResult.MissingPrefixDetectedLive)
             {
-                var message = await GetResourceAsync(environmentDetectionResult == EnvironmentDetectionResult.MissingPrefixDetectedSandbox ? "NetsEasyCheckout.Missing.Prefix.Sandbox" : "NetsEasyCheckout.Missing.Prefix.Live");
-                DisplaySuccess(message);
+                DisplaySuccess(await GetResourceAsync(environmentDetectionResult == EnvironmentDetectionResult.MissingPrefixDetectedSandbox ? "NetsEasyCheckout.Missing.Prefix.Sandbox" : "NetsEasyCheckout.Missing.Prefix.Live"));
             }
             else if (environmentDetectionResult == EnvironmentDetectionResult.Unrecognized)
             {
@@ -588,7 +587,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Controllers
             netsEasyCheckoutSettings.WebhookSecret = NetsEasyTextHelper.GenerateSecret(NetsEasyDefaults.WebhookSecretLength);
             await _settingService.SaveSettingOverridablePerStoreAsync(netsEasyCheckoutSettings, x => x.WebhookSecret, storeId > 0, storeId, false);
             await _settingService.ClearCacheAsync();
-            await _staticCacheManager.RemoveAsync(Nop.Services.Configuration.NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             // Log change
             await AddDebugInfo($"Debug: Webhook secret regenerated (storeId={storeId}).");

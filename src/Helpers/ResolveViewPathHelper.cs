@@ -17,8 +17,7 @@ public class ResolveViewPathHelper
             viewname += ".cshtml";
         }
 
-        var path = await GetThemesPathAsync(viewname);
-        return path;
+        return await GetThemesPathAsync(viewname);
     }
     /// <summary>
     /// Gets the path to a theme resource file based on the selected theme
@@ -28,30 +27,30 @@ public class ResolveViewPathHelper
     {
         var currentThemeName = await EngineContext.Current.Resolve<Nop.Web.Framework.Themes.IThemeContext>().GetWorkingThemeNameAsync();
 
-        var _staticCache = EngineContext.Current.Resolve<Nop.Core.Caching.IStaticCacheManager>();
-        var cacheKey = _staticCache.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
-        return await _staticCache.GetAsync(cacheKey, () =>
+        var staticCacheManager = EngineContext.Current.Resolve<Nop.Core.Caching.IStaticCacheManager>();
+        var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
+        return await staticCacheManager.GetAsync(cacheKey, () =>
         {
-            var _fileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
 
-            var _viewLocation = $"/Themes/{currentThemeName}/Views/{file}";
+            var viewLocation = $"/Themes/{currentThemeName}/Views/{file}";
 
-            if (!_fileProvider.FileExists(_fileProvider.MapPath(_viewLocation)))
+            if (!fileProvider.FileExists(fileProvider.MapPath(viewLocation)))
             {
-                _viewLocation = $"/Views/{file}";
+                viewLocation = $"/Views/{file}";
 
-                if (!_fileProvider.FileExists(_fileProvider.MapPath(_viewLocation)))
+                if (!fileProvider.FileExists(fileProvider.MapPath(viewLocation)))
                 {
-                    _viewLocation = PluginLog.Folder + "/Themes/" + currentThemeName + "/Views/" + file;
+                    viewLocation = PluginLog.Folder + "/Themes/" + currentThemeName + "/Views/" + file;
 
-                    if (!_fileProvider.FileExists(_fileProvider.MapPath(_viewLocation)))
+                    if (!fileProvider.FileExists(fileProvider.MapPath(viewLocation)))
                     {
-                        _viewLocation = PluginLog.Folder + "/Views/" + file;
+                        viewLocation = PluginLog.Folder + "/Views/" + file;
                     }
                 }
             }
 
-            return _viewLocation;
+            return viewLocation;
         });
 
     }

@@ -38,8 +38,7 @@ public class NetsEasyEmbeddedReturnFilter : IAsyncActionFilter
             return null;
         }
 
-        var paymentIdValues = request.Query[NetsEasyDefaults.PaymentIdQueryParameter];
-        var paymentId = paymentIdValues.ToString().Trim();
+        var paymentId = request.Query[NetsEasyDefaults.PaymentIdQueryParameter].ToString().Trim();
         if (!Guid.TryParse(paymentId, out _))
         {
             return null;
@@ -107,7 +106,7 @@ public class NetsEasyEmbeddedReturnFilter : IAsyncActionFilter
 
             var order = orders.FirstOrDefault();
             if (order is { Deleted: false }
-                && NetsEasyEmbeddedReturnFilter.PaymentIdsMatch(order.AuthorizationTransactionId, paymentId)
+                && PaymentIdsMatch(order.AuthorizationTransactionId, paymentId)
                 && string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
             {
                 return new RedirectToRouteResult(

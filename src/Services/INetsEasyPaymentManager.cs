@@ -101,10 +101,10 @@ public interface INetsEasyPaymentManager
     /// <param name="settings">Nets Easy checkout settings</param>
     /// <param name="knownRate">Pre-resolved exchange rate of the payment currency</param>
     /// <param name="knownCurrency">Pre-resolved payment currency ISO code</param>
-    /// <returns>Minor amount, payment currency, and converted amount</returns>
-    Task<(long minor, Currency paymentCurrency, decimal convertedAmount)> GetMinorAmountFromOrderAsync(
+    /// <returns>Minor amount, payment currency, and exchange rate</returns>
+    Task<(long minor, Currency paymentCurrency, decimal rate)> GetMinorAmountFromOrderAsync(
         decimal amountInPrimaryCurrency,
-        Nop.Core.Domain.Orders.Order order,
+        Order order,
         NetsEasyCheckoutSettings settings,
         decimal? knownRate = null,
         string knownCurrency = null);
@@ -116,8 +116,8 @@ public interface INetsEasyPaymentManager
     /// <param name="amountInPrimaryCurrency">Amount in the primary store currency</param>
     /// <param name="workingCurrencyCode">Customer's current working currency code</param>
     /// <param name="settings">Nets Easy checkout settings</param>
-    /// <returns>Minor amount, payment currency, and converted amount</returns>
-    Task<(long minor, Currency paymentCurrency, decimal convertedAmount)> GetMinorAmountForCartAsync(
+    /// <returns>Minor amount, payment currency, and exchange rate</returns>
+    Task<(long minor, Currency paymentCurrency, decimal rate)> GetMinorAmountForCartAsync(
         decimal amountInPrimaryCurrency,
         string workingCurrencyCode,
         NetsEasyCheckoutSettings settings);
@@ -255,8 +255,8 @@ public interface INetsEasyPaymentManager
     /// <param name="store">Current store</param>
     /// <param name="orderGuid">Order guid</param>
     /// <param name="urls">Shop URLs the payment should reference (return, cancel, embedded page)</param>
-    /// <returns>Created payment, minor amount, currency code, and converted amount</returns>
-    Task<(NetsEasyCreatePaymentResponse payment, long minor, string currency, decimal convertedAmount)>
+    /// <returns>Created payment, minor amount, currency code, and exchange rate</returns>
+    Task<(NetsEasyCreatePaymentResponse payment, long minor, string currency, decimal rate)>
         CreatePaymentForCartAsync(
             IList<ShoppingCartItem> cart,
             Customer customer,

@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
         /// Writes a debug message through the plugin logger. No-op if debug info is disabled
         /// or the logger is unavailable.
         /// </summary>
-        private async Task LogErrorAsync(string message)
+        private async Task LogDebugAsync(string message)
         {
             if (_showDebugInfo && _zendatraLogger is not null)
                 await _zendatraLogger.LogMessageAsync(message);
@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             return Uri.EscapeDataString(value.Trim());
         }
 
-        private static string TruncateHeaderValue(string value, int maxLength)
+        private static string TrimAndTruncate(string value, int maxLength)
         {
             if (string.IsNullOrEmpty(value))
                 return value;
@@ -91,10 +91,10 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             {
                 var root = JObject.Parse(json);
                 //Go find all webhook registrations and redact their authorization before logging.
-                foreach (var header in root.SelectTokens("$..webHooks[*]").OfType<JObject>())
+                foreach (var webHook in root.SelectTokens("$..webHooks[*]").OfType<JObject>())
                 {
-                    if (header["authorization"] != null)
-                        header["authorization"] = "*****";
+                    if (webHook["authorization"] != null)
+                        webHook["authorization"] = "*****";
                 }
 
                 return root.ToString(Formatting.None);
@@ -179,7 +179,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             var json = body != null ? JsonConvert.SerializeObject(body, JsonSettings) : null;
 
             if (_showDebugInfo)
-                await LogErrorAsync($"Nets Easy request: {method} {uri} Secret key: {NetsEasyKeys.MaskKey(secretKey)}, Idempotency-Key: {idempotencyKey}{Environment.NewLine}{(json != null ? BuildRequestLogMessage(body, json) : "")}");
+                await LogDebugAsync($"Nets Easy request: {method} {uri} Secret key: {NetsEasyKeys.MaskKey(secretKey)}, Idempotency-Key: {idempotencyKey}{Environment.NewLine}{(json != null ? BuildRequestLogMessage(body, json) : "")}");
 
             var client = _httpClientFactory.CreateClient(NopHttpDefaults.DefaultHttpClient);
 
@@ -195,7 +195,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 message.Headers.TryAddWithoutValidation("CommercePlatformVestion", NetsEasyDefaults.CommercePlatformTag);
 
                 if (!string.IsNullOrWhiteSpace(idempotencyKey))
-                    message.Headers.TryAddWithoutValidation("Idempotency-Key", TruncateHeaderValue(idempotencyKey, 64));
+                    message.Headers.TryAddWithoutValidation("Idempotency-Key", TrimAndTruncate(idempotencyKey, 64));
 
                 if (json != null)
                     message.Content = new StringContent(json, Encoding.UTF8, "application/json");
@@ -209,13 +209,13 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             catch (Exception ex) when (ex is not NetsEasyException)
             {
                 if (_showDebugInfo)
-                    await LogErrorAsync($"Nets Easy network error: {method} {uri} - {ex.Message}");
+                    await LogDebugAsync($"Nets Easy network error: {method} {uri} - {ex.Message}");
 
                 throw new NetsEasyException("Could not reach the Nets Easy API: " + ex.Message, ex);
             }
 
             if (_showDebugInfo)
-                await LogErrorAsync($"Nets Easy response: {method} {uri} - HTTP {statusCode}{Environment.NewLine}{responseBody}");
+                await LogDebugAsync($"Nets Easy response: {method} {uri} - HTTP {statusCode}{Environment.NewLine}{responseBody}");
 
             if (statusCode >= 400)
                 throw ParseError(statusCode, responseBody);
@@ -253,7 +253,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             // Without a readable API error, the start of the raw body becomes the message,
             // except for HTTP 401.
             var message = error == null && !string.IsNullOrWhiteSpace(responseBody) && statusCode != 401
-                ? TruncateHeaderValue(responseBody, 300)
+                ? TrimAndTruncate(responseBody, 300)
                 : null;
 
             return new NetsEasyException(statusCode, message, error, responseBody);

@@ -26,7 +26,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 
             var attempts = await GetPreviousPaymentsAsync(order);
 
-            return attempts.Any(a => AreMatchingGuids(a.Item1, paymentId));
+            return attempts.Any(a => AreMatchingGuids(a.PaymentId, paymentId));
         }
 
         public virtual async Task<string> GetHostedPageUrlAsync(Order order)
@@ -72,12 +72,12 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 NetsEasyPayment payment;
                 try
                 {
-                    payment = await GetPaymentAsync(attempt.Item1, order.StoreId);
+                    payment = await GetPaymentAsync(attempt.PaymentId, order.StoreId);
                 }
                 catch (Exception ex)
                 {
                     await _logger.WarningAsync(
-                        $"Nets Easy: ignoring unreadable previous payment {attempt.Item1} for order {order.Id}: {ex.Message}", ex);
+                        $"Nets Easy: ignoring unreadable previous payment {attempt.PaymentId} for order {order.Id}: {ex.Message}", ex);
                     continue;
                 }
                 if (payment == null)
@@ -87,7 +87,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 if (state == NetsEasyPaymentState.Charged || state == NetsEasyPaymentState.Reserved ||
                     (includeOpen && state == NetsEasyPaymentState.NotStarted))
                 {
-                    await RestorePaymentAttemptAsync(order, attempt.Item1);
+                    await RestorePaymentAttemptAsync(order, attempt.PaymentId);
                     return payment;
                 }
             }

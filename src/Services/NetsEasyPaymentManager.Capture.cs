@@ -142,7 +142,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     private async Task<bool> ApproveOrderAsync(Order order)
     {
         var payment = await GetPaymentAsync(order.AuthorizationTransactionId, order.StoreId);
-        return GetChargeableQuantity(payment) >= await GetMinorAmountFromOrderAsync(order);
+        return GetChargeableAmount(payment) >= await GetMinorAmountFromOrderAsync(order);
     }
 
     /// <summary>

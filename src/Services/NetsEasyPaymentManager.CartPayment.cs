@@ -31,7 +31,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <returns>
     /// The Easy create-payment response, the amount in minor units, the currency code and the exchange rate.
     /// </returns>
-    public virtual async Task<(NetsEasyCreatePaymentResponse payment, long minor, string currency, decimal convertedAmount)> CreatePaymentForCartAsync(
+    public virtual async Task<(NetsEasyCreatePaymentResponse payment, long minor, string currency, decimal rate)> CreatePaymentForCartAsync(
         IList<ShoppingCartItem> cart,
         Customer customer,
         Store store,
@@ -44,7 +44,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var settings = await LoadSettingsAsync(store.Id);
         if (string.IsNullOrWhiteSpace(GetSecretKey(settings)))
             throw new NopException(await GetResourceAsync(NetsEasyPaymentDefaults.ERROR_MISSING_CREDENTIALS.Key));
-        if (settings.IntegrationType == Domain.NetsEasyIntegrationType.EmbeddedCheckout
+        if (settings.IntegrationType == NetsEasyIntegrationType.EmbeddedCheckout
             && string.IsNullOrWhiteSpace(settings.CheckoutKey))
             throw new NopException(await GetResourceAsync(NetsEasyPaymentDefaults.ERROR_MISSING_CHECKOUT_KEY.Key));
 
@@ -97,15 +97,14 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         if (_debug)
         {
-            var debugLogMessage =
+            await DebugAsync(
                 $"CreatePaymentForCartAsync: customer={customer.Id}, order={orderGuid}, cartTotal={total},"
                 + $" amountMinor={FormatAmount(amountMinor, currencyCode)}, baseCurrencyRate={rate},"
                 + $" integrationType={request.Checkout.IntegrationType}, charge={request.Checkout.Charge},"
                 + $" testMode={IsTestMode(settings)}, secretKey={NetsEasyKeys.MaskKey(settings.SecretKey)},"
                 + $" consumerPresent={(request.Checkout.Consumer != null ? "yes" : "no")},"
                 + $" notificationsPresent={(request.Notifications != null ? "yes" : "no")},"
-                + $" termsUrl={request.Checkout.TermsUrl}";
-            await DebugAsync(debugLogMessage);
+                + $" termsUrl={request.Checkout.TermsUrl}");
         }
 
         var response = await CreatePaymentAtApiAsync(request, settings, reference);

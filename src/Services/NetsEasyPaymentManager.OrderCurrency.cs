@@ -18,7 +18,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 
 public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
-    public virtual async Task<(long minor, Currency paymentCurrency, decimal convertedAmount)> GetMinorAmountFromOrderAsync(decimal amountInPrimaryCurrency, Order order,
+    public virtual async Task<(long minor, Currency paymentCurrency, decimal rate)> GetMinorAmountFromOrderAsync(decimal amountInPrimaryCurrency, Order order,
         NetsEasyCheckoutSettings settings = null, decimal? knownRate = null, string knownCurrency = null)
     {
         settings ??= _fallbackSettings;

@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
             var outcome = ResolveState(payment);
             var plan = new StringBuilder();
             
-            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={FormatAmount(GetChargeableQuantity(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
+            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={FormatAmount(GetChargeableAmount(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
             
             foreach (var reason in allReasons)
                 plan.AppendLine($"- {reason}");

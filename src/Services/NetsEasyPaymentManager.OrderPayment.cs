@@ -43,12 +43,12 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         var settings = await LoadSettingsAsync(order.StoreId);
 
         if (string.IsNullOrWhiteSpace(GetSecretKey(settings)))
-            throw new NopException(await _localizationService.GetResourceAsync(MelveVo.Plugin.Payments.NetsEasyCheckout.Models.ResourceKeys.ErrorApiKey));
+            throw new NopException(await _localizationService.GetResourceAsync(ResourceKeys.ErrorApiKey));
 
         var embedded = settings.IntegrationType == NetsEasyIntegrationType.EmbeddedCheckout;
 
         if (embedded && string.IsNullOrWhiteSpace(settings.CheckoutKey))
-            throw new NopException(await _localizationService.GetResourceAsync(MelveVo.Plugin.Payments.NetsEasyCheckout.Models.ResourceKeys.ErrorCheckoutKeyMissing));
+            throw new NopException(await _localizationService.GetResourceAsync(ResourceKeys.ErrorCheckoutKeyMissing));
 
         var (amountMinor, paymentCurrency, rate) = await GetMinorAmountFromOrderAsync(order.OrderTotal, order, settings);
 

@@ -66,7 +66,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         var attempt = pending.FindAttempt(payment.PaymentId);
         if (attempt is null) {
             await _logger.ErrorAsync(
-                $"{PluginLog.PluginName}: attempt {payment.PaymentId} ({state}, {FormatAmount(GetChargeableQuantity(payment), payment.Currency)}) does not belong to pending checkout {pending.OrderGuid} for customer {customer.Id}; it belongs to a different checkout and will not be used for this order.",
+                $"{PluginLog.PluginName}: attempt {payment.PaymentId} ({state}, {FormatAmount(GetChargeableAmount(payment), payment.Currency)}) does not belong to pending checkout {pending.OrderGuid} for customer {customer.Id}; it belongs to a different checkout and will not be used for this order.",
                 null,
                 customer);
             warnings.Add(await GetResourceAsync(NetsEasyLocales.CheckoutInvalid));
@@ -108,11 +108,10 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         if (cartTotalAmounts.Item1 is null) {
             return await CreateOrderFromPaymentAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutTotalsUnavailable) });
         }
-        var scriptTotal = cartTotalAmounts.Item1.Value;
+        var cartTotal = cartTotalAmounts.Item1.Value;
 
-        var currentHash = await ComputeCartFingerprintAsync(customer, pending.StoreId, cart, scriptTotal);
-        var httpContext = _httpContextAccessor.HttpContext;
-        var session = httpContext?.Session;
+        var currentHash = await ComputeCartFingerprintAsync(customer, pending.StoreId, cart, cartTotal);
+        var session = _httpContextAccessor.HttpContext?.Session;
         if (session is null) {
             await _logger.WarningAsync($"{PluginLog.PluginName}: no session available to seed nopCommerce order number generation for attempt {payment.PaymentId}, checkout {pending.OrderGuid}.");
             warnings.Add(await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailed));
@@ -122,7 +121,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
         PlaceOrderResult placeOrderResult;
 
         try {
-            await session.SetAsync(NetsEasyDefaults.SessionToken, pending.OrderGuid);
+            await session.SetAsync(NetsEasyDefaults.PendingOrderGuidSessionKey, pending.OrderGuid);
 
             placeOrderResult = await _orderProcessingService.PlaceOrderAsync(new ProcessPaymentRequest {
                 StoreId = pending.StoreId,
@@ -132,7 +131,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             });
         } catch (Exception exc) {
             try {
-                await session.RemoveAsync(NetsEasyDefaults.SessionToken);
+                await session.RemoveAsync(NetsEasyDefaults.PendingOrderGuidSessionKey);
             } catch {
             }
 
@@ -177,7 +176,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             order,
             pending.OtherAttempts(attempt.PaymentId).Select(a => a.ToHistoryEntry()));
 
-        var amountText = FormatAmount(GetChargeableQuantity(payment), payment.Currency);
+        var amountText = FormatAmount(GetChargeableAmount(payment), payment.Currency);
         await SaveOrderNoteAsync(
             order,
             $"Committed Nets EasyCheckout payment attempt {attempt.PaymentId} ({state}, {amountText}).");

@@ -326,7 +326,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// For a charged payment, charged minus refunded. Otherwise,
     /// reserved minus cancelled.
     /// </summary>
-    private static long GetChargeableQuantity(NetsEasyPayment? payment)
+    private static long GetChargeableAmount(NetsEasyPayment? payment)
     {
         if (payment is null)
             return 0L;

@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Domain.Api
                 // Code is a JToken, so a numeric or string code both render; a JSON null code
                 // counts as no code. Example: message "Bad request" with code 400 gives "Bad
                 // request (400)".
-                var codeText = (Code == null || Code.Type == JTokenType.Null) ? (string)null : Code.ToString();
+                var codeText = (Code == null || Code.Type == JTokenType.Null) ? null : Code.ToString();
                 parts.Add(string.IsNullOrWhiteSpace(codeText)
                     ? Message.Trim()
                     : Message.Trim() + " (" + codeText + ")");
