@@ -107,7 +107,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             var payment = await GetPaymentAsync(paymentId, order.StoreId);
             if (ResolveState(payment) != NetsEasyPaymentState.Reserved)
             {
-                await MarkPaymentReceivedAsync(order);
+                await SaveCurrentPaymentToHistoryAsync(order);
                 return;
             }
 
@@ -128,7 +128,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <summary>
     /// Notes on the order a payment amount that differs from the amount the order expects.
     /// </summary>
-    private async Task SetRiskFlagAsync(NetsEasyPayment payment, Order order)
+    private async Task NoteAmountMismatchAsync(NetsEasyPayment payment, Order order)
     {
         var expectedMinor = await GetMinorAmountFromOrderAsync(order);
         var paymentMinor = payment.OrderDetails?.Amount ?? 0L;
@@ -139,7 +139,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <summary>
     /// True while the order's payment still covers the order amount.
     /// </summary>
-    private async Task<bool> ApproveOrderAsync(Order order)
+    private async Task<bool> PaymentCoversOrderAsync(Order order)
     {
         var payment = await GetPaymentAsync(order.AuthorizationTransactionId, order.StoreId);
         return GetChargeableAmount(payment) >= await GetMinorAmountFromOrderAsync(order);
@@ -165,7 +165,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <summary>
     /// Notes on an order placed without payment that no payment was needed.
     /// </summary>
-    private Task SaveFlowStartedOrderNoteAsync(Order order)
+    private Task SaveNoPaymentNeededOrderNoteAsync(Order order)
     {
         return SaveOrderNoteAsync(order, $"Order placed without a Nets Easy payment: order total {order.OrderTotal:0.00} needs none.");
     }

@@ -127,11 +127,11 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                         + $", payment {payment.PaymentDetails?.PaymentType ?? "n/a"}/{payment.PaymentDetails?.PaymentMethod ?? "n/a"}",
                         false, false);
 
-                    await SetRiskFlagAsync(payment, order);
+                    await NoteAmountMismatchAsync(payment, order);
 
                     if (state == NetsEasyPaymentState.Charged || state == NetsEasyPaymentState.Reserved)
                     {
-                        await CaptureSettlementDetailsAsync(order, payment);
+                        await SavePaymentMethodCustomValueAsync(order, payment);
                     }
 
                     if (doublePayment)
@@ -159,7 +159,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                         await AuthorizeOrderPaymentAsync(order, payment);
                         break;
                     case NetsEasyPaymentState.Cancelled:
-                        await VoidPaymentIfConfiguredAsync(order, payment, changed);
+                        await VoidOrderIfNotCoveredAsync(order, payment, changed);
                         break;
                     case NetsEasyPaymentState.Expired:
                         if (changed)

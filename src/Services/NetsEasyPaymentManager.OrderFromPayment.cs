@@ -11,35 +11,35 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 {
     public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     {
-        public async Task<(Order Order, IList<string> Reasons)> CreateOrderFromPaymentAsync(NetsEasyPayment payment, Customer customer, NetsEasyPendingCheckout pending, IList<string> reasons)
+        public async Task<(Order Order, IList<string> Reasons)> ReportPaymentWithoutOrderAsync(NetsEasyPayment payment, Customer customer, NetsEasyPendingCheckout pending, IList<string> reasons)
         {
             var allReasons = new List<string>(reasons ?? new List<string>());
-            var outcome = ResolveState(payment);
-            var plan = new StringBuilder();
+            var state = ResolveState(payment);
+            var message = new StringBuilder();
             
-            plan.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={outcome} amount={FormatAmount(GetChargeableAmount(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
+            message.AppendLine($"Nets Easy fallback payment={payment.PaymentId} state={state} amount={FormatAmount(GetChargeableAmount(payment), payment.Currency)} reference={payment.MyReference} customer={customer.Id} orderGuid={pending.OrderGuid} store={pending.StoreId}");
             
             foreach (var reason in allReasons)
-                plan.AppendLine($"- {reason}");
+                message.AppendLine($"- {reason}");
             
-            plan.AppendLine("No Nop order is created until the frontend return creates it from the Easy checkout original paymentCreation. Keep Payment.Capture.Enabled=false or false-capture this payment if setting needs changing.");
+            message.AppendLine("No Nop order is created until the frontend return creates it from the Easy checkout original paymentCreation. Keep Payment.Capture.Enabled=false or false-capture this payment if setting needs changing.");
             
-            await _logger.ErrorAsync(plan.ToString(), null, customer);
+            await _logger.ErrorAsync(message.ToString(), null, customer);
             
-            await _zendatraLogger.LogMessageAsync(plan.ToString());
+            await _zendatraLogger.LogMessageAsync(message.ToString());
             
             allReasons.Add(string.Format(await _localizationService.GetResourceAsync("Customer.Account.Orders.NotYetFound.PaymentFound"), payment.PaymentId));
             return (null, allReasons);
         }
         
-        public async Task VoidPaymentIfConfiguredAsync(Order order, NetsEasyPayment payment, bool changed)
+        public async Task VoidOrderIfNotCoveredAsync(Order order, NetsEasyPayment payment, bool changed)
         {
             order = await _orderService.GetOrderByIdAsync(order.Id);
             
             if (changed)
                 await SaveOrderNoteAsync(order, $"Nets Easy payment {payment.PaymentId} state changed to {FormatAmount(payment.Reserved, payment.Currency)}", displayToCustomer: false);
             
-            if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order) && !await ApproveOrderAsync(order))
+            if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order) && !await PaymentCoversOrderAsync(order))
             {
                 await _orderProcessingService.VoidOfflineAsync(order);
                 

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services;
 
 public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 {
-    public virtual async Task MarkPaymentReceivedAsync(Order order)
+    public virtual async Task SaveCurrentPaymentToHistoryAsync(Order order)
     {
         var currentId = order.AuthorizationTransactionId;
 
@@ -21,18 +21,18 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             return;
 
         var attempts = await GetPreviousPaymentsAsync(order);
-        var received = attempts
-            .Where(a => !string.Equals(a.Item1, currentId, StringComparison.Ordinal))
+        var history = attempts
+            .Where(a => !string.Equals(a.PaymentId, currentId, StringComparison.Ordinal))
             .ToList();
 
         var current = await GetCurrentAttemptAsync(order);
 
-        received.Insert(0, current);
+        history.Insert(0, current);
 
-        await EnsureReceivedAttemptAsync(order, received);
+        await SavePreviousPaymentsAsync(order, history);
     }
 
-    private async Task CaptureSettlementDetailsAsync(Order order, NetsEasyPayment payment)
+    private async Task SavePaymentMethodCustomValueAsync(Order order, NetsEasyPayment payment)
     {
         var paymentMethodTechnicalCode = payment.PaymentDetails?.PaymentMethod?.Trim();
         var maskedPan = payment.PaymentDetails?.CardDetails?.MaskedPan?.Trim();
@@ -69,16 +69,16 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         await _orderService.UpdateOrderAsync(order);
     }
 
-    private async Task EnsureReceivedAttemptAsync(Order order,
+    private async Task SavePreviousPaymentsAsync(Order order,
         IEnumerable<(string paymentId, long amountMinor, string currency, string paidRateText)> attempts)
     {
         await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.PreviousPaymentsAttribute,
             string.Join(";", attempts
-                .Where(a => IsValidGuid(a.Item1))
+                .Where(a => IsValidGuid(a.paymentId))
                 .Take(NetsEasyDefaults.PreviousPaymentsMax)
-                .Select(a => a.Item2 > 0
-                    ? $"{a.Item1}|{a.Item2.ToString(CultureInfo.InvariantCulture)}|{a.Item3}|{a.Item4}"
-                    : a.Item1)));
+                .Select(a => a.amountMinor > 0
+                    ? $"{a.paymentId}|{a.amountMinor.ToString(CultureInfo.InvariantCulture)}|{a.currency}|{a.paidRateText}"
+                    : a.paymentId)));
     }
 
     private async Task<bool> UpdateOrderWithPaymentIdIfPossibleAsync(Order order, string paymentId)
@@ -92,30 +92,30 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
         var attempts = await GetPreviousPaymentsAsync(order);
 
-        var attempt = attempts.FirstOrDefault(a => string.Equals(a.Item1, paymentId, StringComparison.Ordinal));
+        var attempt = attempts.FirstOrDefault(a => string.Equals(a.PaymentId, paymentId, StringComparison.Ordinal));
 
-        if (attempt.Item1 == null)
+        if (attempt.PaymentId == null)
             return false;
 
-        var attemptsToKeep = attempts.Where(a => !string.Equals(a.Item1, paymentId, StringComparison.Ordinal)).ToList();
+        var attemptsToKeep = attempts.Where(a => !string.Equals(a.PaymentId, paymentId, StringComparison.Ordinal)).ToList();
 
         if (IsValidGuid(currentId))
             attemptsToKeep.Insert(0, await GetCurrentAttemptAsync(order));
 
-        await EnsureReceivedAttemptAsync(order, attemptsToKeep);
+        await SavePreviousPaymentsAsync(order, attemptsToKeep);
 
-        order.AuthorizationTransactionId = attempt.Item1;
+        order.AuthorizationTransactionId = attempt.PaymentId;
         order.AuthorizationTransactionResult = "";
 
         await _orderService.UpdateOrderAsync(order);
 
-        if (attempt.Item2 > 0)
-            await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.AmountMinorAttribute, attempt.Item2);
+        if (attempt.Amount > 0)
+            await SaveStringOrderAttributeAsync(order, NetsEasyDefaults.AmountMinorAttribute, attempt.Amount);
 
-        if (!string.IsNullOrWhiteSpace(attempt.Item3))
-            await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.CurrencyAttribute, attempt.Item3);
+        if (!string.IsNullOrWhiteSpace(attempt.Currency))
+            await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.CurrencyAttribute, attempt.Currency);
 
-        var paidRate = ParseDecimalAmount(attempt.Item4);
+        var paidRate = ParseDecimalAmount(attempt.ExchangeRate);
 
         if (paidRate != null)
             await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.RateAttribute,
@@ -124,7 +124,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         await _genericAttributeService.SaveAttributeAsync(order, NetsEasyDefaults.HostedPageUrlAttribute, "");
 
         await SaveOrderNoteAsync(order,
-            $"Nets Easy Checkout: applied saved payment {attempt.Item1} after previous open payment(s) {currentId} were rejected.",
+            $"Nets Easy Checkout: applied saved payment {attempt.PaymentId} after previous open payment(s) {currentId} were rejected.",
             false, false);
 
         return true;

@@ -51,9 +51,9 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             consumer.Email = email;
 
         //phone
-        (string, string)? phone = NetsEasyTextHelper.SplitPhone(billing?.PhoneNumber);
+        var phone = NetsEasyTextHelper.SplitPhone(billing?.PhoneNumber);
         if (phone.HasValue)
-            consumer.PhoneNumber = new NetsEasyPhoneNumber { Prefix = phone.Value.Item1, Number = phone.Value.Item2 };
+            consumer.PhoneNumber = new NetsEasyPhoneNumber { Prefix = phone.Value.CountryCode, Number = phone.Value.LocalPhoneNumber };
 
         //person or company
         string firstName = NetsEasyTextHelper.Clean(billing?.FirstName, NetsEasyDefaults.TextMaxLength);
@@ -137,7 +137,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
         if (Uri.TryCreate(webhookUrl, UriKind.Absolute, out Uri validatedWebhookUrl)
             && validatedWebhookUrl.Scheme == Uri.UriSchemeHttps && webhookUrl.Length <= NetsEasyDefaults.UrlMaxLength)
         {
-            string secret = await GetSecretAsync(settings, storeId);
+            string secret = await GetWebhookSecretAsync(settings, storeId);
             createPaymentRequest.Notifications = new NetsEasyNotifications
             {
                 WebHooks = [.. NetsEasyDefaults.WebhookEvents.Select(eventName => new NetsEasyWebhook
@@ -162,7 +162,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     /// <param name="settings">Nets Easy settings</param>
     /// <param name="storeId">Store identifier</param>
     /// <returns>Returns the webhook secret</returns>
-    private async Task<string> GetSecretAsync(NetsEasyCheckoutSettings settings, int storeId)
+    private async Task<string> GetWebhookSecretAsync(NetsEasyCheckoutSettings settings, int storeId)
     {
         //return a valid secret
         string webhookSecret = settings.WebhookSecret?.Trim();

@@ -97,7 +97,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
 
         var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, pending.StoreId);
         if (!cart.Any()) {
-            return await CreateOrderFromPaymentAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutCartEmpty) });
+            return await ReportPaymentWithoutOrderAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutCartEmpty) });
         }
 
         // Stamp nopCommerce's selected payment method so its PaymentService.GetPaymentMethodBySystemNameAsync
@@ -106,7 +106,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
 
         var cartTotalAmounts = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
         if (cartTotalAmounts.Item1 is null) {
-            return await CreateOrderFromPaymentAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutTotalsUnavailable) });
+            return await ReportPaymentWithoutOrderAsync(payment, customer, pending, new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutTotalsUnavailable) });
         }
         var cartTotal = cartTotalAmounts.Item1.Value;
 
@@ -138,14 +138,14 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             var placeFailures = new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailed) };
             placeFailures.Add(string.Format(await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailedWithError),
                 exc.InnerException?.Message ?? exc.Message));
-            return await CreateOrderFromPaymentAsync(payment, customer, pending, placeFailures);
+            return await ReportPaymentWithoutOrderAsync(payment, customer, pending, placeFailures);
         }
 
         if (!placeOrderResult.Success || placeOrderResult.PlacedOrder is null) {
             var errors = new List<string> { await GetResourceAsync(NetsEasyLocales.CheckoutOrderCreationFailed) };
             errors.AddRange(placeOrderResult.Errors);
 
-            return await CreateOrderFromPaymentAsync(payment, customer, pending, errors);
+            return await ReportPaymentWithoutOrderAsync(payment, customer, pending, errors);
         }
 
         await SetCreatedAfterPaymentAsync(placeOrderResult.PlacedOrder);
@@ -172,7 +172,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager {
             order,
             NetsEasyDefaults.HostedPageUrlAttribute,
             string.Empty);
-        await EnsureReceivedAttemptAsync(
+        await SavePreviousPaymentsAsync(
             order,
             pending.OtherAttempts(attempt.PaymentId).Select(a => a.ToHistoryEntry()));
 

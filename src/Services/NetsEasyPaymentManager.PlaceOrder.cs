@@ -31,7 +31,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 
             if (result.Success && result.PlacedOrder != null)
             {
-                await SaveFlowStartedOrderNoteAsync(result.PlacedOrder);
+                await SaveNoPaymentNeededOrderNoteAsync(result.PlacedOrder);
                 await _orderProcessingService.SetProcessPaymentRequestAsync(null, false);
                 if (_debug)
                     await DebugAsync($"Order persisted without payment processing. OrderId: {result.PlacedOrder.Id}, OrderTotal: {result.PlacedOrder.OrderTotal}");
@@ -91,7 +91,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
     }
 
     /// <summary>Builds a list holding a single flat order item.</summary>
-    private static List<NetsEasyOrderItem> CreateFallbackOrderItemsForCollect(string reference, string name, long lineMinorUnits)
+    private static List<NetsEasyOrderItem> CreateFlatOrderItems(string reference, string name, long lineMinorUnits)
         => new()
         {
             NetsEasyOrderItemsBuilder.MakeFlatItem(reference, name, lineMinorUnits)

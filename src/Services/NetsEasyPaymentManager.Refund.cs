@@ -94,7 +94,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
                     order,
                     settings,
                     await GetOrderRateAsync(order) ?? decimal.One,
-                    await GetCurrencyCodeAsync(order) ?? currency)).Item1;
+                    await GetCurrencyCodeAsync(order) ?? currency)).minor;
 
                 if (requestedMinor <= 0)
                 {
@@ -130,7 +130,7 @@ public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
             {
                 Amount = NetsEasyAmount.ToInt32(amountToRefundMinor),
                 OrderItems = !isFullRefund
-                    ? CreateFallbackOrderItemsForCollect("Refund", $"PartialRefund-{order.CustomOrderNumber}", amountToRefundMinor)
+                    ? CreateFlatOrderItems("Refund", $"PartialRefund-{order.CustomOrderNumber}", amountToRefundMinor)
                     : null,
                 MyReference = NetsEasyTextHelper.Clean($"Refund-{order.CustomOrderNumber}", NetsEasyDefaults.MyReferenceMaxLength)
             };

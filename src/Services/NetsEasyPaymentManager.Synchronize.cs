@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 	/// </summary>
 	public partial class NetsEasyPaymentManager : INetsEasyPaymentManager
 	{
-		public async Task SynchronizePaymentAsync(Order order, NetsEasyPayment payment)
+		public async Task SavePaymentSummaryNoteAsync(Order order, NetsEasyPayment payment)
 		{
 			string currency = payment.Currency;
 			StringBuilder sb = new StringBuilder();
@@ -44,20 +44,20 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
 				sb.AppendLine($"Charge: {ch.ChargeId} | {FormatAmount(ch.Amount, currency)} ({FormatTimestamp(ch.Created)}");
 			foreach (var re in payment.Refunds ?? [])
 				sb.AppendLine($"Refund: {re.RefundId} | {FormatAmount(re.Amount, currency)} ({re.State}");
-			var name = payment.Consumer?.SelectToken("shippingAddress.firstName")?.ToString()
+			var firstName = payment.Consumer?.SelectToken("shippingAddress.firstName")?.ToString()
 						?? payment.Consumer?.SelectToken("billingAddress.firstName")?.ToString();
-			var lastname = payment.Consumer?.SelectToken("shippingAddress.lastName")?.ToString()
+			var lastName = payment.Consumer?.SelectToken("shippingAddress.lastName")?.ToString()
 					?? payment.Consumer?.SelectToken("billingAddress.lastName")?.ToString();
 			var email = payment.Consumer?.SelectToken("shippingAddress.email")?.ToString()
 					 ?? payment.Consumer?.SelectToken("billingAddress.email")?.ToString();
 			var consumerEmail = payment.Consumer?.SelectToken("email")?.ToString();
-			if (!string.IsNullOrWhiteSpace(lastname) || !string.IsNullOrWhiteSpace(email) || !string.IsNullOrWhiteSpace(consumerEmail))
+			if (!string.IsNullOrWhiteSpace(lastName) || !string.IsNullOrWhiteSpace(email) || !string.IsNullOrWhiteSpace(consumerEmail))
 			{
-				sb.AppendLine($"Consumer: {$"{lastname} {email}".Trim()}{(string.IsNullOrWhiteSpace(consumerEmail) ? "" : $" ({consumerEmail})")}");
+				sb.AppendLine($"Consumer: {$"{lastName} {email}".Trim()}{(string.IsNullOrWhiteSpace(consumerEmail) ? "" : $" ({consumerEmail})")}");
 			}
 
-			if (!string.IsNullOrWhiteSpace(name))
-				sb.AppendLine($"Name: {name}");
+			if (!string.IsNullOrWhiteSpace(firstName))
+				sb.AppendLine($"Name: {firstName}");
 
 			await SaveOrderNoteAsync(order, sb.ToString(), false, false);
 		}

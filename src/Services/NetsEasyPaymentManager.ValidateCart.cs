@@ -131,8 +131,8 @@ namespace MelveVo.Plugin.Payments.NetsEasyCheckout.Services
                 }
             }
 
-            var (shippingTotalFirst, shippingTotalSecond, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
-            if (!shippingTotalFirst.HasValue || !shippingTotalSecond.HasValue)
+            var (shippingTotal, shippingTotalInclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
+            if (!shippingTotal.HasValue || !shippingTotalInclTax.HasValue)
                 warnings.Add(await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.NetsEasyCheckout.Checkout.ShoppingCartPriceRange"));
 
             var orderTotalResult =
